@@ -1,0 +1,41 @@
+using System;
+using System.IO;
+using System.Net.Mail;
+using System.Net.Mime;
+using System.Linq;
+using System.Web.UI;
+using System.Web;
+
+public class Email
+{
+    public static string Send(string sFrom, string sTo, string sSubject, string sBody, string sAttachmentFullPath)
+    {
+        SmtpClient smtp = new SmtpClient();
+        try
+        {
+            MailMessage mess = new MailMessage(sFrom, sTo, sSubject, sBody);
+            if (sBody.Contains("</html>"))
+            {
+                ContentType mimeType = new System.Net.Mime.ContentType("text/html");
+                AlternateView alternate = AlternateView.CreateAlternateViewFromString(sBody, mimeType);
+                mess.IsBodyHtml = true;
+                mess.AlternateViews.Add(alternate);
+            }
+
+            if (Files.FileExists(sAttachmentFullPath))
+            {
+                String sFileName = Path.GetFileName(sAttachmentFullPath);
+                FileStream fileStream = new FileStream(sAttachmentFullPath, FileMode.Open, FileAccess.Read);
+                Attachment attachment = new System.Net.Mail.Attachment(fileStream, sFileName, "text/plain");
+                mess.Attachments.Add(attachment);
+            }
+            bool bGmail = smtp.Host.Contains("smtp.gmail.com");
+            smtp.Send(mess);
+            return "";
+        }
+        catch (Exception e)
+        {
+            return string.Format("{0} (host: {1}, port: {2}, method: {3})", e.Message, smtp.Host, smtp.Port, smtp.DeliveryMethod);
+        }
+    }
+}

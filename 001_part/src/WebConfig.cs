@@ -1,0 +1,139 @@
+using System;
+using System.Net.Configuration;
+using System.Web.Configuration;
+using System.Configuration;
+using System.Collections.Specialized;
+
+public class WebConfig
+{
+    public WebConfig()
+    {
+    }
+
+    /// <summary>
+    /// Only values from 101 to 199 are accepted; anything else, including a missing entry, gives 0.
+    /// </summary>
+    public static int GetDefCSRNo()
+    {
+        // Read from the connection strings section, not appSettings.
+        int retValue = Functions.ToInt(ConfigurationManager.ConnectionStrings["DefaultCSRNo"]);
+        if (retValue > 100 && retValue < 200)
+        {
+            return retValue;
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// Only the exact text "0" gives job type 0; any other or missing value gives 4.
+    /// </summary>
+    public static int GetNewJobType()
+    {
+        String retValue = Functions.ToText(ConfigurationManager.ConnectionStrings["NewJobType"]);
+        switch (retValue)
+        {
+            case "0":
+                return 0;
+            default:
+                return 4;
+        }
+    }
+
+    public static string GetSmtpEmail()
+    {
+        // Cast fails with a null section result if the smtp mail settings are absent.
+        var smtpSection = (SmtpSection)ConfigurationManager.GetSection("system.net/mailSettings/smtp");
+        String retValue = Functions.ToText(smtpSection.From);
+        return retValue;
+    }
+
+    public static string GetSmtpHost()
+    {
+        var smtpSection = (SmtpSection)ConfigurationManager.GetSection("system.net/mailSettings/smtp");
+        String retValue = Functions.ToText(smtpSection.Network.Host);
+        return retValue;
+    }
+
+
+    public static string GetMaxReqSize()
+    {
+        // MaxRequestLength is in kilobytes, returned as text.
+        var runtimeSection = (HttpRuntimeSection)ConfigurationManager.GetSection("system.web/httpRuntime");
+        String retValue = Functions.ToText(runtimeSection.MaxRequestLength);
+        return retValue;
+    }
+
+    /// <summary>
+    /// read Single Value Data
+    /// </summary>
+    public static void ReadAppSettings()
+    {
+        try
+        {
+            NameValueCollection appConfig = ConfigurationManager.AppSettings;
+
+            if (appConfig.Count > 0)
+            {
+                foreach (var key in appConfig.AllKeys)
+                {
+                    // The value is read and discarded, so this only walks every key.
+                    object _appset = appConfig[key].ToString();
+                }
+            }
+        }
+        catch (ConfigurationErrorsException)
+        {
+        }
+
+    }
+
+    /// <summary>
+    /// Single Value Data
+    /// </summary>
+    public static String ReadAppSetting(string sKey)
+    {
+        try
+        {
+            NameValueCollection appConfig = ConfigurationManager.AppSettings;
+            // A missing key returns null, not the empty string below.
+            string appValue = appConfig[sKey];
+            return appValue;
+        }
+        catch (ConfigurationErrorsException)
+        {
+        }
+
+        // Reached only when reading the configuration throws.
+        return "";
+    }
+
+
+
+
+    /// <summary>
+    /// update Single Value Data
+    /// </summary>
+    public static void AddUpdateAppSettings(string sKey, string sValue)
+    {
+        try
+        {
+            // Opens the executable's config file, not the site's web.config.
+            Configuration configurationFile = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            KeyValueConfigurationCollection settings = configurationFile.AppSettings.Settings;
+            if (settings[sKey] == null)
+            {
+                settings.Add(sKey, sValue);
+            }
+            else
+            {
+                settings[sKey].Value = sValue;
+            }
+            configurationFile.Save(ConfigurationSaveMode.Modified);
+            // Without the refresh, later reads keep the cached values.
+            ConfigurationManager.RefreshSection(configurationFile.AppSettings.SectionInformation.Name);
+        }
+        catch (ConfigurationErrorsException)
+        {
+        }
+    }
+}

@@ -1,0 +1,450 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.OleDb;
+using System.Web;
+using Newtonsoft.Json;
+using SystemDecimal = System.Decimal;
+
+
+public class ElsaVexPayApi
+{
+
+    private DataBase db = new DataBase();
+    public ElsaVexPayApi()
+    {
+    }
+
+    private DataTable GetJobs(string query, string jobId, OleDbConnection conn)
+    {
+        OleDbCommand cmdJobs = new OleDbCommand(query, conn);
+        cmdJobs.Parameters.Add("@DbJobId1", OleDbType.LongVarChar).Value = jobId;
+        cmdJobs.Parameters.Add("@DbJobId2", OleDbType.LongVarChar).Value = jobId;
+        DataTable dtJobs = new DataTable("dataset");
+        OleDbDataAdapter adptrJobs = new OleDbDataAdapter(cmdJobs);
+        adptrJobs.Fill(dtJobs);
+        return dtJobs;
+    }
+
+    public string ElsaVexPayInvoicePaid(PaymentModel payment, PaymentModelSavedCard.Root saveCardPayment)
+    {
+        DataSet dataset = new DataSet("dataset");
+        OleDbConnection conn = new OleDbConnection(db.GetConnectionString());
+        String strError = "";
+
+        List<String> failedIDs = new List<string>();
+
+        decimal TotalPaidAmount;
+
+        List<InvoiceDetails> StrInvoicesPaid = new List<InvoiceDetails>();
+
+        string customerno;
+
+        decimal surchargeamount = 0;
+
+        String logNote = "";
+
+        if (payment == null)
+        {
+            Decimal.TryParse(saveCardPayment.surchargeDetails.surchargeAmount, out surchargeamount);
+            TotalPaidAmount = saveCardPayment.amountDetails.approvedTotalAmount - surchargeamount;
+            StrInvoicesPaid = saveCardPayment.invoicesPaid;
+            customerno = saveCardPayment.requestDetails.customerId;
+
+            if (saveCardPayment.transactionID != null) { }
+
+            Decimal.Round(TotalPaidAmount, 2);
+        }
+        else
+        {
+            Decimal.TryParse(payment.surchargeDetails.surchargeAmount, out surchargeamount);
+            TotalPaidAmount = payment.gatewayResponse.amountDetails.approvedTotalAmount - surchargeamount;
+            StrInvoicesPaid = payment.invoicesPaid;
+            customerno = payment.requestDetails.customerId;
+            if (payment.gatewayResponse.transactionID != null) { }
+
+            Decimal.Round(TotalPaidAmount, 2);
+        }
+
+        try
+        {
+            DataTable dtElsaVexPaySettings = db.GetDataTable("SELECT * FROM ElsaVexPay", "dataset");
+            DataRow drElsaVexPaySettings = dtElsaVexPaySettings.Rows[0];
+            String PaymentTypes = "";
+
+            string PaymentName = "";
+            PaymentTypes = drElsaVexPaySettings["PaymentType"].ToString();
+            
+            string strPaymentName = "";
+            DataTable dtPaymentTypes = db.GetDataTable("SELECT * FROM PaymentTypes", "dataset");
+            DataRow[] drPaymentTypes = dtPaymentTypes.Select("No = " + PaymentTypes);
+            foreach (DataRow drt in drPaymentTypes)
+            {
+                strPaymentName = drt["Name"].ToString();
+            }
+
+            DataTable dtCustomerAlerts = db.GetDataTable("SELECT * FROM CustomerAlerts", "dataset");
+            DataRow[] drCustomerAlerts = dtCustomerAlerts.Select("AlertType = 251");
+            string strAlertText = "";
+            foreach (DataRow drt in drCustomerAlerts)
+            {
+                strAlertText = drt["AlertText"].ToString();
+            }
+            string[] alertArray = strAlertText.Split(',');
+
+            foreach (InvoiceDetails details in StrInvoicesPaid)
+            {
+                var od = GetJobs("SELECT * FROM Jobs WHERE JobID = @DbJobId AND JobType = 3 OR JobId = @DbJobId2 AND JobType = 0", details.invoiceID, conn);
+                if (od.Rows.Count == 0)
+                {
+                    failedIDs.Add(details.invoiceID.ToString());
+                    strError = DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + "- Order in batch not found - payment not received, Job Id: " + details.invoiceID.ToString() + " Amount: " + details.paymentAmount.ToString();
+                    Files.WriteErrorLog(strError, "ElsaVexPayWebhookLog");
+                    return strError;
+                }
+                //Checking if payment is bigger than the Job balance.
+                if (details.paymentAmount > (SystemDecimal)od.Rows[0]["Balance"])
+                {
+                    strError = DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + "- The amount paid from ElsaVex Pay was greater then the Job balance. JobID: " + details.invoiceID.ToString() + " Amount: " + details.paymentAmount.ToString();
+                    Files.WriteErrorLog(strError, "ElsaVexPayWebhookLog");
+                    return strError;
+                }
+
+                if ((byte)od.Rows[0]["JobType"] != 3 && (byte)od.Rows[0]["JobType"] != 0)
+                {
+                    strError = DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + "- Amount paid from ElsaVex Pay did not target an Order. No amount applied";
+                    Files.WriteErrorLog(strError, "ElsaVexPayWebhookLog");
+                    return strError;
+                }
+
+                PaymentName = PaymentName + details.invoiceNumber + " ";
+            }
+
+            foreach (InvoiceDetails details in StrInvoicesPaid)
+            {
+                var dt = GetJobs("SELECT * FROM Jobs WHERE JobID = @DbJobId AND JobType = 3 OR JobId = @DbJobId2 AND JobType = 0", details.invoiceID, conn);
+                decimal OldPaid = (new decimal(-1) * (SystemDecimal)dt.Rows[0]["Paid"]) + details.paymentAmount;
+                decimal OldBalance = (SystemDecimal)dt.Rows[0]["Balance"] - details.paymentAmount;
+                string CurrentInvoiceNote = dt.Rows[0]["InvoiceNote"].ToString();
+                if (customerno == "31" || customerno == "0")
+                {
+                    customerno = dt.Rows[0]["CusNo"].ToString();
+                }
+
+                if (StrInvoicesPaid.Count == 1)
+                {
+                    var JobType = (byte)dt.Rows[0]["JobType"];
+                }
+
+                if (alertArray[10] == "1")
+                {
+                    logNote = string.Format("{0:0.00}", details.paymentAmount);
+                    if (alertArray[7] == "0")
+                    {
+                        CurrentInvoiceNote = CurrentInvoiceNote + Environment.NewLine + "Payment $" + logNote + " " + strPaymentName + " " + DateTime.Now.ToString("MM/dd/yyyy");
+                    }
+                    else
+                    {
+                        CurrentInvoiceNote = "Payment $" + logNote + " " + strPaymentName + " " + DateTime.Now.ToString("MM/dd/yyyy") + Environment.NewLine + CurrentInvoiceNote;
+                    }
+                }
+                //save to Jobs
+                OleDbCommand cmdUpdate = new OleDbCommand("UPDATE Jobs\r\n                                                         SET [Balance] = @DbBalance,\r\n                                                             [Paid]    = @DbPaid,\r\n                                                         [DatePaid]    = @DbPaidDate,\r\n                                                         [InvoiceNote] = @DbInvoiceNote\r\n                                                    WHERE JobID = @DbJobId", conn);
+                //Balance
+
+                cmdUpdate.Parameters.Add("@DbBalance", OleDbType.Currency).Value = OldBalance;
+
+                cmdUpdate.Parameters.Add("@DbPaid", OleDbType.Currency).Value = "-" + OldPaid;
+
+                cmdUpdate.Parameters.Add("@DbPaidDate", OleDbType.Date).Value = DateTime.Now.ToString("MM/dd/yyyy");
+
+                cmdUpdate.Parameters.Add("@DbInvoiceNote", OleDbType.VarChar).Value = CurrentInvoiceNote;
+
+                cmdUpdate.Parameters.Add("@DbJobId", OleDbType.LongVarChar).Value = details.invoiceID;
+
+                OleDbDataAdapter adptrUpdate = new OleDbDataAdapter(cmdUpdate);
+                adptrUpdate.Fill(dataset, "dataset");
+
+                //save to Audit Trail
+                if ((byte)dt.Rows[0]["JobType"] != 0)
+                {
+                    DataTable dtAuditTrail = db.GetDataTable("SELECT * FROM AuditTrail", "dataset");
+                    int maxNo = int.MinValue;
+                    foreach (DataRow drd in dtAuditTrail.Rows)
+                    {
+                        int testField = System.Data.DataRowExtensions.Field<int>(drd, "TransNo");
+                        maxNo = Math.Max(maxNo, testField);
+                    }
+                    maxNo += 1;
+
+
+                    OleDbCommand cmdSave = new OleDbCommand("INSERT INTO AuditTrail ([TransNo], [TransDate], [JobNo], [Paid], [Balance], [JobType], [PropID]) VALUES(@DbTransNo, @DbTransDate, @DbJobNo, @DbPaid, @DbBalance, @DbJobTypes, @DbPropID)", conn);
+
+                    cmdSave.Parameters.Add("@DbTransNo", OleDbType.Integer).Value = maxNo;
+
+                    cmdSave.Parameters.Add("@DbTransDate", OleDbType.Date).Value = DateTime.Now.ToString("MM/dd/yyyy");
+
+                    cmdSave.Parameters.Add("@DbJobNo", OleDbType.BigInt).Value = int.Parse(details.invoiceNumber);
+                    cmdSave.Parameters.Add("@DbPaid", OleDbType.Currency).Value = "-" + details.paymentAmount;
+                    cmdSave.Parameters.Add("@DbBalance", OleDbType.Currency).Value = "-" + details.paymentAmount;
+                    cmdSave.Parameters.Add("@DbJobType", OleDbType.Integer).Value = 3;
+                    cmdSave.Parameters.Add("@DbPropID", OleDbType.Integer).Value = 0;
+
+                    OleDbDataAdapter adptrSave = new OleDbDataAdapter(cmdSave);
+                    adptrSave.Fill(dataset, "dataset");
+                }
+            }
+
+            DataTable dtD = db.GetDataTable("SELECT * FROM Payments", "dataset");
+            DataTable dtC = db.GetDataTable("SELECT * FROM Customers", "dataset");
+            DataTable dtPayTypes = db.GetDataTable("SELECT * FROM PaymentTypes", "dataset");
+            DataRow[] drPayTypes = dtPayTypes.Select("No = '" + PaymentTypes + "'");
+
+            byte PayMethodNo = (byte)drPayTypes[0]["No"];
+            int maxNo1 = int.MinValue;
+            foreach (DataRow drd in dtD.Rows)
+            {
+                int testField = System.Data.DataRowExtensions.Field<int>(drd, "PayNo");
+                maxNo1 = Math.Max(maxNo1, testField);
+            }
+
+            if (StrInvoicesPaid.Count <= 1)
+            {
+                string singleInvoiceNumber = StrInvoicesPaid[0].invoiceNumber;
+            }
+
+            foreach (InvoiceDetails details in StrInvoicesPaid)
+            {
+                OleDbCommand cmdPayApplied = new OleDbCommand("INSERT INTO PayApplied ([PayNo],[JobNo], [Amount])VALUES (@DbPayNo, @DbJobNo, @DbAmount)", conn);
+                cmdPayApplied.Parameters.Add("@DbPayNo", OleDbType.Integer).Value = maxNo1;
+                cmdPayApplied.Parameters.Add("@DbJobNo", OleDbType.VarChar).Value = details.invoiceNumber;
+                cmdPayApplied.Parameters.Add("@DbAmount", OleDbType.Currency).Value = details.paymentAmount;
+
+                OleDbDataAdapter adptrPayApplied = new OleDbDataAdapter(cmdPayApplied);
+                adptrPayApplied.Fill(dataset, "dataset");
+            }
+
+        }
+        catch (Exception ex)
+        {
+            strError = DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + "EXCEPTION IN DATABASE: " + ex.Message;
+            Files.WriteErrorLog(strError, "ElsavexPayWebhooklog");
+            return strError;
+        }
+        return "";
+    }
+
+    public string ElsaVexPayInvoicePaid(String StrInvoiceID, String StrAmountPaid, String StrTransactionID, String customerno, String StrSurcharge = "0.00")
+    {
+        DataSet dataset = new DataSet("dataset");
+        OleDbConnection conn = new OleDbConnection(db.GetConnectionString());
+        String strError = "";
+
+        try
+        {
+            DataTable dtElsaVexPaySettings = db.GetDataTable("SELECT * FROM ElsaVexPay", "dataset");
+            DataRow drElsaVexPaySettings = dtElsaVexPaySettings.Rows[0];
+            String PaymentTypes = "";
+
+            PaymentTypes = drElsaVexPaySettings["PaymentType"].ToString();
+            string PaymentSettings = "";
+            string strPaymentName = "";
+            DataTable dtPaymentTypes = db.GetDataTable("SELECT * FROM PaymentTypes", "dataset");
+            DataRow[] drPaymentTypes = dtPaymentTypes.Select("No = " + PaymentTypes);
+            foreach (DataRow drt in drPaymentTypes)
+            {
+                strPaymentName = drt["Name"].ToString();
+            }
+
+            string CustomerNo = "0";
+
+            var dt = GetJobs("SELECT * FROM Jobs WHERE JobNo = @DbJobNo AND JobType = 3 OR JobNo = @DbJobNo2 AND JobType = 0", StrInvoiceID, conn);
+            if (dt.Rows.Count == 0)
+            {
+                strError = DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + "- Order not found - payment not received, Order No: " + StrInvoiceID;
+                Files.WriteErrorLog(strError, "ElsavexPayWebhooklog");
+                return strError;
+            }
+            string CheckNo = "0";
+            string CustomerNotes = "0";
+            string PaidDate = " " + DateTime.Now.ToString("MM/dd/yyyy");
+            string paidDateLog = " " + DateTime.Now.ToString("MM/dd/yyyy");
+            int JobType = 0;
+
+            DataTable dtCustomerAlerts = db.GetDataTable("SELECT * FROM CustomerAlerts", "dataset");
+            DataRow[] drCustomerAlerts = dtCustomerAlerts.Select("AlertType = 251");
+            string strAlertText = "";
+            foreach (DataRow drt in drCustomerAlerts)
+            {
+                strAlertText = drt["AlertText"].ToString();
+            }
+            string[] alertArray = strAlertText.Split(',');
+
+            decimal setPaidAmount = 0;
+            decimal setBalanceAmount = 0;
+
+            foreach (DataRow dr in dt.Rows)
+            {
+                Decimal.TryParse(StrAmountPaid, out setPaidAmount);
+                string Balance = dr["Balance"].ToString();
+                string Paid = dr["Paid"].ToString();
+                if (Decimal.Parse(Balance) == 0 || setPaidAmount > Decimal.Parse(Balance))
+                {
+                    strError = DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + "- The amount paid from ElsaVex Pay was greater then the Job balance.";
+                    Files.WriteErrorLog(strError, "ElsavexPayWebhooklog");
+                    return strError;
+                }
+
+                setBalanceAmount = Decimal.Parse(Balance) - Decimal.Parse(StrAmountPaid);
+                setPaidAmount = (Decimal.Parse(Paid) * -1) + Decimal.Parse(StrAmountPaid);
+                if (customerno == "31" || customerno == "0")
+                {
+                    CustomerNo = dr["CusNo"].ToString();
+                }
+                else
+                {
+                    CustomerNo = customerno;
+                }
+         
+                CheckNo = dr["JobNo"].ToString();
+                string currentInvoiceNote = dr["InvoiceNote"].ToString();
+                if (CustomerNo == null || CustomerNo == "" || CustomerNo == "0")
+                {
+                    strError = DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + "- Customer ID is blank or 0";
+                    Files.WriteErrorLog(strError, "ElsavexPayWebhooklog");
+                    return strError;
+                }
+
+                CustomerNotes = dr["JobType"].ToString();
+                int.TryParse(CustomerNotes, out JobType);
+                if (JobType != 3 && JobType != 0)
+                {
+                    strError = DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + "- Amount paid from ElsaVex Pay did not target an Order. No amount applied";
+                    Files.WriteErrorLog(strError, "ElsavexPayWebhooklog");
+                    return strError;
+                }
+
+                OleDbCommand cmdUpdate = new OleDbCommand("UPDATE Jobs\r\n                                                         SET [Balance] = @DbBalance,\r\n                                                             [Paid]    = @DbPaid,\r\n                                                         [DatePaid]    = @DbPaidDate,\r\n                                                         [InvoiceNote] = @DbInvoiceNote\r\n                                                    WHERE JobNo = @DbJobNo AND (JobType = 3 OR JobType = 0)", conn);
+
+                cmdUpdate.Parameters.Add("@DbBalance", OleDbType.Currency).Value = setBalanceAmount;
+
+                cmdUpdate.Parameters.Add("@DbPaid", OleDbType.Currency).Value = "-" + setPaidAmount;
+
+                cmdUpdate.Parameters.Add("@DbPaidDate", OleDbType.Date).Value = PaidDate;
+                if (alertArray[10] == "1")
+                {
+                    if (alertArray[7] == "0")
+                    {
+                        decimal setDec;
+                        Decimal.TryParse(StrAmountPaid, out setDec);
+                        Decimal.Round(setDec, 2);
+                        currentInvoiceNote = currentInvoiceNote + Environment.NewLine + "Payment $" + setDec + " " + strPaymentName + " " + paidDateLog;
+
+                    }
+                    else
+                    {
+                        decimal setDec;
+                        Decimal.TryParse(StrAmountPaid, out setDec);
+                        Decimal.Round(setDec, 2);
+                        currentInvoiceNote = "Payment $" + setDec + " " + strPaymentName + " " + paidDateLog + Environment.NewLine + currentInvoiceNote;
+                    }
+                    cmdUpdate.Parameters.Add("@DbInvoiceNote", OleDbType.VarChar).Value = currentInvoiceNote;
+                }
+                else
+                {
+                    cmdUpdate.Parameters.Add("@DbInvoiceNote", OleDbType.VarChar).Value = currentInvoiceNote;
+                }
+                cmdUpdate.Parameters.Add("@DbJobNo", OleDbType.LongVarChar).Value = StrInvoiceID;
+
+                OleDbDataAdapter adptrUpdate = new OleDbDataAdapter(cmdUpdate);
+                adptrUpdate.Fill(dataset, "dataset");
+            }
+
+            DataTable dtD = db.GetDataTable("SELECT * FROM Payments", "dataset");
+            DataTable dtC = db.GetDataTable("SELECT * FROM Customers", "dataset");
+            DataTable dtPayTypes = db.GetDataTable("SELECT * FROM PaymentTypes", "dataset");
+            DataRow[] drPayTypes = dtPayTypes.Select("No = '" + PaymentTypes + "'");
+            foreach (DataRow drd in drPayTypes)
+            {
+                PaymentSettings = drd["No"].ToString();
+            }
+
+            int NextPaymentNo;
+            int.TryParse(PaymentSettings, out NextPaymentNo);
+            int MaxNo = int.MinValue;
+            foreach (DataRow drd in dtD.Rows)
+            {
+                int testField = System.Data.DataRowExtensions.Field<int>(drd, "PayNo");
+                MaxNo = Math.Max(MaxNo, testField);
+            }
+
+            OleDbCommand cmdH1 = new OleDbCommand("INSERT INTO PayApplied ([PayNo],[JobNo], [Amount])VALUES (@DbPayNo, @DbJobNo, @DbAmount)", conn);
+            cmdH1.Parameters.Add("@DbPayNo", OleDbType.Integer).Value = MaxNo;
+            cmdH1.Parameters.Add("@DbJobNo", OleDbType.Integer).Value = int.Parse(CheckNo);
+            cmdH1.Parameters.Add("@DbAmount", OleDbType.Currency).Value = StrAmountPaid;
+
+            OleDbDataAdapter adptrH1 = new OleDbDataAdapter(cmdH1);
+            adptrH1.Fill(dataset, "dataset");
+
+            if (JobType != 0)
+            {
+                DataTable dtAuditTrail = db.GetDataTable("SELECT * FROM AuditTrail", "dataset");
+                int maxNo = int.MinValue;
+                foreach (DataRow drd in dtAuditTrail.Rows)
+                {
+                    int testField = System.Data.DataRowExtensions.Field<int>(drd, "TransNo");
+                    maxNo = Math.Max(maxNo, testField);
+                }
+                maxNo += 1;
+
+
+                OleDbCommand cmdSave = new OleDbCommand("INSERT INTO AuditTrail ([TransNo], [TransDate], [JobNo], [Paid], [Balance], [JobType], [PropID]) VALUES(@DbTransNo, @DbTransDate, @DbJobNo, @DbPaid, @DbBalance, @DbJobTypes, @DbPropID)", conn);
+
+                cmdSave.Parameters.Add("@DbTransNo", OleDbType.Integer).Value = maxNo;
+
+                cmdSave.Parameters.Add("@DbTransDate", OleDbType.Date).Value = paidDateLog;
+
+                cmdSave.Parameters.Add("@DbJobNo", OleDbType.BigInt).Value = int.Parse(CheckNo);
+
+                decimal setAmountPaid;
+                Decimal.TryParse(StrAmountPaid, out setAmountPaid);
+
+                cmdSave.Parameters.Add("@DbPaid", OleDbType.Currency).Value = "-" + setAmountPaid;
+
+                cmdSave.Parameters.Add("@DbBalance", OleDbType.Currency).Value = "-" + setAmountPaid;
+
+                cmdSave.Parameters.Add("@DbJobType", OleDbType.Integer).Value = 3;
+                cmdSave.Parameters.Add("@DbPropID", OleDbType.Integer).Value = 0;
+
+                OleDbDataAdapter adptrSave = new OleDbDataAdapter(cmdSave);
+                adptrSave.Fill(dataset, "dataset");
+
+            }
+        }
+        catch (Exception ex)
+        {
+            strError = DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + "EXCEPTION IN DATABASE: " + ex.Message;
+            Files.WriteErrorLog(strError, "ElsavexPayWebhooklog");
+            return strError;
+        }
+        return "";
+    }
+}
+
+
+public class SurchargeDetailModel
+{
+    public bool surchargeEnabled { get; set; }
+
+    public bool achSurchargeEnabled { get; set; }
+
+    public String surchargeName { get; set; }
+
+    public String surchargeRateType { get; set; }
+
+    public decimal surchargeRate { get; set; }
+
+    public String achSurchargeRateType { get; set; }
+
+    public decimal achSurchargeRate { get; set; }
+}
