@@ -84,7 +84,7 @@ public class ItemPrice
 		bool bOkBreaks = true;
 
 		int nJobType = db.JobTypeNo(sJobType);
-		DataTable pdt = db.GetItemsByJobNo(sJobItemNo, nQty, nJobType, ref bOkBreaks);
+		DataTable pdt = db.GetItemsByJobNo(sJobItemNo, nQty, nJobType, ref bOkBreaks, nSheets);
 		if(pdt.Rows.Count == 0)
 		{
 			AddPriceRow(rdt, nQty, 0, 0, sJobItemNo);

@@ -103,7 +103,7 @@ public partial class PayPalListener : System.Web.UI.Page
                                 DataTable dtRef = db.GetDataTable("SELECT * FROM Payments WHERE Reference = '" + paypalReference.Replace("'", "''") + "'", "dataset");
                                 if (dtRef.Rows.Count < 1)
                                 {
-                                    string status = db.PaypalInvoicePaid(invoiceId, paymentAmount, paypalReference);
+                                    db.PaypalInvoicePaid(invoiceId, paymentAmount, paypalReference);
                                     string info = string.Format("{0}\t{1}\t{2}\t{3}", DateTime.Now.ToString(), "Paypal Webhook", "InvoiceID:" + invoiceId, "Paid:" + amt);
                                     Files.WritePayPalLog(info);
                                 }

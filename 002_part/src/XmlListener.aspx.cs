@@ -14,7 +14,7 @@ public partial class XmlListener : System.Web.UI.Page, IHttpHandler
 
     protected async void Page_Load(object sender, EventArgs e)
     {
-        RegisterAsyncTask(new PageAsyncTask(new Func<Task>(HandleRequest)));
+        await HandleRequest();
     }
 
     public async Task HandleRequest()
