@@ -4,6 +4,10 @@ using System.IO;
 using System.Text;
 using System.Web;
 using System.Web.Hosting;
+using Xunit;
+
+// One site domain and one |DataDirectory| serve all tests, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
 /// Runs code and pages inside the site's own ASP.NET application domain (Site/ as the application root),
@@ -41,18 +45,15 @@ public class SiteHost : MarshalByRefObject
         return Path.Combine(dir, "Site");
     }
 
-    /// <summary>Points |DataDirectory| at a new empty folder, so the next connection makes a new database.</summary>
-    public string NewDatabase()
+    /// <summary>
+    /// Runs f (a lambda that captures nothing) in the site's domain, with an HttpContext for page (MapPath,
+    /// Request) and |DataDirectory| on a new empty folder, so that the first connection makes a new database.
+    /// </summary>
+    public T Run<T>(Func<T> f, string page = "Default.aspx", string query = "")
     {
         string dir = Path.Combine(Path.GetTempPath(), "backend-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         AppDomain.CurrentDomain.SetData("DataDirectory", dir);
-        return dir;
-    }
-
-    /// <summary>Runs f in the site's domain with an HttpContext for page (MapPath, Request).</summary>
-    public T Run<T>(Func<T> f, string page = "Default.aspx", string query = "")
-    {
         HttpContext.Current = new HttpContext(new SimpleWorkerRequest(page, query, new StringWriter()));
         try
         {
@@ -61,6 +62,20 @@ public class SiteHost : MarshalByRefObject
         finally
         {
             HttpContext.Current = null;
+        }
+    }
+
+    /// <summary>Runs SQL statements through the program's DataBase; a failing one throws.</summary>
+    public static void Exec(params string[] statements)
+    {
+        DataBase db = new DataBase();
+        foreach (string sql in statements)
+        {
+            string error = db.ExecuteUpdate(sql);
+            if (error != "")
+            {
+                throw new InvalidOperationException(error + " in: " + sql);
+            }
         }
     }
 
