@@ -203,6 +203,7 @@ public class ShippingApi
         foreach (DataRow row in data1.Rows)
         {
             bool.TryParse(row["ShipChargeAdded"].ToString(), out ShipChargeAdded);
+            int.TryParse(row["ShippingIntegrationNo"].ToString(), out ApiProviderNo);
         }
        
         var dataset = new DataSet("dataset");

@@ -527,7 +527,7 @@ INSERT INTO ProductTypes (No) VALUES (0), (1), (2), (3), (4), (5), (6), (7), (8)
 INSERT INTO ServiceCategories (CatNo, CatName, SortNo) VALUES (0, 'Line Item', 0);
 INSERT INTO Services (SerNo, CatNo, Name) VALUES (0, 0, 'Line Item');
 INSERT INTO ShippingIntegration (No, Name, Username, Password, IntegrationVendor) VALUES (1, 'ShipStation', 'user', 'secret', 1);
-INSERT INTO ShippingIntegration (No, Name, Username, Password, IntegrationVendor) VALUES (2, 'ShipLeap', 'user', 'secret', 1);
+INSERT INTO ShippingIntegration (No, Name, Username, Password, IntegrationVendor) VALUES (2, 'ShipLeap', 'user', 'secret', 2);
 INSERT INTO MarkupTable VALUES (0, 10, 50, 100, 500, 1000, 5000, 10000, 50000, 100000);
 INSERT INTO MarkupTable VALUES (1, 100, 90, 80, 70, 60, 50, 40, 30, 20);
 INSERT INTO MarkupTable VALUES (2, 50, 45, 40, 35, 30, 25, 20, 15, 10);
