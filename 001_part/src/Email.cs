@@ -1,5 +1,7 @@
 using System;
+using System.Configuration;
 using System.IO;
+using System.Net.Configuration;
 using System.Net.Mail;
 using System.Net.Mime;
 using System.Linq;
@@ -11,6 +13,10 @@ public class Email
     public static string Send(string sFrom, string sTo, string sSubject, string sBody, string sAttachmentFullPath)
     {
         SmtpClient smtp = new SmtpClient();
+        // Mono's SmtpClient takes only the network settings from web.config: take the delivery method as .NET does
+        SmtpSection smtpSettings = (SmtpSection)ConfigurationManager.GetSection("system.net/mailSettings/smtp");
+        smtp.DeliveryMethod = smtpSettings.DeliveryMethod;
+        smtp.PickupDirectoryLocation = smtpSettings.SpecifiedPickupDirectory.PickupDirectoryLocation;
         try
         {
             MailMessage mess = new MailMessage(sFrom, sTo, sSubject, sBody);
