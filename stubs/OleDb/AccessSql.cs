@@ -545,14 +545,14 @@ namespace System.Data.OleDb
         {
             if (v == null || v is DBNull)
                 return DBNull.Value;
+            if (t == typeof(decimal))
+                return Math.Round(Convert.ToDecimal(v, Inv), 4);
             if (v.GetType() == t)
                 return v;
             if (t == typeof(string))
                 return Convert.ToString(v, Inv);
             if (t == typeof(bool))
                 return v is string ? bool.Parse((string)v) : Convert.ToDouble(v, Inv) != 0;
-            if (t == typeof(decimal))
-                return Math.Round(Convert.ToDecimal(v, Inv), 4);
             if (t == typeof(DateTime) && v is string)
                 return DateTime.Parse((string)v, Inv);
             return Convert.ChangeType(v, t, Inv);
