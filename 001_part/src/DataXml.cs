@@ -1119,7 +1119,7 @@ public class DataXml
             if (sLastP2 != "")
                 Out += EndTag(sParent2);   //</P2>
         } //next Row
-        if (nParent1Col > -1)
+        if (sLastP1 != "")
             Out += EndTag(sParent1);  //</P1> if wrote
         
         Out += EndTag("rows");
