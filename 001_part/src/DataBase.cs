@@ -278,7 +278,7 @@ public class DataBase
             }
             Int32.TryParse(thepaybit, out PaywithPP);
 
-            int intMax       = int.MinValue;
+            int intMax       = 0;
             foreach (System.Data.DataRow r in ds4.Rows)
             {
                 int val      = r.Field<int>("PayNo");
@@ -320,7 +320,7 @@ public class DataBase
             if (intJobType != 0)
             {
                 DataTable AuditTrail = GetDataTable("SELECT * FROM AuditTrail");
-                int auditMax = int.MinValue;
+                int auditMax = 0;
                 foreach (DataRow rt in AuditTrail.Rows)
                 {
                     int val = rt.Field<int>("TransNo");
@@ -514,7 +514,7 @@ public class DataBase
             DataTable paymentTypes = GetDataTable("SELECT * FROM PaymentTypes");
             DataRow[] paymentTypeRow = paymentTypes.Select("No = '" + strPaymentType + "'");
             intPaidBit = (byte)paymentTypeRow[0]["No"];  // Get the FIRST (ONLY) item of the array
-            int intMax = int.MinValue;            
+            int intMax = 0;
             foreach (System.Data.DataRow row in paymentsTable.Rows)
             {
                 int val = row.Field<int>("PayNo");
@@ -701,7 +701,7 @@ public class DataBase
             }
             Int32.TryParse(thePaidBit, out intPaidBit);
 
-            int intMax = int.MinValue;
+            int intMax = 0;
             foreach (System.Data.DataRow row in paymentsTable.Rows)
             {
                 int val = row.Field<int>("PayNo");
@@ -878,7 +878,7 @@ public class DataBase
             }
             Int32.TryParse(thePaidBit, out intPaidBit);
 
-            int intMax = int.MinValue;
+            int intMax = 0;
             foreach (System.Data.DataRow row in paymentsTable.Rows)
             {
                 int val = row.Field<int>("PayNo");
@@ -916,7 +916,7 @@ public class DataBase
             if(strJobType != 0)
             {
                 DataTable AuditTrail = GetDataTable("SELECT * FROM AuditTrail");
-                int auditMax = int.MinValue;
+                int auditMax = 0;
                 foreach (System.Data.DataRow row in AuditTrail.Rows)
                 {
                     int val  = row.Field<int>("TransNo");

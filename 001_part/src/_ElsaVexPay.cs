@@ -169,7 +169,7 @@ public class ElsaVexPayApi
                 if ((byte)dt.Rows[0]["JobType"] != 0)
                 {
                     DataTable dtAuditTrail = db.GetDataTable("SELECT * FROM AuditTrail", "dataset");
-                    int maxNo = int.MinValue;
+                    int maxNo = 0;
                     foreach (DataRow drd in dtAuditTrail.Rows)
                     {
                         int testField = System.Data.DataRowExtensions.Field<int>(drd, "TransNo");
@@ -389,7 +389,7 @@ public class ElsaVexPayApi
             if (JobType != 0)
             {
                 DataTable dtAuditTrail = db.GetDataTable("SELECT * FROM AuditTrail", "dataset");
-                int maxNo = int.MinValue;
+                int maxNo = 0;
                 foreach (DataRow drd in dtAuditTrail.Rows)
                 {
                     int testField = System.Data.DataRowExtensions.Field<int>(drd, "TransNo");
