@@ -25,6 +25,18 @@ public class ListenerTests
         Assert.Contains("Did not update the file", answer);
         Assert.Equal(before, File.Exists(planWeb) ? File.ReadAllText(planWeb) : null);
     }
+
+    // PayPal's webhooks and ApiListener's model arguments come as JSON posts; they reach the page's gate.
+    [Fact]
+    public void JsonPosts_ReachThePages()
+    {
+        Dictionary<string, string> key = new Dictionary<string, string> { { "ApiKey", "secret" } };
+        string api = SiteHost.Get().Page("ApiListener.aspx", "api=PaymentsApi&method=GetAllPayments", "{\"First\":0}", "application/json", key);
+        string payPal = SiteHost.Get().Page("PayPalListener.aspx", "", "{\"id\":\"WH-1\"}", "application/json");
+
+        Assert.Equal("PW_WEBUSER_CANNOT_DO", api.Trim());
+        Assert.Equal("", payPal);
+    }
 }
 
 public class SiteMasterTests
