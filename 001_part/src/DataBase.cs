@@ -514,7 +514,7 @@ public class DataBase
             DataTable paymentTypes = GetDataTable("SELECT * FROM PaymentTypes");
             DataRow[] paymentTypeRow = paymentTypes.Select("No = '" + strPaymentType + "'");
             intPaidBit = (byte)paymentTypeRow[0]["No"];  // Get the FIRST (ONLY) item of the array
-            int intMax = 0;
+            int intMax = 0;            
             foreach (System.Data.DataRow row in paymentsTable.Rows)
             {
                 int val = row.Field<int>("PayNo");
@@ -836,7 +836,7 @@ public class DataBase
                                                              [Paid]    = @DbPaid,
                                                          [DatePaid]    = @DbPaidDate,
                                                          [InvoiceNote] = @DbInvoiceNote
-                                                    WHERE JobNo = @DbJobNo", conn);
+                                                    WHERE JobNo = @DbJobNo AND (JobType = 3 OR JobType = 0)", conn);
                 
                 cmd2.Parameters.Add("@DbBalance", OleDbType.Currency).Value = ptNewBal;
                 cmd2.Parameters.Add("@DbPaid", OleDbType.Currency).Value = "-" + ptNewPaid;

@@ -78,11 +78,11 @@ public class PaymentTests
     }
 
     [Fact]
-    public void ElsaVexPayInvoicePaidOld_PaysTheOrderNumber()
+    public void ElsaVexPayInvoicePaidOld_PaysTheOrderNumber_NotAnEstimateOfTheSameNumber()
     {
         string[] state = SiteHost.Get().Run(() =>
         {
-            Jobs();
+            Jobs("INSERT INTO Jobs (JobNo, JobType, CusNo, Balance, Paid, InvoiceNote) VALUES (1001, 1, 500, 90, 0, 'Estimate')");
             return State("result " + new DataBase().ElsaVexPayInvoicePaidOld("1001", "40.50", "TX-1"));
         });
 
@@ -91,6 +91,7 @@ public class PaymentTests
             "job|1001|59.5|-40.5|" + Iso + "|Old note\r\nPayment $40.50 ElsaVex Pay  " + Day,
             "job|1002|80|-20||",
             "job|1003|70|0||",
+            "job|1001|90|0||Estimate",
             "pay|1|40.5|500|2|3|TX-1|1001|2|0",
             "applied|1001|40.5",
             "applied to 1",
