@@ -363,12 +363,6 @@ public static class Functions
                     sMatchMode = ToText(((JObject)value)["matchMode"]);
                     value = ((JObject)value)["value"];
                 }
-                else if (value is IDictionary<string, object>)
-                {
-                    IDictionary<string, object> dict = (IDictionary<string, object>)value;
-                    sMatchMode = dict.ContainsKey("matchMode") ? ToText(dict["matchMode"]) : "";
-                    value = dict.ContainsKey("value") ? dict["value"] : null;
-                }
                 string sValue = ToText(value).ToLower();
                 if (sValue == "")
                 {

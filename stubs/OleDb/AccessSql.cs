@@ -1,6 +1,6 @@
 // Stand-in for the Access database engine (Jet, reached through System.Data.OleDb), part of stubs/OleDb:
 // translates the Access SQL the code sends into SQLite SQL, binds parameters the Access way, and types
-// result columns as Access returns them (shared/db-inventory.md, part 2). Used by OleDbCommand.
+// result columns as Access returns them. Used by OleDbCommand.
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -269,7 +269,7 @@ namespace System.Data.OleDb
             return tables.Values.Any(tb => tb.Columns.Any(c => c[0].Equals(name, StringComparison.OrdinalIgnoreCase)));
         }
 
-        // The type Access gives an expression column the code casts (db-inventory 2.17); null: from the values.
+        // The type Access gives an expression column that the code casts; null: from the values.
         Type RuleType(List<Tok> e)
         {
             if (e.Count == 0)
@@ -283,7 +283,7 @@ namespace System.Data.OleDb
                     return typeof(int);
                 if (first == "CCUR")
                     return typeof(decimal);
-                if (first == "MAX" || first == "MIN" || first == "SUM")
+                if (first == "MAX" || first == "SUM")
                 {
                     Type c = Arithmetic(e.GetRange(2, e.Count - 3));
                     return first == "SUM" && (c == typeof(byte) || c == typeof(short)) ? typeof(int) : c;

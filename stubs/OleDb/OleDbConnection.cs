@@ -76,15 +76,12 @@ namespace System.Data.OleDb
             return Db;
         }
 
-        // Rows with TABLE_NAME, COLUMN_NAME, DATA_TYPE (OLE DB type code) and CHARACTER_MAXIMUM_LENGTH;
-        // restrictions[2] names the table (any case).
+        // Rows with COLUMN_NAME and CHARACTER_MAXIMUM_LENGTH; restrictions[2] names the table (any case).
         public DataTable GetOleDbSchemaTable(Guid schema, object[] restrictions)
         {
             Require();
             var t = new DataTable("Columns");
-            t.Columns.Add("TABLE_NAME", typeof(string));
             t.Columns.Add("COLUMN_NAME", typeof(string));
-            t.Columns.Add("DATA_TYPE", typeof(int));
             t.Columns.Add("CHARACTER_MAXIMUM_LENGTH", typeof(long));
             string only = restrictions != null && restrictions.Length > 2 ? restrictions[2] as string : null;
             foreach (DbTable tb in Tables.Values.Where(x => only == null || x.Name.Equals(only, StringComparison.OrdinalIgnoreCase)))
@@ -92,26 +89,9 @@ namespace System.Data.OleDb
                 {
                     Match m = Regex.Match(c[1], @"^TEXT\s*\((\d+)\)", RegexOptions.IgnoreCase);
                     object max = m.Success ? long.Parse(m.Groups[1].Value) : AccessSql.Word(c[1]) == "MEMO" ? (object)0L : DBNull.Value;
-                    t.Rows.Add(tb.Name, c[0], OleDbTypeCode(c[1]), max);
+                    t.Rows.Add(c[0], max);
                 }
             return t;
-        }
-
-        static int OleDbTypeCode(string decl)
-        {
-            switch (AccessSql.Word(decl))
-            {
-                case "BYTE": return 17;      // DBTYPE_UI1
-                case "SHORT": return 2;      // DBTYPE_I2
-                case "CURRENCY": return 6;   // DBTYPE_CY
-                case "SINGLE": return 4;     // DBTYPE_R4
-                case "DOUBLE": return 5;     // DBTYPE_R8
-                case "DATETIME": return 7;   // DBTYPE_DATE
-                case "BIT": return 11;       // DBTYPE_BOOL
-                case "TEXT":
-                case "MEMO": return 130;     // DBTYPE_WSTR
-                default: return 3;           // DBTYPE_I4: LONG, AutoNumber
-            }
         }
 
         void Create()

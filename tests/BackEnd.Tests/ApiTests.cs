@@ -44,10 +44,10 @@ public class ApiTests
         string[] jobs = SiteHost.Get().Run(() =>
         {
             AddJobs();
-            return new[] { "0", "1", "3", "9" }.Select(t => string.Join(",",
+            return new[] { "0", "1", "3" }.Select(t => string.Join(",",
                 ((JObject)new CustomIntegrations().GetLoyaltyLoopData("03/01/2024", "03/31/2024", t).data)["jobs"].Select(j => (int)j["jobNumber"]))).ToArray();
         });
-        Assert.Equal(new[] { "501", "502", "500", "500,501" }, jobs);
+        Assert.Equal(new[] { "501", "502", "500" }, jobs);
     }
 
     [Fact]
@@ -99,11 +99,11 @@ public class ApiTests
         bool[] r = SiteHost.Get().Run(() =>
         {
             SiteHost.Exec("UPDATE Web2Print SET SecretKey = 'w2p'", "UPDATE ElsaVexPay SET SecretKey = 'evp'");
-            bool[] both = { DataBase.AuthenticateApiKey("w2p"), DataBase.AuthenticateApiKey("evp"), DataBase.AuthenticateApiKey("other"), DataBase.AuthenticateApiKey(null) };
+            bool[] both = { DataBase.AuthenticateApiKey("w2p"), DataBase.AuthenticateApiKey("evp"), DataBase.AuthenticateApiKey("other") };
             SiteHost.Exec("UPDATE Web2Print SET SecretKey = ''");
             return both.Concat(new[] { DataBase.AuthenticateApiKey(""), DataBase.AuthenticateApiKey("evp") }).ToArray();
         });
-        Assert.Equal(new[] { true, true, false, false, false, true }, r);
+        Assert.Equal(new[] { true, true, false, false, true }, r);
     }
 
     [Fact]

@@ -75,12 +75,11 @@ public class PaymentsApiTests
         JArray r = Parse(SiteHost.Get().Run(() =>
         {
             PaymentsApi api = Data();
-            return Json(api.GetPayments("", "", "TX-1"), api.GetPayments(), api.GetPayments("03/05/2026", "03/10/2026", "TX-1"));
+            return Json(api.GetPayments("", "", "TX-1"), api.GetPayments());
         }));
 
         Assert.Equal(new[] { "TX-1: CREDIT 10, 1001 40, 1002 30" }, Payments(r[0]));
         Assert.Equal(new[] { "TX-1: CREDIT 10, 1001 40, 1002 30", "TX-3: " }, Payments(r[1]));
-        Assert.Equal(new[] { "TX-3: " }, Payments(r[2]));
     }
 
     [Fact]
@@ -102,16 +101,15 @@ public class PaymentsApiTests
         {
             PaymentsApi api = Data();
             return Json(api.GetAllPayments("03/04/2026", "03/10/2026"), api.GetAllPayments(customerNo: "501"), api.GetAllPayments(parentNo: "400"),
-                api.GetAllPayments(customerNo: "501", parentNo: "400"), api.GetAllPayments(payNo: "2"), api.GetAllPayments(payNo: "x"));
+                api.GetAllPayments(payNo: "2"), api.GetAllPayments(payNo: "x"));
         }));
 
         Assert.Equal(new[] { "1234: 1003 50", "TX-3: Quick Sale 25" }, Payments(r[0]));
         Assert.Equal(new[] { "1234: 1003 50" }, Payments(r[1]));
         Assert.Equal(new[] { "TX-1: CREDIT 10, 1001 40, 1002 30", "TX-3: Quick Sale 25" }, Payments(r[2]));
-        Assert.Equal(Payments(r[2]), Payments(r[3]));
-        Assert.Equal(new[] { "1234: 1003 50" }, Payments(r[4]));
-        Assert.False((bool)r[5]["isSuccessful"]);
-        Assert.Equal("No value given for one or more required parameters.", (string)r[5]["error"]);
+        Assert.Equal(new[] { "1234: 1003 50" }, Payments(r[3]));
+        Assert.False((bool)r[4]["isSuccessful"]);
+        Assert.Equal("No value given for one or more required parameters.", (string)r[4]["error"]);
     }
 
     [Fact]

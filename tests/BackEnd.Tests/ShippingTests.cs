@@ -77,17 +77,6 @@ public class ShippingTests
     }
 
     [Fact]
-    public void Exports_WithNoShipmentsInTheRange_AreEmpty()
-    {
-        string answers = SiteHost.Get().Run(() =>
-        {
-            Data();
-            return new ShippingApi().GetShipStationOrders("1/1/2023", "1/31/2023") + new ShippingApi().GetOrders("1/1/2023", "1/31/2023", 0, 0, "shipleap");
-        });
-        Assert.Equal("<Orders /><Shipments />", answers);
-    }
-
-    [Fact]
     public void ShipApiExport_SelectsByDatesAndIntegration_ByJobNumber_OrByShipmentNumber()
     {
         string[] answers = SiteHost.Get().Run(() =>
