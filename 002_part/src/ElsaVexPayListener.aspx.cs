@@ -49,31 +49,34 @@ public partial class ElsaVexPayListener : System.Web.UI.Page
                 }
             }
 
-            string invoiceId = (string)JsonObject["requestDetails"]["invoiceNumber"];
-            string ammount = (string)JsonObject["requestDetails"]["paymentAmount"];
-            string gatewayTransactionID = (string)JsonObject["gatewayResponse"]["transactionID"];
-            string dataMerchID = (string)JsonObject["requestDetails"]["merchantId"];
+            string invoiceId = (string)JsonObject["requestDetails"]?["invoiceNumber"];
+            string ammount = (string)JsonObject["requestDetails"]?["paymentAmount"];
+            string gatewayTransactionID = (string)JsonObject["gatewayResponse"]?["transactionID"];
+            string dataMerchID = (string)JsonObject["requestDetails"]?["merchantId"];
 
             if(dataMerchID == "" || dataMerchID == null || WebUser.GetMerchantIDs().Contains(dataMerchID) == false)
             {
                 DateTime now = DateTime.Now;
                 Files.WriteErrorLog(now.ToString("MM/dd/yyyy h:mm tt") + " - ElsaVex Pay Payment Failure: MerchantID is Blank or Incorrect /n Json: " + parsedRequest, "ElsavexPayWebhooklog");
+                Response.StatusCode = 400;
                 Response.Write(new HttpResponseMessage(HttpStatusCode.BadRequest));
                 return;
             }
 
-            if (invoiceId == "")
+            if (string.IsNullOrEmpty(invoiceId))
             {
                 DateTime now = DateTime.Now;
                 Files.WriteErrorLog(now.ToString("MM/dd/yyyy h:mm tt") + " - ElsaVex Pay Payment Failure: InvoiceID is Blank /n Json: " + parsedRequest, "ElsavexPayWebhooklog");
+                Response.StatusCode = 400;
                 Response.Write(new HttpResponseMessage(HttpStatusCode.BadRequest));
                 return;
             }
 
-            if (gatewayTransactionID == "")
+            if (string.IsNullOrEmpty(gatewayTransactionID))
             {
                 DateTime now = DateTime.Now;
                 Files.WriteErrorLog(now.ToString("MM/dd/yyyy h:mm tt") + " - ElsaVex Pay Payment Failure: GatewayTransactionID is Blank /n Json: " + parsedRequest, "ElsavexPayWebhooklog");
+                Response.StatusCode = 400;
                 Response.Write(new HttpResponseMessage(HttpStatusCode.BadRequest));
                 return;
             }

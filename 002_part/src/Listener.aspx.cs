@@ -82,13 +82,20 @@ public partial class Listener : System.Web.UI.Page
 
                 if (email != "")
                 {
-                    DataTable dt = db.GetDataTable(string.Format("SELECT CusNo, ContactNo FROM Contacts WHERE Email = '{0}'", (email ?? "").Replace("'", "''")), "dataset");
+                    DataTable dt = new DataTable("dataset");
+                    using (OleDbConnection conn = new OleDbConnection(db.GetConnectionString()))
+                    {
+                        OleDbCommand cmd = new OleDbCommand("SELECT CusNo, ContactNo FROM Contacts WHERE Email = @Email AND [Password] = @Password", conn);
+                        cmd.Parameters.Add("@Email", OleDbType.VarChar).Value = email;
+                        cmd.Parameters.Add("@Password", OleDbType.VarChar).Value = pswd;
+                        new OleDbDataAdapter(cmd).Fill(dt);
+                    }
                     if (dt.Rows.Count > 0)
                     {
                         cusNo = Functions.GetCellI(dt, "CusNo", 0);
                         contactNo = Functions.GetCellI(dt, "ContactNo", 0);
                     }
-                    else
+                    else if (localReferrer)
                     {
                         cusNo = Functions.ToInt(email);
                         contactNo = Functions.ToInt(pswd);
@@ -127,7 +134,7 @@ public partial class Listener : System.Web.UI.Page
                         }
                     case "GetJob":
                         {
-                            asRes = dataXml.JobToXml(nItemNo, true, true);
+                            asRes = dataXml.JobToXml(cusNo == 0 ? 0 : db.GetJobID(nJobType, jobId, cusNo), true, true);
                             break;
                         }
                     case "GetItemPrice":

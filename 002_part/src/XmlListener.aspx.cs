@@ -75,7 +75,7 @@ public partial class XmlListener : System.Web.UI.Page, IHttpHandler
                     secretKey = rowData["SecretKey"].ToString();
                     if (secretKey == "")
                     {
-                        secretKey = sharedSecret;
+                        secretKey = null; // no key stored: no secret matches
                     }
                 }
 
@@ -103,7 +103,7 @@ public partial class XmlListener : System.Web.UI.Page, IHttpHandler
                 newJobNo = "Failed";
                 logInfo = string.Format("{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6}\t{7}",
                     ex.Message, ex.TargetSite, "", "", "", "", "", "");
-                status = string.Format("<Status code=\"{0}\" text=\"{1}\" />", 500, ex.Message);
+                status = string.Format("<Status code=\"{0}\" text=\"{1}\" />", 500, System.Security.SecurityElement.Escape(ex.Message));
             }
 
             Files.WriteReqLog(logInfo, Request);

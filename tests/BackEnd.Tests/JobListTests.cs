@@ -13,7 +13,7 @@ public class JobListTests
     {
         SiteHost.Exec(
             "INSERT INTO Customers (CusNo, Name, Address, City, State, Zip) VALUES (100, 'Acme Print', '1 Main St', 'Springfield', 'IL', '62701')",
-            "INSERT INTO Contacts (ContactNo, CusNo, First, Last, Email, Phone) VALUES (7, 100, 'Ann', 'Buyer', 'ann@acme.test', '555-0100')",
+            "INSERT INTO Contacts (ContactNo, CusNo, First, Last, Email, Phone, [Password]) VALUES (7, 100, 'Ann', 'Buyer', 'ann@acme.test', '555-0100', 'pw')",
             "INSERT INTO Shipto (ShiptoNo, CusNo, Attention, Company, Address, City, State, Zip) VALUES (3, 100, 'Dock', 'Acme Plant', '9 Mill Rd', 'Peoria', 'IL', '61602')",
             "INSERT INTO Jobs (JobID, JobNo, JobType, Title, CusNo, BuyerNo, ShiptoNo, DateIn, Subtotal, Tax, Balance, Status) VALUES (1, 5, 0, 'Flyers', 100, 7, 3, #03/01/2024#, 100, 8, 108, 2)",
             "INSERT INTO Jobs (JobID, JobNo, JobType, Title, CusNo, BuyerNo, DateIn, Balance, Status) VALUES (2, 7, 0, 'Cards', 100, 7, #04/01/2024#, 50, 0)",
@@ -39,7 +39,7 @@ public class JobListTests
         {
             Seed();
             DataBase db = new DataBase();
-            System.Data.DataTable contact = db.GetDataTable("SELECT CusNo, ContactNo FROM Contacts WHERE Email = 'Ann@Acme.test'", "dataset");
+            System.Data.DataTable contact = db.GetDataTable("SELECT CusNo, ContactNo FROM Contacts WHERE Email = 'Ann@Acme.test' AND [Password] = 'pw'", "dataset");
             System.Data.DataTable jobs = db.GetCusJobList(Functions.GetCellI(contact, "CusNo", 0), db.JobTypeNo("Order"), true);
             return new[] { new DataXml().ToXml(jobs), Functions.ToHtmlTable(jobs) };
         });
@@ -80,16 +80,19 @@ public class JobListTests
     }
 
     [Fact]
-    public void Job_GivesTheJobWithBillToShipToBuyerAndAllItems()
+    public void Job_GivesTheJobWithBillToShipToBuyerAndAllItems_OnlyToItsCustomer()
     {
-        string xml = SiteHost.Get().Run(() =>
+        string[] r = SiteHost.Get().Run(() =>
         {
             Seed();
             DataBase db = new DataBase();
             int jobNo = 0, itemNo = 0, subNo = 0;
-            int jobId = db.ParseJobItemNo("5", ref jobNo, ref itemNo, ref subNo, db.JobTypeNo("order"));
-            return new DataXml().JobToXml(jobId, true, true);
+            db.ParseJobItemNo("5", ref jobNo, ref itemNo, ref subNo, db.JobTypeNo("order"));
+            return new[] { new DataXml().JobToXml(db.GetJobID(db.JobTypeNo("order"), jobNo, 100), true, true), new DataXml().JobToXml(db.GetJobID(db.JobTypeNo("order"), jobNo, 200), true, true) };
         });
+
+        string xml = r[0];
+        Assert.Null(r[1]);
 
         Assert.StartsWith("<job JobID=\"1\" JobNo=\"5\">", xml);
         Assert.Contains("<Title>Flyers</Title>", xml);

@@ -62,7 +62,7 @@ public class XmlOrderTests
         {
             secretKey = db.GetDataTable("SELECT * FROM Web2Print", "dataset").Rows[0]["SecretKey"].ToString();
             if (secretKey == "")
-                secretKey = sharedSecret;
+                secretKey = null;
         }
         string newJobNo = "Failed", saved = null;
         if (sharedSecret != secretKey)
@@ -190,13 +190,17 @@ public class XmlOrderTests
             Setup();
             string[] refused = Post(CXml("wrong", NewBuyer, Cards));
             string jobs = Row("SELECT Count(*) FROM Jobs");
+            SiteHost.Exec("UPDATE Web2Print SET SecretKey = ''");
+            string noKey = Post(CXml("any", NewBuyer, Cards))[0];
             SiteHost.Exec("UPDATE CustomerAlerts SET AlertText = '2018' WHERE AlertType = 99");
-            return new[] { refused[0], refused[1], jobs, Post(CXml("wrong", NewBuyer, Cards))[0], Row("SELECT JobNo, WebJobID FROM Jobs WHERE JobID = 3") };
+            return new[] { refused[0], refused[1], jobs, Post(CXml("wrong", NewBuyer, Cards))[0], Row("SELECT JobNo, WebJobID FROM Jobs WHERE JobID = 3"), noKey };
         });
 
         Assert.Equal("<Response><Status code=\"401\" text=\"Invalid Shared Secret\" /><PlanJobID>Failed</PlanJobID>\r\n<JobLinkID>Failed</JobLinkID></Response>", r[0]);
         Assert.Null(r[1]);
         Assert.Equal("2", r[2]);
+        // With no key stored, no secret is taken.
+        Assert.Contains("Invalid Shared Secret", r[5]);
         // Before 2019 the secret is not checked, and the web ids are not kept.
         Assert.Contains("<PlanJobID>WebOrder 42</PlanJobID>", r[3]);
         Assert.Equal("42 | ", r[4]);
