@@ -213,6 +213,7 @@ public class DataXml
         List<string> arrayExTempExternal = new List<string>();
         List<string> arrayMemos = new List<string>();
         List<string> arrayExtNames = new List<string>();
+        List<List<string>> arrayMoreUrls = new List<List<string>>();
         List<decimal> arrayItemPrices = new List<decimal>();
         var ds2 = db.NewItemSet();
         var dr2 = ds2.Rows[0];
@@ -312,6 +313,8 @@ public class DataXml
             arrayItemPrices.Add(dItemPrice);
             arrayMemos.Add(sMemo);
             arrayExtNames.Add(GetElemVal(itemDetail, "URL"));
+            var moreUrls = new List<string>();
+            arrayMoreUrls.Add(moreUrls);
             //not in cXML!
             int i = 1;
             var itemDetails = doc.Descendants("ItemDetail");
@@ -323,7 +326,7 @@ public class DataXml
                     var sUrl = GetElemVal(itemDetail, "Extrinsic", "name", "URL" + i);
                     if (sUrl != "")
                     {
-                        arrayExtNames.Add(sUrl);
+                        moreUrls.Add(sUrl);
                         i++;
                     }
                 }//End Foreach Extrinsic
@@ -567,7 +570,10 @@ public class DataXml
                     }
 
                     //save new
-                    db.SaveNewItem(itemsDt, nItemRow, nNewJobId, nItemOrder, sDocName);
+                    int nNewItemID = db.SaveNewItem(itemsDt, nItemRow, nNewJobId, nItemOrder, sDocName);
+                    if (nItemRow == 0)
+                        foreach (var sMoreUrl in arrayMoreUrls[row])
+                            Files.DownloadItemDoc(nNewItemID, sMoreUrl, nCusIdFromContact);
                     if (sDocName != "")
                         sDocName = "";
                 }
@@ -590,7 +596,9 @@ public class DataXml
                 dr2["Note"] = sNote.Replace("<br/>","\r\n");
 
                 nItemOrder++;
-                db.SaveNewItem(ds2, row, nNewJobId, nItemOrder, sDocName);
+                int nNewItemID = db.SaveNewItem(ds2, row, nNewJobId, nItemOrder, sDocName);
+                foreach (var sMoreUrl in arrayMoreUrls[row])
+                    Files.DownloadItemDoc(nNewItemID, sMoreUrl, nCusIdFromContact);
             }
             URL = sDocName = "";
         }
@@ -1088,6 +1096,7 @@ public class DataXml
         foreach (DataRow row in table.Rows)
         {
             nRowNum++;
+            sLastP2 = "";
             int nNum = -1;
             foreach (DataColumn column in table.Columns)
             {

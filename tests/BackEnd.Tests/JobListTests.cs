@@ -62,6 +62,8 @@ public class JobListTests
         string[] r = SiteHost.Get().Run(() =>
         {
             Seed();
+            // a subitem without a description follows one with a description under the same line item
+            SiteHost.Exec("INSERT INTO Items (ItemID, JobID, ItemNo, SubNo, SerNo, ChargeQty, Price, Side1) VALUES (8, 1, 1, 2, 0, 500, 0, 1)");
             DataBase db = new DataBase();
             DataXml xml = new DataXml();
             string items = xml.ToXmlList(db.GetItemList(WebPage.GetJobFilter(db.JobTypeNo("order"), 0, 100, 7), true, false), "Job", 0, "Item", 1, "Title is optional");
@@ -72,6 +74,7 @@ public class JobListTests
         Assert.Contains("<Job>\r\n<Item No>5-1</Item No>\r\n<Item>\r\n<Description>Flyer A5</Description>\r\n<Quantity>500</Quantity>\r\n<Price>60</Price>\r\n<DateIn>03/01/2024</DateIn>\r\n<Status>Schedule</Status>\r\n<HIDE_ITEMID>1</HIDE_ITEMID>\r\n</Item>\r\n<Item>\r\n<Description>Flyer insert</Description>", r[0]);
         Assert.Contains("<Item No>7-1</Item No>\r\n<Item>\r\n<Description>Business card</Description>\r\n<Quantity>1000</Quantity>\r\n<Price>?</Price>", r[0]);
         Assert.Equal(2, r[0].Split(new[] { "<Job>" }, System.StringSplitOptions.None).Length - 1);
+        Assert.Equal(r[0].Split(new[] { "<Item>" }, System.StringSplitOptions.None).Length, r[0].Split(new[] { "</Item>" }, System.StringSplitOptions.None).Length);
         Assert.DoesNotContain("Folding", r[0]);
         Assert.DoesNotContain("Brochure", r[0]);
         Assert.DoesNotContain("Not theirs", r[0]);

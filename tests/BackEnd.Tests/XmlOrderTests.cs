@@ -183,6 +183,31 @@ public class XmlOrderTests
     }
 
     [Fact]
+    public void ItemWithNumberedUrls_KeepsThemAsItsOwnDocuments_AndTheNextItemGetsItsOwnUrl()
+    {
+        string[] r = SiteHost.Get().Run(() =>
+        {
+            Setup();
+            string dir = Path.Combine(Path.GetTempPath(), "xmlorder-docs-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            foreach (string name in new[] { "a.pdf", "b.pdf", "c.pdf" })
+                File.WriteAllText(Path.Combine(dir, name), name);
+            string url = new Uri(dir).AbsoluteUri + "/";
+            string first = Cards.Replace("<ItemDetail>", "<ItemDetail><URL>" + url + "a.pdf</URL><Extrinsic name=\"URL1\">" + url + "b.pdf</Extrinsic>");
+            Post(CXml("secret", NewBuyer, first + Cards.Replace("<ItemDetail>", "<ItemDetail><URL>" + url + "c.pdf</URL>")));
+            Directory.Delete(dir, true);
+            DataTable docs = new DataBase().GetDataTable("SELECT Items.ItemNo, Samples.Path FROM Samples INNER JOIN Items ON Samples.ItemID = Items.ItemID WHERE Items.JobID = 3 ORDER BY Items.ItemNo, Samples.Path");
+            foreach (DataRow d in docs.Rows)
+                File.Delete(d[1].ToString());
+            return new[] { Row("SELECT Note FROM Items WHERE JobID = 3 AND SerNo = 0 AND ItemNo = 2") }
+                .Concat(docs.Rows.Cast<DataRow>().Select(d => d[0] + " " + Path.GetFileName(d[1].ToString()))).ToArray();
+        });
+
+        Assert.EndsWith("/c.pdf", r[0]);
+        Assert.Equal(new[] { "1 a.pdf", "1 b.pdf", "2 c.pdf" }, r.Skip(1));
+    }
+
+    [Fact]
     public void WrongSharedSecret_IsRefusedWithoutAJob_UnlessTheExportVersionIsBefore2019()
     {
         string[] r = SiteHost.Get().Run(() =>
