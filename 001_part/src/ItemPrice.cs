@@ -706,6 +706,7 @@ public class ItemPrice
 		{
 			this.m_cDefCost = 0;
 			this.m_cDefPrice = 0;
+			conn.Close();
 			return false;
 		}
 		if(this.m_cDefCost == 0)
@@ -736,10 +737,10 @@ public class ItemPrice
 					{
 						int threshold = Functions.ToInt(thresholdStrings[i]);
 						int newIncrement = Functions.ToInt(incrementStrings[i]);
-						if(threshold > 0 && newIncrement > 0)
-							increment = newIncrement;
 						if(threshold > nPrice)
 							break;
+						if(threshold > 0 && newIncrement > 0)
+							increment = newIncrement;
 					}
 				}
 				if(increment > 0)
@@ -897,7 +898,7 @@ public class ItemPrice
 
 			if(nSide1 < nSide2)
 				swap(ref nSide1, ref nSide2);
-			GetSidesPrinted(nSide1, nSide2);
+			m_nSides = Math.Max(m_nSides, GetSidesPrinted(nSide1, nSide2));
 			int nSidesNdx = GetSidesNdx(nSide1, nSide2);
 			m_nSidesColumn = Math.Max(nSidesNdx, m_nSidesColumn);
 
@@ -1376,8 +1377,8 @@ public class ItemPrice
 				int nUnitsPer1000 = (ser.Unit == 2 ? 1000 : 1);
 				bool bUnitsperHour = (ser.Unit == 3);
 				decimal cOverHead = (decimal)(Math.Max(1, ser.CostOH));
-				// m_nSetCost is an int in cents; integer division by 100 drops the cents part.
-				decimal cSetup = (decimal)(row.m_nSetCost / 100);
+				// m_nSetCost is an int in cents.
+				decimal cSetup = row.m_nSetCost / 100m;
 				decimal cVarMat = cItemPrice - cSetup;
 				decimal cVarPerHour = 0;
 				if(bUnitsperHour)

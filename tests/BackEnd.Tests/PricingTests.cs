@@ -84,6 +84,20 @@ public class PricingTests
     }
 
     [Fact]
+    public void PriceList_WithRounding_TakesTheIncrementOfTheLastThresholdAtOrBelowThePrice()
+    {
+        string xml = SiteHost.Get().Run(() =>
+        {
+            Setup();
+            SiteHost.Exec("UPDATE Items SET Opt2 = 1 WHERE JobID = 1 AND ItemNo = 1 AND SerNo = 0");
+            return new ItemPrice().GetPriceList("Template", "12-1", "1000", "0").GetXml();
+        });
+
+        // 22.54 lies between the thresholds 10.00 and 100.00 (CustomerAlerts 254): rounded up in steps of 5 cents.
+        Assert.Equal("1000=22.55/0.0226", Rows(xml));
+    }
+
+    [Fact]
     public void PriceList_WithoutQuantity_ListsTheSavedPriceOfTheSubitemsUnderTheLineItem()
     {
         string xml = SiteHost.Get().Run(() =>
@@ -140,6 +154,26 @@ public class PricingTests
         // 500 cards 10 up are 50 sheets, plus 25 set-up sheets and 5% run waste (3): 78 sheets and impressions,
         // paper 78 x 50.00/1000 = 3.90 and press 78 x 0.50 = 39.00.
         Assert.Equal("78 78 42.9", saved);
+    }
+
+    [Fact]
+    public void RepriceJob_PerSheetTwoSidedItem_CountsBothSidesForAServiceBySides()
+    {
+        string saved = SiteHost.Get().Run(() =>
+        {
+            Setup();
+            SiteHost.Exec(
+                "INSERT INTO Services (SerNo, CatNo, Name, QtyBy, CostBy, PriceBy, QBreak1, QCost1, QPrice1) VALUES (502, 401, 'Proofing', 2, 2, 3, 1, 100, 300)",
+                "UPDATE Items SET Opt1 = 7 WHERE JobID = 1 AND ItemNo = 2 AND SerNo = 0",
+                "UPDATE Items SET Side2 = 4 WHERE JobID = 1 AND ItemNo = 2 AND SerNo = 110",
+                "INSERT INTO Items (JobID, ItemNo, SerNo) VALUES (1, 2, 502)");
+            new ItemPrice().RepriceJob(1, true);
+            DataBase db = new DataBase();
+            return db.GetFieldT("SELECT ChargeQty FROM Items WHERE JobID = 1 AND SerNo = 502") + " "
+                + db.GetFieldD("SELECT Price FROM Items WHERE JobID = 1 AND SerNo = 502");
+        });
+
+        Assert.Equal("2 6", saved);
     }
 
     [Fact]
