@@ -19,7 +19,9 @@ public class Email
         smtp.PickupDirectoryLocation = smtpSettings.SpecifiedPickupDirectory.PickupDirectoryLocation;
         try
         {
-            MailMessage mess = new MailMessage(sFrom, sTo, sSubject, sBody);
+            using MailMessage mess = new MailMessage(sFrom, sTo, sSubject, sBody);
+            // Mono's MailMessage.Dispose leaves the attachments, and so their files, open: dispose them as .NET does
+            using AttachmentCollection attachments = mess.Attachments;
             if (sBody.Contains("</html>"))
             {
                 ContentType mimeType = new System.Net.Mime.ContentType("text/html");
@@ -32,7 +34,7 @@ public class Email
             {
                 String sFileName = Path.GetFileName(sAttachmentFullPath);
                 FileStream fileStream = new FileStream(sAttachmentFullPath, FileMode.Open, FileAccess.Read);
-                Attachment attachment = new System.Net.Mail.Attachment(fileStream, sFileName, "text/plain");
+                Attachment attachment = new System.Net.Mail.Attachment(fileStream, sFileName, MimeMapping.GetMimeMapping(sFileName));
                 mess.Attachments.Add(attachment);
             }
             bool bGmail = smtp.Host.Contains("smtp.gmail.com");

@@ -137,8 +137,9 @@ public class ApiTests
             "INSERT INTO Jobs (JobNo, JobType, CusNo, BuyerNo, DateIn, DateShipped) VALUES (505, 1, 20, 1, #02/20/2024#, #03/08/2024#)");
     }
 
-    // Sends through Email.Send (attaching proof.txt, or naming a file that does not exist) and takes back the
-    // result and the message file with that subject from the pickup folder ("" when none).
+    // Sends through Email.Send (attaching proof.txt, or naming a file that does not exist), rewrites proof.txt (which
+    // fails while the send still holds it open) and takes back the result and the message file with that subject
+    // from the pickup folder ("" when none).
     private static string[] SendMail(string from, string body, bool attach)
     {
         string folder = Path.Combine(Path.GetTempPath(), "backend-tests", Guid.NewGuid().ToString("N"));
@@ -147,6 +148,7 @@ public class ApiTests
         File.WriteAllText(Path.Combine(folder, "proof.txt"), "attached text");
         string subject = "Test " + Guid.NewGuid().ToString("N");
         string result = Email.Send(from, "buyer@x.com", subject, body, Path.Combine(folder, attach ? "proof.txt" : "missing.txt"));
+        File.WriteAllText(Path.Combine(folder, "proof.txt"), "sent");
         string file = Directory.GetFiles(MailFolder, "*.eml").FirstOrDefault(f => File.ReadAllText(f).Contains(subject));
         string message = file == null ? "" : File.ReadAllText(file);
         if (file != null)
