@@ -111,14 +111,14 @@ public class WebConfig
 
 
     /// <summary>
-    /// update Single Value Data
+    /// update Single Value Data; gives "" when stored, else the error
     /// </summary>
-    public static void AddUpdateAppSettings(string sKey, string sValue)
+    public static string AddUpdateAppSettings(string sKey, string sValue)
     {
         try
         {
-            // Opens the executable's config file, not the site's web.config.
-            Configuration configurationFile = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            // The site's own web.config.
+            Configuration configurationFile = WebConfigurationManager.OpenWebConfiguration("~");
             KeyValueConfigurationCollection settings = configurationFile.AppSettings.Settings;
             if (settings[sKey] == null)
             {
@@ -131,9 +131,11 @@ public class WebConfig
             configurationFile.Save(ConfigurationSaveMode.Modified);
             // Without the refresh, later reads keep the cached values.
             ConfigurationManager.RefreshSection(configurationFile.AppSettings.SectionInformation.Name);
+            return "";
         }
-        catch (ConfigurationErrorsException)
+        catch (ConfigurationErrorsException e)
         {
+            return e.Message;
         }
     }
 }
