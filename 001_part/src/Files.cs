@@ -333,7 +333,7 @@ public class Files
 
                 if (Files.DirectoryExists(ref sDownloadtoPath))
                 {
-                    WebClient webClient = new WebClient();
+                    using WebClient webClient = new WebClient();
                     if (UrlWebDownload.Scheme == Uri.UriSchemeFtp)
                     {
                         webClient.Credentials = new NetworkCredential("anonymous", "janeDoe@contoso.com");
@@ -371,9 +371,9 @@ public class Files
 
         request.Credentials = new NetworkCredential("anonymous", "janeDoe@contoso.com");
 
-        FtpWebResponse response = (FtpWebResponse)request.GetResponse();
+        using FtpWebResponse response = (FtpWebResponse)request.GetResponse();
         Stream responseStream = response.GetResponseStream();
-        StreamReader reader = new StreamReader(responseStream);
+        using StreamReader reader = new StreamReader(responseStream);
 
         // Show content of file for test only
         Console.WriteLine(reader.ReadToEnd());
