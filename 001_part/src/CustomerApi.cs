@@ -316,10 +316,11 @@ public class CustomerApi
                         int newTokenId = 0;
                         using (OleDbConnection conn = new OleDbConnection(db.GetConnectionString()))
                         {
-                            // The lookup matches on Token alone across all contacts and takes the
-                            // first row found.
-                            OleDbCommand cmd = new OleDbCommand("SELECT * FROM [Tokens] WHERE [Token] = @dbToken", conn);
+                            // The lookup matches on Token within this contact, as the duplicate
+                            // check does, so another contact's row with the same Token is not taken.
+                            OleDbCommand cmd = new OleDbCommand("SELECT * FROM [Tokens] WHERE [Token] = @dbToken AND [ContactNo] = @dbContactNo", conn);
                             cmd.Parameters.Add("@dbToken", OleDbType.VarChar).Value = request.requestDetails.token;
+                            cmd.Parameters.Add("@dbContactNo", OleDbType.Integer).Value = request.requestDetails.contactNo;
                             OleDbDataAdapter it1 = new OleDbDataAdapter(cmd);
                             int rowsAffected = it1.Fill(dtNew);
                             if (rowsAffected < 1)
@@ -371,13 +372,12 @@ public class CustomerApi
 
     /// <summary>
     /// Removes every row with this token string. Contact defaults and job references are reset to 0
-    /// first, so nothing keeps pointing at the deleted TokenID.
+    /// first, so nothing keeps pointing at a deleted TokenID.
     /// </summary>
     public WebResponse RemoveContactToken(string token)
     {
         WebResponse res = new WebResponse();
         var ds = new DataSet("dataset");
-        int tokenID = 0;
         try
         {
             using (var tokenIdContainer = new DataTable())
@@ -394,9 +394,6 @@ public class CustomerApi
                         res.data = "Token or contact not found: Token: " + token;
                         return res;
                     }
-                    // Only the first matching row's TokenID is cleared from Contacts and Jobs,
-                    // even if several rows share the token.
-                    tokenID = (int)tokenIdContainer.Rows[0]["TokenID"];
                 }
             }
 
@@ -405,11 +402,11 @@ public class CustomerApi
             {
                 OleDbCommand cmd = new OleDbCommand("UPDATE [Contacts] " +
                  " SET [DefaultToken] = @DbNewTokenId " +
-                  "WHERE [DefaultToken] = @DbTokenId", conn);
+                  "WHERE [DefaultToken] IN (SELECT [TokenID] FROM [Tokens] WHERE [Token] = @DbToken)", conn);
 
                 // 0 is the "no token" value that the contact list reads as no default.
                 cmd.Parameters.Add("@DbNewTokenId", OleDbType.Integer).Value = 0;
-                cmd.Parameters.Add("@DbTokenId", OleDbType.Integer).Value = tokenID;
+                cmd.Parameters.Add("@DbToken", OleDbType.VarChar).Value = token;
                 conn.Open();
                 cmd.ExecuteNonQuery();
                 conn.Close();
@@ -419,21 +416,24 @@ public class CustomerApi
             {
                 OleDbCommand cmd = new OleDbCommand("UPDATE [Jobs] " +
                  " SET [PaymentTokenId] = @DbNewTokenId " +
-                  "WHERE [PaymentTokenId] = @DbTokenId", conn);
+                  "WHERE [PaymentTokenId] IN (SELECT [TokenID] FROM [Tokens] WHERE [Token] = @DbToken)", conn);
 
                 cmd.Parameters.Add("@DbNewTokenId", OleDbType.Integer).Value = 0;
-                cmd.Parameters.Add("@DbTokenId", OleDbType.Integer).Value = tokenID;
+                cmd.Parameters.Add("@DbToken", OleDbType.VarChar).Value = token;
                 conn.Open();
                 cmd.ExecuteNonQuery();
                 conn.Close();
             }
 
-            OleDbConnection tokenDeleteConn = new OleDbConnection(db.GetConnectionString());
+            int result;
+            using (OleDbConnection tokenDeleteConn = new OleDbConnection(db.GetConnectionString()))
+            {
            OleDbCommand deleteTokenCmd = new OleDbCommand("DELETE * FROM Tokens WHERE Token = @DbToken", tokenDeleteConn);
            deleteTokenCmd.Parameters.Add("@DbToken", OleDbType.VarChar).Value = token;
            tokenDeleteConn.Open();
-           int result = deleteTokenCmd.ExecuteNonQuery();
+           result = deleteTokenCmd.ExecuteNonQuery();
            tokenDeleteConn.Close();
+            }
 
             // Reached only if the rows disappeared between the lookup and the delete. The resets
             // above have already been applied by then.
@@ -475,9 +475,12 @@ public class CustomerApi
             {
                 using (OleDbConnection conn = new OleDbConnection(db.GetConnectionString()))
                 {
-                    OleDbCommand cmd = new OleDbCommand("SELECT * FROM [Tokens] WHERE [Token] = @dbToken", conn);
+                    OleDbCommand cmd = new OleDbCommand("SELECT * FROM [Tokens] WHERE [Token] = @dbToken AND [ContactNo] = @dbContactNo", conn);
+                    int contactInt = 0;
+                    int.TryParse(request.requestDetails.contactNo, out contactInt);
                     // Bound by position to @dbToken.
                     cmd.Parameters.Add("@dbTokenId", OleDbType.VarChar).Value = request.requestDetails.token;
+                    cmd.Parameters.Add("@dbContactNo", OleDbType.Integer).Value = contactInt;
                     OleDbDataAdapter it1 = new OleDbDataAdapter(cmd);
                     int rowsAffected = it1.Fill(tokenIdContainer);
                     if (rowsAffected < 1)
@@ -629,8 +632,9 @@ public class CustomerApi
                     command = command.Remove(last,1);
 
 
-                    command += " WHERE [Token] = @DbToken";
+                    command += " WHERE [Token] = @DbToken AND [ContactNo] = @DbContactNo";
                     cmd.Parameters.Add("@DbToken", OleDbType.VarChar).Value = request.requestDetails.token;
+                    cmd.Parameters.Add("@DbContactNo", OleDbType.Integer).Value = contactInt;
                     cmd.CommandText = command;
                     cmd.Connection = conn;
                     conn.Open();

@@ -138,6 +138,24 @@ public class CustomerApiTests
     }
 
     [Fact]
+    public void AddAndUpdateContactToken_ForATokenAnotherContactAlsoHas_UseOnlyThisContactsRow()
+    {
+        string[] r = SiteHost.Get().Run(() =>
+        {
+            CustomerApi api = Seed();
+            api.AddContactToken(Body<ContactAddTokenModel.Root>(Card.Replace("tok-card", "tok-bank")));
+            string added = J(api.GetContactList("100"));
+            api.UpdateContactToken(Body<ContactUpdateTokenModel.Root>("{contactNo:'1',token:'tok-bank',cardHolderName:'A. Lee',zip:'54321',makeDefault:true}"));
+            return new[] { added, J(api.GetCustomerTokenList(100)) };
+        });
+
+        Assert.Equal(3, (int)Row(Rows(r[0]), "ContactNo", 1)["DefaultTokenID"]);
+        JToken mine = Row(Rows(r[1]), "TokenID", 3);
+        Assert.Equal(new object[] { "A. Lee", "54321", 1 }, new object[] { (string)mine["Name"], (string)mine["Zip"], (int)mine["IsDefault"] });
+        Assert.Null((string)Row(Rows(r[1]), "TokenID", 2)["Name"]);
+    }
+
+    [Fact]
     public void SetContactDefaultToken_TakesOnlyTheContactsOwnToken()
     {
         string[] r = SiteHost.Get().Run(() =>
@@ -165,12 +183,14 @@ public class CustomerApiTests
         {
             CustomerApi api = Seed();
             api.AddContactToken(Body<ContactAddTokenModel.Root>(Card));
+            SiteHost.Exec("INSERT INTO Tokens (ContactNo, Token) VALUES (2, 'tok-card')", "UPDATE Contacts SET DefaultToken = 4 WHERE ContactNo = 2",
+                "INSERT INTO Jobs (JobNo, PaymentTokenId) VALUES (6, 4)");
             return new[]
             {
                 J(api.RemoveContactToken("tok-card")),
                 J(api.RemoveContactToken("tok-card")),
                 J(api.GetContactList("100")),
-                new DataBase().GetFieldT("SELECT PaymentTokenId FROM Jobs WHERE JobNo = 5"),
+                new DataBase().GetFieldT("SELECT PaymentTokenId FROM Jobs WHERE JobNo = 5") + new DataBase().GetFieldT("SELECT PaymentTokenId FROM Jobs WHERE JobNo = 6"),
                 J(api.GetContactTokenList(1)),
             };
         });
@@ -180,7 +200,8 @@ public class CustomerApiTests
         JToken ann = Row(Rows(r[2]), "ContactNo", 1);
         Assert.Equal(0, (int)ann["DefaultTokenID"]);
         Assert.Null((string)ann["LastFour"]);
-        Assert.Equal("0", r[3]);
+        Assert.Equal(0, (int)Row(Rows(r[2]), "ContactNo", 2)["DefaultTokenID"]);
+        Assert.Equal("00", r[3]);
         Assert.Empty(Rows(r[4]));
     }
 
