@@ -20,6 +20,7 @@ namespace System.Data.OleDb
         }
 
         public OleDbConnection Connection { get; set; }
+        public OleDbTransaction Transaction { get; set; }
         public string CommandText { get; set; }
         public OleDbParameterCollection Parameters { get; private set; }
 
@@ -42,6 +43,8 @@ namespace System.Data.OleDb
         SqliteCommand Prepare(out AccessSql q)
         {
             SqliteConnection db = Connection.Require();
+            if (Transaction != Connection.Pending)
+                throw new InvalidOperationException("Execute requires the command to have a transaction object when the connection assigned to the command is in a pending local transaction. The Transaction property of the command has not been initialized.");
             q = new AccessSql(CommandText, Connection.Tables);
             var cmd = new SqliteCommand(q.Sql, db);
             for (int k = 0; k < q.ParamCount; k++)

@@ -1,7 +1,7 @@
 // Stand-in for the Access database engine reached through System.Data.OleDb (the Jet/ACE provider is a
 // Windows host program; Mono's System.Data.OleDb throws NotImplementedException). stubs/OleDb declares the
 // OleDb classes and members the code calls, compiled into the site assembly (they win over Mono's, CS0436),
-// and hands on to SQLite through Mono.Data.Sqlite. This file: OleDbConnection and OleDbSchemaGuid.
+// and hands on to SQLite through Mono.Data.Sqlite. This file: OleDbConnection, OleDbTransaction and OleDbSchemaGuid.
 // The connection string's Data Source names the database file (a SQLite file, |DataDirectory| is App_Data);
 // a file that does not exist yet is made from the embedded resource "OleDbSchema.sql" (stubs/OleDb/Schema.sql).
 using System.Collections.Generic;
@@ -21,6 +21,7 @@ namespace System.Data.OleDb
         string file;
         internal SqliteConnection Db;
         internal Dictionary<string, DbTable> Tables;
+        internal OleDbTransaction Pending;
 
         static OleDbConnection()
         {
@@ -62,6 +63,13 @@ namespace System.Data.OleDb
             if (Db != null)
                 Db.Dispose();
             Db = null;
+            Pending = null;
+        }
+
+        // A local transaction; while it is pending, every command on the connection must name it.
+        public OleDbTransaction BeginTransaction()
+        {
+            return Pending = new OleDbTransaction(this, Require().BeginTransaction());
         }
 
         public void Dispose()
@@ -137,6 +145,37 @@ namespace System.Data.OleDb
                 tables[name] = tb;
             }
             return tables;
+        }
+    }
+
+    public sealed class OleDbTransaction : IDisposable
+    {
+        readonly SqliteTransaction tx;
+
+        internal OleDbTransaction(OleDbConnection connection, SqliteTransaction tx)
+        {
+            Connection = connection;
+            this.tx = tx;
+        }
+
+        public OleDbConnection Connection { get; private set; }
+
+        public void Commit()
+        {
+            tx.Commit();
+            Connection.Pending = null;
+        }
+
+        public void Rollback()
+        {
+            tx.Rollback();
+            Connection.Pending = null;
+        }
+
+        public void Dispose()
+        {
+            if (Connection.Pending == this)
+                Rollback();
         }
     }
 
