@@ -15,9 +15,10 @@ public class ElsaVexPayApi
     {
     }
 
-    private DataTable GetJobs(string query, string jobId, OleDbConnection conn)
+    private DataTable GetJobs(string query, string jobId, OleDbConnection conn, OleDbTransaction trans = null)
     {
         OleDbCommand cmdJobs = new OleDbCommand(query, conn);
+        cmdJobs.Transaction = trans;
         cmdJobs.Parameters.Add("@DbJobId1", OleDbType.LongVarChar).Value = jobId;
         cmdJobs.Parameters.Add("@DbJobId2", OleDbType.LongVarChar).Value = jobId;
         DataTable dtJobs = new DataTable("dataset");
@@ -44,6 +45,12 @@ public class ElsaVexPayApi
 
         String logNote = "";
 
+        String StrTransactionID = "";
+
+        int PayGroup = 2;
+
+        OleDbTransaction trans = null;
+
         if (payment == null)
         {
             Decimal.TryParse(saveCardPayment.surchargeDetails.surchargeAmount, out surchargeamount);
@@ -51,9 +58,9 @@ public class ElsaVexPayApi
             StrInvoicesPaid = saveCardPayment.invoicesPaid;
             customerno = saveCardPayment.requestDetails.customerId;
 
-            if (saveCardPayment.transactionID != null) { }
+            if (saveCardPayment.transactionID != null) { StrTransactionID = saveCardPayment.transactionID.ToString(); }
 
-            Decimal.Round(TotalPaidAmount, 2);
+            TotalPaidAmount = Decimal.Round(TotalPaidAmount, 2);
         }
         else
         {
@@ -61,9 +68,9 @@ public class ElsaVexPayApi
             TotalPaidAmount = payment.gatewayResponse.amountDetails.approvedTotalAmount - surchargeamount;
             StrInvoicesPaid = payment.invoicesPaid;
             customerno = payment.requestDetails.customerId;
-            if (payment.gatewayResponse.transactionID != null) { }
+            if (payment.gatewayResponse.transactionID != null) { StrTransactionID = payment.gatewayResponse.transactionID.ToString(); }
 
-            Decimal.Round(TotalPaidAmount, 2);
+            TotalPaidAmount = Decimal.Round(TotalPaidAmount, 2);
         }
 
         try
@@ -120,9 +127,12 @@ public class ElsaVexPayApi
                 PaymentName = PaymentName + details.invoiceNumber + " ";
             }
 
+            //the jobs, audit trail and payment are saved together or not at all
+            conn.Open();
+            trans = conn.BeginTransaction();
             foreach (InvoiceDetails details in StrInvoicesPaid)
             {
-                var dt = GetJobs("SELECT * FROM Jobs WHERE JobID = @DbJobId AND JobType = 3 OR JobId = @DbJobId2 AND JobType = 0", details.invoiceID, conn);
+                var dt = GetJobs("SELECT * FROM Jobs WHERE JobID = @DbJobId AND JobType = 3 OR JobId = @DbJobId2 AND JobType = 0", details.invoiceID, conn, trans);
                 decimal OldPaid = (new decimal(-1) * (SystemDecimal)dt.Rows[0]["Paid"]) + details.paymentAmount;
                 decimal OldBalance = (SystemDecimal)dt.Rows[0]["Balance"] - details.paymentAmount;
                 string CurrentInvoiceNote = dt.Rows[0]["InvoiceNote"].ToString();
@@ -134,6 +144,7 @@ public class ElsaVexPayApi
                 if (StrInvoicesPaid.Count == 1)
                 {
                     var JobType = (byte)dt.Rows[0]["JobType"];
+                    PayGroup = JobType == 0 ? 1 : 2;
                 }
 
                 if (alertArray[10] == "1")
@@ -150,6 +161,7 @@ public class ElsaVexPayApi
                 }
                 //save to Jobs
                 OleDbCommand cmdUpdate = new OleDbCommand("UPDATE Jobs\r\n                                                         SET [Balance] = @DbBalance,\r\n                                                             [Paid]    = @DbPaid,\r\n                                                         [DatePaid]    = @DbPaidDate,\r\n                                                         [InvoiceNote] = @DbInvoiceNote\r\n                                                    WHERE JobID = @DbJobId", conn);
+                cmdUpdate.Transaction = trans;
                 //Balance
 
                 cmdUpdate.Parameters.Add("@DbBalance", OleDbType.Currency).Value = OldBalance;
@@ -168,7 +180,8 @@ public class ElsaVexPayApi
                 //save to Audit Trail
                 if ((byte)dt.Rows[0]["JobType"] != 0)
                 {
-                    DataTable dtAuditTrail = db.GetDataTable("SELECT * FROM AuditTrail", "dataset");
+                    DataTable dtAuditTrail = new DataTable("dataset");
+                    new OleDbDataAdapter(new OleDbCommand("SELECT * FROM AuditTrail", conn) { Transaction = trans }).Fill(dtAuditTrail);
                     int maxNo = 0;
                     foreach (DataRow drd in dtAuditTrail.Rows)
                     {
@@ -179,6 +192,7 @@ public class ElsaVexPayApi
 
 
                     OleDbCommand cmdSave = new OleDbCommand("INSERT INTO AuditTrail ([TransNo], [TransDate], [JobNo], [Paid], [Balance], [JobType], [PropID]) VALUES(@DbTransNo, @DbTransDate, @DbJobNo, @DbPaid, @DbBalance, @DbJobTypes, @DbPropID)", conn);
+                    cmdSave.Transaction = trans;
 
                     cmdSave.Parameters.Add("@DbTransNo", OleDbType.Integer).Value = maxNo;
 
@@ -201,21 +215,40 @@ public class ElsaVexPayApi
             DataRow[] drPayTypes = dtPayTypes.Select("No = '" + PaymentTypes + "'");
 
             byte PayMethodNo = (byte)drPayTypes[0]["No"];
-            int maxNo1 = int.MinValue;
+            int maxNo1 = 0;
             foreach (DataRow drd in dtD.Rows)
             {
                 int testField = System.Data.DataRowExtensions.Field<int>(drd, "PayNo");
                 maxNo1 = Math.Max(maxNo1, testField);
             }
+            maxNo1 += 1;
 
             if (StrInvoicesPaid.Count <= 1)
             {
                 string singleInvoiceNumber = StrInvoicesPaid[0].invoiceNumber;
+                PaymentName = singleInvoiceNumber;
             }
+
+            OleDbCommand cmdPayment = new OleDbCommand("INSERT INTO Payments ([PayNo], [Date], [Amount], [CusNo], [PayGroup], [PaidBy], [Reference], [Appliedto], [PaymentSource], [Surcharge]) VALUES (@DbPayNo, @DbDate, @DbAmount, @DbCusNo, @DbPayGroup, @DbPaidBy, @DbReference, @DbAppliedto, @DbPaymentSource, @DbSurcharge)", conn);
+            cmdPayment.Transaction = trans;
+            cmdPayment.Parameters.Add("@DbPayNo", OleDbType.Integer).Value = maxNo1;
+            cmdPayment.Parameters.Add("@DbDate", OleDbType.Date).Value = DateTime.Now.ToString("MM/dd/yyyy");
+            cmdPayment.Parameters.Add("@DbAmount", OleDbType.Currency).Value = TotalPaidAmount;
+            cmdPayment.Parameters.Add("@DbCusNo", OleDbType.Integer).Value = customerno;
+            cmdPayment.Parameters.Add("@DbPayGroup", OleDbType.Integer).Value = PayGroup;
+            cmdPayment.Parameters.Add("@DbPaidBy", OleDbType.Integer).Value = PayMethodNo;
+            cmdPayment.Parameters.Add("@DbReference", OleDbType.VarChar).Value = StrTransactionID;
+            cmdPayment.Parameters.Add("@DbAppliedto", OleDbType.LongVarChar).Value = PaymentName;
+            cmdPayment.Parameters.Add("@DbPaymentSource", OleDbType.Integer).Value = 2;
+            cmdPayment.Parameters.Add("@DbSurcharge", OleDbType.Currency).Value = surchargeamount;
+
+            OleDbDataAdapter adptrPayment = new OleDbDataAdapter(cmdPayment);
+            adptrPayment.Fill(dataset, "dataset");
 
             foreach (InvoiceDetails details in StrInvoicesPaid)
             {
                 OleDbCommand cmdPayApplied = new OleDbCommand("INSERT INTO PayApplied ([PayNo],[JobNo], [Amount])VALUES (@DbPayNo, @DbJobNo, @DbAmount)", conn);
+                cmdPayApplied.Transaction = trans;
                 cmdPayApplied.Parameters.Add("@DbPayNo", OleDbType.Integer).Value = maxNo1;
                 cmdPayApplied.Parameters.Add("@DbJobNo", OleDbType.VarChar).Value = details.invoiceNumber;
                 cmdPayApplied.Parameters.Add("@DbAmount", OleDbType.Currency).Value = details.paymentAmount;
@@ -223,10 +256,17 @@ public class ElsaVexPayApi
                 OleDbDataAdapter adptrPayApplied = new OleDbDataAdapter(cmdPayApplied);
                 adptrPayApplied.Fill(dataset, "dataset");
             }
+            trans.Commit();
+            conn.Close();
 
         }
         catch (Exception ex)
         {
+            if (trans != null)
+            {
+                trans.Rollback();
+            }
+            conn.Close();
             strError = DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + "EXCEPTION IN DATABASE: " + ex.Message;
             Files.WriteErrorLog(strError, "ElsavexPayWebhooklog");
             return strError;
@@ -337,7 +377,7 @@ public class ElsaVexPayApi
                     {
                         decimal setDec;
                         Decimal.TryParse(StrAmountPaid, out setDec);
-                        Decimal.Round(setDec, 2);
+                        setDec = Decimal.Round(setDec, 2);
                         currentInvoiceNote = currentInvoiceNote + Environment.NewLine + "Payment $" + setDec + " " + strPaymentName + " " + paidDateLog;
 
                     }
@@ -345,7 +385,7 @@ public class ElsaVexPayApi
                     {
                         decimal setDec;
                         Decimal.TryParse(StrAmountPaid, out setDec);
-                        Decimal.Round(setDec, 2);
+                        setDec = Decimal.Round(setDec, 2);
                         currentInvoiceNote = "Payment $" + setDec + " " + strPaymentName + " " + paidDateLog + Environment.NewLine + currentInvoiceNote;
                     }
                     cmdUpdate.Parameters.Add("@DbInvoiceNote", OleDbType.VarChar).Value = currentInvoiceNote;
@@ -371,12 +411,28 @@ public class ElsaVexPayApi
 
             int NextPaymentNo;
             int.TryParse(PaymentSettings, out NextPaymentNo);
-            int MaxNo = int.MinValue;
+            int MaxNo = 0;
             foreach (DataRow drd in dtD.Rows)
             {
                 int testField = System.Data.DataRowExtensions.Field<int>(drd, "PayNo");
                 MaxNo = Math.Max(MaxNo, testField);
             }
+            MaxNo += 1;
+
+            OleDbCommand cmdPayment = new OleDbCommand("INSERT INTO Payments ([PayNo], [Date], [Amount], [CusNo], [PayGroup], [PaidBy], [Reference], [Appliedto], [PaymentSource], [Surcharge]) VALUES (@DbPayNo, @DbDate, @DbAmount, @DbCusNo, @DbPayGroup, @DbPaidBy, @DbReference, @DbAppliedto, @DbPaymentSource, @DbSurcharge)", conn);
+            cmdPayment.Parameters.Add("@DbPayNo", OleDbType.Integer).Value = MaxNo;
+            cmdPayment.Parameters.Add("@DbDate", OleDbType.Date).Value = PaidDate;
+            cmdPayment.Parameters.Add("@DbAmount", OleDbType.Currency).Value = StrAmountPaid;
+            cmdPayment.Parameters.Add("@DbCusNo", OleDbType.Integer).Value = CustomerNo;
+            cmdPayment.Parameters.Add("@DbPayGroup", OleDbType.Integer).Value = JobType == 0 ? 1 : 2;
+            cmdPayment.Parameters.Add("@DbPaidBy", OleDbType.Integer).Value = NextPaymentNo;
+            cmdPayment.Parameters.Add("@DbReference", OleDbType.VarChar).Value = StrTransactionID;
+            cmdPayment.Parameters.Add("@DbAppliedto", OleDbType.LongVarChar).Value = CheckNo;
+            cmdPayment.Parameters.Add("@DbPaymentSource", OleDbType.Integer).Value = 2;
+            cmdPayment.Parameters.Add("@DbSurcharge", OleDbType.Currency).Value = StrSurcharge;
+
+            OleDbDataAdapter adptrPayment = new OleDbDataAdapter(cmdPayment);
+            adptrPayment.Fill(dataset, "dataset");
 
             OleDbCommand cmdH1 = new OleDbCommand("INSERT INTO PayApplied ([PayNo],[JobNo], [Amount])VALUES (@DbPayNo, @DbJobNo, @DbAmount)", conn);
             cmdH1.Parameters.Add("@DbPayNo", OleDbType.Integer).Value = MaxNo;

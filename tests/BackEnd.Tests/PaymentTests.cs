@@ -165,7 +165,7 @@ public class PaymentTests
                 "applied to 1",
                 "audit|1|1001|-40|-40|3" }, state);
         }
-        // ElsaVexPayApi writes no Payments row of its own: the invoices are applied to one payment number.
+        // ElsaVexPayApi writes the same payment; its notes break lines the platform's way.
         foreach (string[] state in new[] { host.Run(() => Batch(true, true)), host.Run(() => Batch(true, false)) })
         {
             Assert.Equal(new[] {
@@ -173,10 +173,11 @@ public class PaymentTests
                 "job|1001|60|-40|" + Iso + "|Old note" + Environment.NewLine + "Payment $40.00 Credit Card " + Day,
                 "job|1002|50|-50|" + Iso + "|" + Environment.NewLine + "Payment $30.00 Credit Card " + Day,
                 "job|1003|70|0||",
+                "pay|1|70|500|2|3|777|1001 1002 |2|3",
                 "applied|1001|40",
-                "applied|1002|30" }, state.Take(6));
-            Assert.DoesNotContain(",", state[6]);
-            Assert.Equal("audit|1|1001|-40|-40|3", state[7]);
+                "applied|1002|30",
+                "applied to 1",
+                "audit|1|1001|-40|-40|3" }, state);
         }
     }
 
@@ -219,5 +220,32 @@ public class PaymentTests
         };
         return State(pay(Invoice("99", "1099", 10m)), pay(Invoice("1", "1001", 100.01m)), pay(Invoice("3", "1003", 10m)),
             api ? "" : pay(Invoice("2", "10a2", 10m)));
+    }
+
+    [Fact]
+    public void ElsaVexPayBatch_ThatFailsAfterPayingAJob_LeavesEveryJobAsItWas()
+    {
+        string[] state = SiteHost.Get().Run(() =>
+        {
+            Jobs();
+            return State(new ElsaVexPayApi().ElsaVexPayInvoicePaid(null, Card("0", Invoice("2", "1002", 30m), Invoice("1", "", 40m))));
+        });
+
+        Assert.Contains("EXCEPTION IN DATABASE", state[0]);
+        Assert.Equal(new[] { "job|1001|100|0||Old note", "job|1002|80|-20||", "job|1003|70|0||", "applied to " }, state.Skip(1));
+    }
+
+    [Fact]
+    public void ElsaVexPayInvoicePaid_WritesTheNextPayment_AndAppliesTheInvoiceToIt()
+    {
+        string[] state = SiteHost.Get().Run(() =>
+        {
+            Jobs("INSERT INTO Payments (PayNo, Amount) VALUES (7, 5)");
+            return State("result " + new ElsaVexPayApi().ElsaVexPayInvoicePaid("1001", "40.50", "TX-1", "0", "1.25"));
+        });
+
+        Assert.Contains("result ", state);
+        Assert.Contains("pay|8|40.5|500|2|3|TX-1|1001|2|1.25", state);
+        Assert.Contains("applied to 8", state);
     }
 }
