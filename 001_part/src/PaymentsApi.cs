@@ -256,27 +256,27 @@ public class PaymentsApi
                 endDate = "";
             }
 
-            if (payNo != "")
+            if (iPayNo > 0)
             {
                 query += " AND Payments.PayNo = @dbPayNo";
             }
 
-            // parentNo takes precedence: when it is given, customerNo is ignored.
-            if (parentNo != "")
+            // parentNo takes precedence: when it is a number above 0, customerNo is ignored.
+            if (iParentNo > 0)
             {
                 query += " AND Customers.ParentNo = @dbParentNo";
             }
-            else if (customerNo != "")
+            else if (iCustomerNo > 0)
             {
                 query += " AND Customers.CusNo = @dbCustomerNo";
             }
 
-            query += " Group By Credits.Amount, Payments.PayNo, Payments.PayGroup, Payments.CusNo, Payments.PaidBy, Payments.Date, Payments.Reference, Payments.Surcharge, Payments.Amount, PayApplied.PayNo, PayApplied.JobNo, Jobs.JobID, PayApplied.Amount, Contacts.First, Contacts.Last, Customers.Name,Payments.PaymentSource, PaymentTypes.Name, Employees.Name, Payments.CardType, Customers.ParentNo, QuickSales.QSaleID Order By Reference";
+            query += " Group By Credits.Amount, Payments.PayNo, Payments.PayGroup, Payments.CusNo, Payments.PaidBy, Payments.Date, Payments.Reference, Payments.Surcharge, Payments.Amount, PayApplied.PayNo, PayApplied.JobNo, Jobs.JobID, PayApplied.Amount, Contacts.First, Contacts.Last, Customers.Name,Payments.PaymentSource, PaymentTypes.Name, Employees.Name, Payments.CardType, Customers.ParentNo, QuickSales.QSaleID Order By Reference, Payments.PayNo";
 
             oleDbCommand = new OleDbCommand(query, conn);
 
             // Parameters are added in the same order as the clauses above, because OleDb matches
-            // them by position. A non-numeric filter text still adds its clause but no parameter.
+            // them by position. A filter that is not a number above 0 adds neither clause nor parameter.
             if (startDate != "" && endDate != "")
             {
                 oleDbCommand.Parameters.Add("@dbDateStart", OleDbType.Date).Value = DateTime.Parse(startDate);
@@ -327,8 +327,8 @@ public class PaymentsApi
                 foreach (DataRow paymentRow in pageData)
                 {
                     rowIndex++;
-                    // Grouped by PayNo here, unlike GetPayments which groups by Reference, while
-                    // the query still orders by Reference.
+                    // Grouped by PayNo here, unlike GetPayments which groups by Reference; the query
+                    // orders by Reference and then PayNo, so one payment's rows follow each other.
                     if (curId.ToString() != paymentRow["Payments.PayNo"].ToString())
                     {
                         if (paymentAdded == true)

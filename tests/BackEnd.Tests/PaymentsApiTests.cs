@@ -95,21 +95,32 @@ public class PaymentsApiTests
     }
 
     [Fact]
-    public void GetAllPayments_SelectsByDatesCustomerParentOrPayNo_AndRefusesANonNumericPayNo()
+    public void GetAllPayments_SelectsByDatesCustomerParentOrPayNo_AndSkipsANonNumericFilter()
     {
         JArray r = Parse(SiteHost.Get().Run(() =>
         {
             PaymentsApi api = Data();
             return Json(api.GetAllPayments("03/04/2026", "03/10/2026"), api.GetAllPayments(customerNo: "501"), api.GetAllPayments(parentNo: "400"),
-                api.GetAllPayments(payNo: "2"), api.GetAllPayments(payNo: "x"));
+                api.GetAllPayments(payNo: "2"), api.GetAllPayments(payNo: "x"), api.GetAllPayments(customerNo: "501", parentNo: "0"));
         }));
 
         Assert.Equal(new[] { "1234: 1003 50", "TX-3: Quick Sale 25" }, Payments(r[0]));
         Assert.Equal(new[] { "1234: 1003 50" }, Payments(r[1]));
         Assert.Equal(new[] { "TX-1: CREDIT 10, 1001 40, 1002 30", "TX-3: Quick Sale 25" }, Payments(r[2]));
         Assert.Equal(new[] { "1234: 1003 50" }, Payments(r[3]));
-        Assert.False((bool)r[4]["isSuccessful"]);
-        Assert.Equal("No value given for one or more required parameters.", (string)r[4]["error"]);
+        Assert.True((bool)r[4]["isSuccessful"]);
+        Assert.Equal(new[] { "1234: 1003 50" }, Payments(r[5]));
+    }
+
+    [Fact]
+    public void GetAllPayments_GivesPaymentsWithTheSameReferenceOnceEach()
+    {
+        JObject r = (JObject)Parse(SiteHost.Get().Run(() => Json(Data(
+            "INSERT INTO Payments (PayNo, [Date], Amount, CusNo, PayGroup, PaidBy, Reference, PaymentSource) VALUES (4, #03/02/2026#, 9, 501, 1, 2, '', 1), (5, #03/02/2026#, 8, 501, 1, 2, '', 1)",
+            "INSERT INTO PayApplied (PayNo, JobNo, Amount) VALUES (4, 1003, 5), (5, 1003, 6)",
+            "INSERT INTO Credits (PayNo, Amount) VALUES (4, 1), (5, 2), (4, 3)").GetAllPayments())))[0];
+
+        Assert.Equal(new[] { 4, 5, 2, 1, 3 }, r["data"]["payments"].Select(p => (int)p["paymentNumber"]));
     }
 
     [Fact]
