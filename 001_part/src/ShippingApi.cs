@@ -60,7 +60,7 @@ public class ShippingApi
                     "LEFT JOIN Contacts AS Contacts_1 ON Customers.PayerNo = Contacts_1.ContactNo) " +
                     "INNER JOIN ShippingIntegration ON ShippedItems.ShippingIntegrationNo = ShippingIntegration.No";
         // Create WHERE Clause
-        SQL += " WHERE ShippedItems.[LastModified] BETWEEN #" + (StartDate ?? "").Replace("#", "") + "# AND #" + (EndDate ?? "").Replace("#", "") + "#";
+        SQL += " WHERE ShippedItems.[LastModified] BETWEEN #" + (StartDate ?? "").Replace("#", "") + "# AND #" + (EndDate ?? "").Replace("#", "") + "# ORDER BY ShippedItems.ShipmentNo";
 
         try
         {
@@ -93,9 +93,17 @@ public class ShippingApi
 
                     string ShipToCountry = row["ShipToCountry"].ToString();
 
-                    if ((ShipToCountry.ToLower().Contains("united")) || (ShipToCountry == ""))
+                    if ((ShipToCountry.ToLower().Contains("united states")) || (ShipToCountry == ""))
                     {
                         ShipToCountry = "US";
+                    }
+                    else if (ShipToCountry.ToLower().Contains("united kingdom"))
+                    {
+                        ShipToCountry = "GB";
+                    }
+                    else if (ShipToCountry.ToLower().Contains("united arab emirates"))
+                    {
+                        ShipToCountry = "AE";
                     }
                     else
                     {

@@ -77,6 +77,33 @@ public class ShippingTests
     }
 
     [Fact]
+    public void ShipStationExport_GivesAShipmentOnce_WhenItsRowsAreApart()
+    {
+        XDocument xml = XDocument.Parse(SiteHost.Get().Run(() =>
+        {
+            Data();
+            SiteHost.Exec("INSERT INTO ShippedItems (ShipID, ShipmentNo, ItemID, ItemDes, Weight, QtyShipped, ShipBy, ShippingServiceNo, ShippingIntegrationNo, ShiptoNo, LastModified) VALUES (10, 10, 2, 'Flyers', 20, 100, 3, 3, 1, 1, #3/7/2024#), (0, 9, 2, 'Flyers', 20, 100, 3, 3, 1, 1, #3/7/2024#)");
+            return new ShippingApi().GetShipStationOrders("3/1/2024", "3/31/2024");
+        }));
+
+        Assert.Equal(new[] { "10", "7", "9" }, Ids(xml, "Order", "OrderID"));
+        Assert.Equal(5, xml.Descendants("Item").Count());
+    }
+
+    [Fact]
+    public void ShipStationExport_GivesTheUnitedKingdomAsGB()
+    {
+        XDocument xml = XDocument.Parse(SiteHost.Get().Run(() =>
+        {
+            Data();
+            SiteHost.Exec("UPDATE Shipto SET Country = 'United Kingdom'");
+            return new ShippingApi().GetShipStationOrders("3/7/2024", "3/31/2024");
+        }));
+
+        Assert.Equal("GB", xml.Descendants("ShipTo").Single().Element("Country").Value);
+    }
+
+    [Fact]
     public void ShipApiExport_SelectsByDatesAndIntegration_ByJobNumber_OrByShipmentNumber()
     {
         string[] answers = SiteHost.Get().Run(() =>
