@@ -452,7 +452,7 @@ public class ShippingApi
                     "LEFT JOIN Employees AS Employees_1 ON Jobs.SRepNo = Employees_1.EmpNo) INNER JOIN ((ShipTo RIGHT JOIN ShippedItems ON ShipTo.ShiptoNo = ShippedItems.ShiptoNo) " +
                 "INNER JOIN Items ON ShippedItems.ItemID = Items.ItemID) ON Jobs.JobID = Items.JobID)  LEFT JOIN Contacts AS Contacts_1 ON Customers.PayerNo = Contacts_1.ContactNo) " +
                 "INNER JOIN ShippingIntegration ON ShippedItems.ShippingIntegrationNo = ShippingIntegration.No ";
-            SQL += OrderSql;
+            SQL += OrderSql + " ORDER BY ShippedItems.ShipmentNo";
 
             var data = db.GetDataTable(SQL, "dataset");
             int oldShipmentNo = 0;
