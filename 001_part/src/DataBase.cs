@@ -36,10 +36,8 @@ public class DataBase
             return ds1;
         }
 
-        try
+        using (OleDbConnection con1 = new OleDbConnection(GetConnectionString()))
         {
-            string conStr = GetConnectionString();
-            OleDbConnection con1 = new OleDbConnection(conStr);
             con1.Open();
 
             OleDbCommand cmd1 = new OleDbCommand(sSQL, con1);
@@ -47,10 +45,6 @@ public class DataBase
 
             da1.Fill(ds1, sDataSetName);
             con1.Close();
-        }
-        catch (Exception ex)
-        {
-            string err1 = ex.Message;
         }
 
         return ds1;
@@ -181,6 +175,7 @@ public class DataBase
             OleDbDataAdapter da2 = new OleDbDataAdapter(cmd2);
             da2.Fill(ds, "dataset");
         }
+        conn.Close();
 
         return JobLinkID;
     }

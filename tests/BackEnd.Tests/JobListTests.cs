@@ -172,4 +172,20 @@ public class JobListTests
 
         Assert.Equal(new[] { "42", "21", "2", "3" }, r);
     }
+
+    [Fact]
+    public void PasteJob_WhenTheOrderCounterCannotBeRead_FailsAndAddsNoJob()
+    {
+        string[] r = SiteHost.Get().Run(() =>
+        {
+            Seed();
+            SiteHost.Exec("DROP TABLE JobTypes");
+            DataBase db = new DataBase();
+            string failed = "no";
+            try { db.PasteJob(4, 0); } catch (System.Exception) { failed = "yes"; }
+            return new[] { failed, db.GetFieldT("SELECT Count(*) FROM Jobs") };
+        });
+
+        Assert.Equal(new[] { "yes", "7" }, r);
+    }
 }
