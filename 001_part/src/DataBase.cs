@@ -190,6 +190,11 @@ public class DataBase
             DataTable ds2 = GetDataTable("SELECT * FROM Jobs");
 
             DataRow[] dr = ds2.Select("ExternalInvoiceID = '" + StrInvoiceID + "'");
+            if (dr.Length == 0)
+            {
+                Files.WritePayPalLog("Invoice not found - payment not applied, InvoiceID: " + StrInvoiceID);
+                return;
+            }
 
             string StrCusNo   = "0";
             string StrJobNo   = "0";
@@ -207,16 +212,16 @@ public class DataBase
             }
             string[] CustomText = Custom.Split(',');
 
-            double TestBal = 0;
+            decimal TestBal = 0;
             foreach (DataRow rr in dr)
             {
-                TestBal = float.Parse(StrAmountPaid);
+                TestBal = decimal.Parse(StrAmountPaid);
 
                 string ptCurBal = rr["Balance"].ToString();
                 string ptCurPaid = rr["Paid"].ToString();
 
-                double ptNewBal = float.Parse(ptCurBal) - float.Parse(StrAmountPaid);
-                float ptNewPaid = float.Parse(ptCurPaid) * -1 + float.Parse(StrAmountPaid);
+                decimal ptNewBal = decimal.Parse(ptCurBal) - decimal.Parse(StrAmountPaid);
+                decimal ptNewPaid = decimal.Parse(ptCurPaid) * -1 + decimal.Parse(StrAmountPaid);
 
                 StrCusNo  = rr["CusNo"].ToString();
                 StrJobNo  = rr["JobNo"].ToString();
@@ -234,7 +239,7 @@ public class DataBase
                 cmd2.Parameters.Add("@DbBalance", OleDbType.Currency).Value = ptNewBal;
                 cmd2.Parameters.Add("@DbPaid", OleDbType.Currency).Value = "-" + ptNewPaid;
                 cmd2.Parameters.Add("@DbPaidDate", OleDbType.Date).Value = todaysDate;
-                if(CustomText[10] == "1")
+                if(CustomText.Length > 10 && CustomText[10] == "1")
                 {
                     if (CustomText[7] == "0")
                     {
@@ -460,7 +465,7 @@ public class DataBase
                         paymentGroup = 2;
                     }
                 }
-                if (CustomText[10] == "1")
+                if (CustomText.Length > 10 && CustomText[10] == "1")
                 {
                     string strPP = string.Format("{0:0.00}", ids.paymentAmount);
                     if (CustomText[7] == "0")
@@ -469,7 +474,7 @@ public class DataBase
                     }
                     else
                     {
-                        jobNote = "Payment $" + strPP + " " + thePaidBit + " " + DateTime.Now.ToString("MM/dd/yyyy") + jobNote;
+                        jobNote = "Payment $" + strPP + " " + thePaidBit + " " + DateTime.Now.ToString("MM/dd/yyyy") + "\r\n" + jobNote;
                     }
                 }
 
@@ -532,6 +537,12 @@ public class DataBase
             {
                 addPayment = AddPayment(intMax += numberOfRetries, DateTime.Now.ToString("MM/dd/yyyy"), StrAmountPaid.ToString(), StrCustomerNo, paymentGroup, intPaidBit, StrTransactionID.ToString(), jobque, surcharge.ToString(), Functions.GetCardType(paymentMethod));
                 numberOfRetries++;
+            }
+            if (!addPayment)
+            {
+                strResult = DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + "- Payment not recorded, Order No: " + jobque;
+                Files.WriteErrorLog(strResult, "ElsaVexPayWebhookLog");
+                return strResult;
             }
             
 
@@ -659,7 +670,7 @@ public class DataBase
                 cmd2.Parameters.Add("@DbBalance", OleDbType.Currency).Value = ptNewBal;
                 cmd2.Parameters.Add("@DbPaid", OleDbType.Currency).Value = "-" + ptNewPaid;
                 cmd2.Parameters.Add("@DbPaidDate", OleDbType.Date).Value = todaysDate;
-                if(CustomText[10] == "1")
+                if(CustomText.Length > 10 && CustomText[10] == "1")
                 {
                     if(CustomText[7] == "0")
                     {
@@ -718,6 +729,12 @@ public class DataBase
             {
                 addPayment = AddPayment(intMax += numberOfRetries, todaysDate, StrAmountPaid, CustomerNo, paymentgroup, intPaidBit, StrTransactionID, JobNo, StrSurcharge, Functions.GetCardType(paymentMethod));
                 numberOfRetries++;
+            }
+            if(!addPayment)
+            {
+                strResult = DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + "- Payment not recorded, Order No: " + JobNo;
+                Files.WriteErrorLog(strResult, "ElsavexPayWebhooklog");
+                return strResult;
             }
 
 
@@ -836,7 +853,7 @@ public class DataBase
                 cmd2.Parameters.Add("@DbBalance", OleDbType.Currency).Value = ptNewBal;
                 cmd2.Parameters.Add("@DbPaid", OleDbType.Currency).Value = "-" + ptNewPaid;
                 cmd2.Parameters.Add("@DbPaidDate", OleDbType.Date).Value = todaysDate;
-                if(CustomText[10] == "1")
+                if(CustomText.Length > 10 && CustomText[10] == "1")
                 {
                     if(CustomText[7] == "0")
                     {
@@ -895,6 +912,12 @@ public class DataBase
             {
                 addPayment = AddPaymentOld(intMax += numberOfRetries, todaysDate, StrAmountPaid, CustomerNo, paymentgroup, intPaidBit, StrTransactionID, JobNo);
                 numberOfRetries++;
+            }
+            if(!addPayment)
+            {
+                strResult = DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + "- Payment not recorded, Order No: " + JobNo;
+                Files.WriteErrorLog(strResult, "ElsavexPayWebhooklog");
+                return strResult;
             }
 
 

@@ -78,6 +78,24 @@ public class PaymentTests
     }
 
     [Fact]
+    public void PayPalInvoicePaid_KeepsTheCents_WorksWithoutTheNoteSetting_AndWritesNothingForAnUnknownInvoice()
+    {
+        string[] state = SiteHost.Get().Run(() =>
+        {
+            Jobs("INSERT INTO Jobs (JobNo, JobType, CusNo, Balance, Paid, InvoiceNote, ExternalInvoiceID) VALUES (1004, 3, 500, 12345.67, 0, '', 'INV2-CCCC')",
+                "DELETE FROM CustomerAlerts WHERE AlertType = 251");
+            DataBase db = new DataBase();
+            db.PaypalInvoicePaid("INV2-ZZZZ", "10", "WH-9");
+            db.PaypalInvoicePaid("INV2-CCCC", "0.01", "WH-3");
+            return State();
+        });
+
+        Assert.Contains("job|1004|12345.66|-0.01|" + Iso + "|", state);
+        Assert.Equal(new[] { "pay|1|0.01|500|2|4|WH-3|1004|0|0", "applied|1004|0.01", "applied to 1" },
+            state.Where(s => s.StartsWith("pay") || s.StartsWith("applied")));
+    }
+
+    [Fact]
     public void ElsaVexPayInvoicePaidOld_PaysTheOrderNumber_NotAnEstimateOfTheSameNumber()
     {
         string[] state = SiteHost.Get().Run(() =>
@@ -114,6 +132,35 @@ public class PaymentTests
         Assert.EndsWith("- The amount paid from ElsaVex Pay was greater then the Job balance.", state[1]);
         Assert.EndsWith("- Order not found - payment not received, Order No: 1003", state[2]);
         Assert.Equal(new[] { "job|1001|100|0||Old note", "job|1002|80|-20||", "job|1003|70|0||", "applied to " }, state.Skip(3));
+    }
+
+    [Fact]
+    public void ElsaVexPay_WithoutTheNoteSetting_PaysEachWay()
+    {
+        string[] state = SiteHost.Get().Run(() =>
+        {
+            Jobs("DELETE FROM CustomerAlerts WHERE AlertType = 251");
+            DataBase db = new DataBase();
+            return State(db.ElsaVexPayInvoicePaidOld("1002", "5", "TX-1"), db.ElsaVexPayInvoicePaid("1001", "10", "TX-2", "0"),
+                db.ElsaVexPayInvoicePaid(null, Card("0", Invoice("1", "1001", 5m))));
+        });
+
+        Assert.Equal(new[] { "", "", "", "job|1001|85|-15|" + Iso + "|Old note", "job|1002|75|-25|" + Iso + "|" }, state.Take(5));
+    }
+
+    [Fact]
+    public void ElsaVexPay_APaymentThatCannotBeAdded_IsReportedAndAppliedToNothing()
+    {
+        string[] state = SiteHost.Get().Run(() =>
+        {
+            Jobs();
+            DataBase db = new DataBase();
+            return State(db.ElsaVexPayInvoicePaid("1001", "10", "TX-1", "C-600"), db.ElsaVexPayInvoicePaid(null, Card("C-600", Invoice("2", "1002", 10m))));
+        });
+
+        Assert.EndsWith("- Payment not recorded, Order No: 1001", state[0]);
+        Assert.EndsWith("- Payment not recorded, Order No: 1002", state[1]);
+        Assert.Equal(new[] { "applied to " }, state.Where(s => s.StartsWith("applied") || s.StartsWith("audit") || s.StartsWith("pay")));
     }
 
     private static PaymentModelSavedCard.Root Card(string customerId, params InvoiceDetails[] invoices)
