@@ -2048,7 +2048,7 @@ public class DataBase
             dr = data.Rows[0];
             secretKey = dr["SecretKey"].ToString();
         }
-        if(key != secretKey)
+        if(secretKey == "" || key != secretKey)
         {
             return false;
         }

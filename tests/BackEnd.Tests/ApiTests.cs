@@ -101,9 +101,11 @@ public class ApiTests
             SiteHost.Exec("UPDATE Web2Print SET SecretKey = 'w2p'", "UPDATE ElsaVexPay SET SecretKey = 'evp'");
             bool[] both = { DataBase.AuthenticateApiKey("w2p"), DataBase.AuthenticateApiKey("evp"), DataBase.AuthenticateApiKey("other") };
             SiteHost.Exec("UPDATE Web2Print SET SecretKey = ''");
-            return both.Concat(new[] { DataBase.AuthenticateApiKey(""), DataBase.AuthenticateApiKey("evp") }).ToArray();
+            both = both.Concat(new[] { DataBase.AuthenticateApiKey(""), DataBase.AuthenticateApiKey("evp") }).ToArray();
+            SiteHost.Exec("UPDATE ElsaVexPay SET SecretKey = ''");
+            return both.Concat(new[] { DataBase.AuthenticateApiKey("") }).ToArray();
         });
-        Assert.Equal(new[] { true, true, false, false, true }, r);
+        Assert.Equal(new[] { true, true, false, false, true, false }, r);
     }
 
     [Fact]
