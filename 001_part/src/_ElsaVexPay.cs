@@ -147,7 +147,7 @@ public class ElsaVexPayApi
                     PayGroup = JobType == 0 ? 1 : 2;
                 }
 
-                if (alertArray[10] == "1")
+                if (alertArray.Length > 10 && alertArray[10] == "1")
                 {
                     logNote = string.Format("{0:0.00}", details.paymentAmount);
                     if (alertArray[7] == "0")
@@ -371,7 +371,7 @@ public class ElsaVexPayApi
                 cmdUpdate.Parameters.Add("@DbPaid", OleDbType.Currency).Value = "-" + setPaidAmount;
 
                 cmdUpdate.Parameters.Add("@DbPaidDate", OleDbType.Date).Value = PaidDate;
-                if (alertArray[10] == "1")
+                if (alertArray.Length > 10 && alertArray[10] == "1")
                 {
                     if (alertArray[7] == "0")
                     {

@@ -142,10 +142,11 @@ public class PaymentTests
             Jobs("DELETE FROM CustomerAlerts WHERE AlertType = 251");
             DataBase db = new DataBase();
             return State(db.ElsaVexPayInvoicePaidOld("1002", "5", "TX-1"), db.ElsaVexPayInvoicePaid("1001", "10", "TX-2", "0"),
-                db.ElsaVexPayInvoicePaid(null, Card("0", Invoice("1", "1001", 5m))));
+                db.ElsaVexPayInvoicePaid(null, Card("0", Invoice("1", "1001", 5m))),
+                new ElsaVexPayApi().ElsaVexPayInvoicePaid(null, Card("0", Invoice("1", "1001", 5m))), new ElsaVexPayApi().ElsaVexPayInvoicePaid("1002", "5", "TX-3", "0"));
         });
 
-        Assert.Equal(new[] { "", "", "", "job|1001|85|-15|" + Iso + "|Old note", "job|1002|75|-25|" + Iso + "|" }, state.Take(5));
+        Assert.Equal(new[] { "", "", "", "", "", "job|1001|80|-20|" + Iso + "|Old note", "job|1002|70|-30|" + Iso + "|" }, state.Take(7));
     }
 
     [Fact]
