@@ -27,6 +27,26 @@ public class ElsaVexPayApi
         return dtJobs;
     }
 
+    // A new row of Payments, saved on conn (and in trans, when one is pending).
+    private void AddPayment(OleDbConnection conn, OleDbTransaction trans, DataSet dataset, int payNo, string date, object amount, string cusNo, int payGroup, int paidBy, string reference, string appliedTo, object surcharge)
+    {
+        OleDbCommand cmdPayment = new OleDbCommand("INSERT INTO Payments ([PayNo], [Date], [Amount], [CusNo], [PayGroup], [PaidBy], [Reference], [Appliedto], [PaymentSource], [Surcharge]) VALUES (@DbPayNo, @DbDate, @DbAmount, @DbCusNo, @DbPayGroup, @DbPaidBy, @DbReference, @DbAppliedto, @DbPaymentSource, @DbSurcharge)", conn);
+        cmdPayment.Transaction = trans;
+        cmdPayment.Parameters.Add("@DbPayNo", OleDbType.Integer).Value = payNo;
+        cmdPayment.Parameters.Add("@DbDate", OleDbType.Date).Value = date;
+        cmdPayment.Parameters.Add("@DbAmount", OleDbType.Currency).Value = amount;
+        cmdPayment.Parameters.Add("@DbCusNo", OleDbType.Integer).Value = cusNo;
+        cmdPayment.Parameters.Add("@DbPayGroup", OleDbType.Integer).Value = payGroup;
+        cmdPayment.Parameters.Add("@DbPaidBy", OleDbType.Integer).Value = paidBy;
+        cmdPayment.Parameters.Add("@DbReference", OleDbType.VarChar).Value = reference;
+        cmdPayment.Parameters.Add("@DbAppliedto", OleDbType.LongVarChar).Value = appliedTo;
+        cmdPayment.Parameters.Add("@DbPaymentSource", OleDbType.Integer).Value = 2;
+        cmdPayment.Parameters.Add("@DbSurcharge", OleDbType.Currency).Value = surcharge;
+
+        OleDbDataAdapter adptrPayment = new OleDbDataAdapter(cmdPayment);
+        adptrPayment.Fill(dataset, "dataset");
+    }
+
     public string ElsaVexPayInvoicePaid(PaymentModel payment, PaymentModelSavedCard.Root saveCardPayment)
     {
         DataSet dataset = new DataSet("dataset");
@@ -229,21 +249,7 @@ public class ElsaVexPayApi
                 PaymentName = singleInvoiceNumber;
             }
 
-            OleDbCommand cmdPayment = new OleDbCommand("INSERT INTO Payments ([PayNo], [Date], [Amount], [CusNo], [PayGroup], [PaidBy], [Reference], [Appliedto], [PaymentSource], [Surcharge]) VALUES (@DbPayNo, @DbDate, @DbAmount, @DbCusNo, @DbPayGroup, @DbPaidBy, @DbReference, @DbAppliedto, @DbPaymentSource, @DbSurcharge)", conn);
-            cmdPayment.Transaction = trans;
-            cmdPayment.Parameters.Add("@DbPayNo", OleDbType.Integer).Value = maxNo1;
-            cmdPayment.Parameters.Add("@DbDate", OleDbType.Date).Value = DateTime.Now.ToString("MM/dd/yyyy");
-            cmdPayment.Parameters.Add("@DbAmount", OleDbType.Currency).Value = TotalPaidAmount;
-            cmdPayment.Parameters.Add("@DbCusNo", OleDbType.Integer).Value = customerno;
-            cmdPayment.Parameters.Add("@DbPayGroup", OleDbType.Integer).Value = PayGroup;
-            cmdPayment.Parameters.Add("@DbPaidBy", OleDbType.Integer).Value = PayMethodNo;
-            cmdPayment.Parameters.Add("@DbReference", OleDbType.VarChar).Value = StrTransactionID;
-            cmdPayment.Parameters.Add("@DbAppliedto", OleDbType.LongVarChar).Value = PaymentName;
-            cmdPayment.Parameters.Add("@DbPaymentSource", OleDbType.Integer).Value = 2;
-            cmdPayment.Parameters.Add("@DbSurcharge", OleDbType.Currency).Value = surchargeamount;
-
-            OleDbDataAdapter adptrPayment = new OleDbDataAdapter(cmdPayment);
-            adptrPayment.Fill(dataset, "dataset");
+            AddPayment(conn, trans, dataset, maxNo1, DateTime.Now.ToString("MM/dd/yyyy"), TotalPaidAmount, customerno, PayGroup, PayMethodNo, StrTransactionID, PaymentName, surchargeamount);
 
             foreach (InvoiceDetails details in StrInvoicesPaid)
             {
@@ -419,20 +425,7 @@ public class ElsaVexPayApi
             }
             MaxNo += 1;
 
-            OleDbCommand cmdPayment = new OleDbCommand("INSERT INTO Payments ([PayNo], [Date], [Amount], [CusNo], [PayGroup], [PaidBy], [Reference], [Appliedto], [PaymentSource], [Surcharge]) VALUES (@DbPayNo, @DbDate, @DbAmount, @DbCusNo, @DbPayGroup, @DbPaidBy, @DbReference, @DbAppliedto, @DbPaymentSource, @DbSurcharge)", conn);
-            cmdPayment.Parameters.Add("@DbPayNo", OleDbType.Integer).Value = MaxNo;
-            cmdPayment.Parameters.Add("@DbDate", OleDbType.Date).Value = PaidDate;
-            cmdPayment.Parameters.Add("@DbAmount", OleDbType.Currency).Value = StrAmountPaid;
-            cmdPayment.Parameters.Add("@DbCusNo", OleDbType.Integer).Value = CustomerNo;
-            cmdPayment.Parameters.Add("@DbPayGroup", OleDbType.Integer).Value = JobType == 0 ? 1 : 2;
-            cmdPayment.Parameters.Add("@DbPaidBy", OleDbType.Integer).Value = NextPaymentNo;
-            cmdPayment.Parameters.Add("@DbReference", OleDbType.VarChar).Value = StrTransactionID;
-            cmdPayment.Parameters.Add("@DbAppliedto", OleDbType.LongVarChar).Value = CheckNo;
-            cmdPayment.Parameters.Add("@DbPaymentSource", OleDbType.Integer).Value = 2;
-            cmdPayment.Parameters.Add("@DbSurcharge", OleDbType.Currency).Value = StrSurcharge;
-
-            OleDbDataAdapter adptrPayment = new OleDbDataAdapter(cmdPayment);
-            adptrPayment.Fill(dataset, "dataset");
+            AddPayment(conn, null, dataset, MaxNo, PaidDate, StrAmountPaid, CustomerNo, JobType == 0 ? 1 : 2, NextPaymentNo, StrTransactionID, CheckNo, StrSurcharge);
 
             OleDbCommand cmdH1 = new OleDbCommand("INSERT INTO PayApplied ([PayNo],[JobNo], [Amount])VALUES (@DbPayNo, @DbJobNo, @DbAmount)", conn);
             cmdH1.Parameters.Add("@DbPayNo", OleDbType.Integer).Value = MaxNo;
