@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.OleDb;
 using System.Web;
 using Newtonsoft.Json;
-using SystemDecimal = System.Decimal;
 
 
 public class ElsaVexPayApi
@@ -130,7 +129,7 @@ public class ElsaVexPayApi
                     return strError;
                 }
                 //Checking if payment is bigger than the Job balance.
-                if (details.paymentAmount > (SystemDecimal)od.Rows[0]["Balance"])
+                if (details.paymentAmount > (decimal)od.Rows[0]["Balance"])
                 {
                     strError = DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + "- The amount paid from ElsaVex Pay was greater then the Job balance. JobID: " + details.invoiceID.ToString() + " Amount: " + details.paymentAmount.ToString();
                     Files.WriteErrorLog(strError, "ElsaVexPayWebhookLog");
@@ -153,8 +152,8 @@ public class ElsaVexPayApi
             foreach (InvoiceDetails details in StrInvoicesPaid)
             {
                 var dt = GetJobs("SELECT * FROM Jobs WHERE JobID = @DbJobId AND JobType = 3 OR JobId = @DbJobId2 AND JobType = 0", details.invoiceID, conn, trans);
-                decimal OldPaid = (new decimal(-1) * (SystemDecimal)dt.Rows[0]["Paid"]) + details.paymentAmount;
-                decimal OldBalance = (SystemDecimal)dt.Rows[0]["Balance"] - details.paymentAmount;
+                decimal OldPaid = (new decimal(-1) * (decimal)dt.Rows[0]["Paid"]) + details.paymentAmount;
+                decimal OldBalance = (decimal)dt.Rows[0]["Balance"] - details.paymentAmount;
                 string CurrentInvoiceNote = dt.Rows[0]["InvoiceNote"].ToString();
                 if (customerno == "31" || customerno == "0")
                 {
