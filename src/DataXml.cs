@@ -74,19 +74,19 @@ public class DataXml
         var sShippingDesc = GetElemVal(xmlReqHead, "Shipping|Description");
         var sPaymentDesc = GetElemVal(xmlReqHead, "Payment|Type");
 
-        var nCusPO = GetElemVal(xmlReqHead, "Extrinsic", "name", "SiteIntegration-CustomerID");
-        if (nCusPO == "")
-            nCusPO = GetElemVal(xmlHead, "From|Credential", "domain", "DUNS");
-        if (nCusPO == "")
-            nCusPO = GetElemVal(xmlReqHead, "Extrinsic", "name", "AlneToCustomerNo");
+        var sXmlCusNo = GetElemVal(xmlReqHead, "Extrinsic", "name", "SiteIntegration-CustomerID");
+        if (sXmlCusNo == "")
+            sXmlCusNo = GetElemVal(xmlHead, "From|Credential", "domain", "DUNS");
+        if (sXmlCusNo == "")
+            sXmlCusNo = GetElemVal(xmlReqHead, "Extrinsic", "name", "AlneToCustomerNo");
 
-        if (nCusPO == "")
-            nCusPO = GetElemVal(xmlReqHead, "Extrinsic", "name", "BillingAddressInteropID");
+        if (sXmlCusNo == "")
+            sXmlCusNo = GetElemVal(xmlReqHead, "Extrinsic", "name", "BillingAddressInteropID");
 
-        if (nCusPO == "")
-            nCusPO = GetElemVal(xmlReqHead, "Extrinsic", "name", "BuyerInteropID");
+        if (sXmlCusNo == "")
+            sXmlCusNo = GetElemVal(xmlReqHead, "Extrinsic", "name", "BuyerInteropID");
 
-        var nCusNo = Functions.ToInt(nCusPO);
+        var nCusNo = Functions.ToInt(sXmlCusNo);
         if (nCusNo > 0)
         {
             nCusNo = db.GetFieldI("SELECT CusNo FROM Customers WHERE CusNo=" + nCusNo);
@@ -124,20 +124,20 @@ public class DataXml
         var dsContact = db.NewContactSet();
         var drContact = dsContact.Rows[0];
 
+        var dsBillTo = db.NewShiptoSet();
+        var drBillTo = dsBillTo.Rows[0];
+
         var dsShipTo = db.NewShiptoSet();
         var drShipTo = dsShipTo.Rows[0];
-
-        var dsShipFrom = db.NewShiptoSet();
-        var drShipFrom = dsShipFrom.Rows[0];
 
 
         FillBuyer(xmlReqHead, "Contact", drContact);
 
-        FillAddress(xmlReqHead, "BillTo|Address", drShipTo);
-        FillAddress(xmlReqHead, "ShipTo|Address", drShipFrom);
+        FillAddress(xmlReqHead, "BillTo|Address", drBillTo);
+        FillAddress(xmlReqHead, "ShipTo|Address", drShipTo);
 
-        var nCusIdFromPO = nCusNo > 0 ? nCusNo : Functions.ToInt(drShipTo["CusNo"]);
-        var nCusIdFromShipTo = nCusNo > 0 ? nCusNo : Functions.ToInt(drShipFrom["CusNo"]);
+        var nCusIdFromBillTo = nCusNo > 0 ? nCusNo : Functions.ToInt(drBillTo["CusNo"]);
+        var nCusIdFromShipTo = nCusNo > 0 ? nCusNo : Functions.ToInt(drShipTo["CusNo"]);
 
         var nCusIdFromContact = nCusNo;
 
@@ -148,9 +148,9 @@ public class DataXml
 
         var sContactEmail = drContact["Email"].ToString();
         if (sContactEmail == "")
-            sContactEmail = drShipTo["ShipNote"].ToString();
+            sContactEmail = drBillTo["ShipNote"].ToString();
         if (sContactEmail == "")
-            sContactEmail = drShipFrom["ShipNote"].ToString();
+            sContactEmail = drShipTo["ShipNote"].ToString();
 
         if (sContactEmail != "")
         {
@@ -166,11 +166,11 @@ public class DataXml
             }
             else if (dt.Rows.Count > 1)
             {
-                if (nCusIdFromPO > 0)
+                if (nCusIdFromBillTo > 0)
                 {
-                    nBuyerNo = db.GetFieldI(sEMailQuery + " and Contacts.CusNo = " + nCusIdFromPO);
+                    nBuyerNo = db.GetFieldI(sEMailQuery + " and Contacts.CusNo = " + nCusIdFromBillTo);
                     if (nBuyerNo > 0)
-                        nCusIdFromContact = nCusIdFromPO;
+                        nCusIdFromContact = nCusIdFromBillTo;
                 }
                 if (nCusIdFromContact == 0 && nCusIdFromShipTo > 0)
                 {
@@ -190,8 +190,8 @@ public class DataXml
         {
             if (nCusNo > 0)
                 nCusIdFromContact = nCusNo;
-            else if (nCusIdFromPO > 0)
-                nCusIdFromContact = nCusIdFromPO;
+            else if (nCusIdFromBillTo > 0)
+                nCusIdFromContact = nCusIdFromBillTo;
             else if (nCusIdFromShipTo > 0)
                 nCusIdFromContact = nCusIdFromShipTo;
         }
@@ -291,12 +291,12 @@ public class DataXml
             Functions.AddText(ref sMemo, GetComments(itemDetail), "<br/>", "");
             Functions.AddText(ref sMemo, GetElemVal(itemDetail, "Classification"), "<br/>", "- Classification: ");
 
-            var sPerSheet = GetElemValsAnd(itemOut, "ShipTo|Address", false);
-            if (sPerSheet != "")
+            var sItemShipTo = GetElemValsAnd(itemOut, "ShipTo|Address", false);
+            if (sItemShipTo != "")
             {
-                Functions.AddText(ref sMemo, "\r\nSHIP TO:\r\n" + sPerSheet, "<br/>", "");
-                if ((Byte)drShipFrom["Type"] == 0)
-                    FillAddress(itemOut, "ShipTo|Address", drShipFrom);
+                Functions.AddText(ref sMemo, "\r\nSHIP TO:\r\n" + sItemShipTo, "<br/>", "");
+                if ((Byte)drShipTo["Type"] == 0)
+                    FillAddress(itemOut, "ShipTo|Address", drShipTo);
             }
 
             var sDue = GetAttrVal(itemOut, "requestedDeliveryDate");
@@ -355,16 +355,16 @@ public class DataXml
         }
 
         //Save NEW ShipTo:
-        if ((Byte)drShipFrom["Type"] == 1)
+        if ((Byte)drShipTo["Type"] == 1)
         {
-            nShiptoNo = FindShipto(nCusIdFromContact, drShipFrom);
+            nShiptoNo = FindShipto(nCusIdFromContact, drShipTo);
             if (nShiptoNo == 0)
             {
-                drShipFrom["CusNo"] = nCusIdFromContact;
-                drShipFrom["ShipBy"] = 255;
-                drShipFrom["TaxBy"] = 255;
-                drShipFrom["UseDefaultTax"] = 0;
-                nNewShipToNo = nShiptoNo = db.SaveNewShipTo(dsShipFrom, 0);
+                drShipTo["CusNo"] = nCusIdFromContact;
+                drShipTo["ShipBy"] = 255;
+                drShipTo["TaxBy"] = 255;
+                drShipTo["UseDefaultTax"] = 0;
+                nNewShipToNo = nShiptoNo = db.SaveNewShipTo(dsShipTo, 0);
             }
         }
 
@@ -378,12 +378,12 @@ public class DataXml
         //Fill or update Job Data from ShipTo:
         if (nShiptoNo > 0 && nNewShipToNo == 0)
         {
-            dsShipFrom = db.GetShipto(nShiptoNo);
-            int nTaxBy = Functions.GetCellI(dsShipFrom, "TaxBy", 0);
+            dsShipTo = db.GetShipto(nShiptoNo);
+            int nTaxBy = Functions.GetCellI(dsShipTo, "TaxBy", 0);
             if (nTaxBy != 255)
                 nDefTaxNo = nTaxBy;
             if (orderShipping == 0)
-                orderShipping = Functions.GetCellD(dsShipFrom, "ShipCharge", 0);
+                orderShipping = Functions.GetCellD(dsShipTo, "ShipCharge", 0);
         }
 
         var nVia = -1;
@@ -458,7 +458,7 @@ public class DataXml
             dr2 = ds2.Rows[row];
             //
             var desc = dr2["Description"].ToString();
-            var dbPrice = arrayItemPrices[row];
+            var dXmlPrice = arrayItemPrices[row];
             var qty = Functions.ToInt(dr2["ChargeQty"]);
             var sheets = Functions.ToInt(dr2["Sheets"]);
             var URL = arrayExtNames[row];
@@ -474,7 +474,7 @@ public class DataXml
 
             var nIntTempSheetsChanged = 0;
 
-            sItems += string.Format("\nDescription:{0}, Quantity:{1}, Price:{2}, CopyPasteOption:{3}", desc, qty, dbPrice, foundItems.ToString());
+            sItems += string.Format("\nDescription:{0}, Quantity:{1}, Price:{2}, CopyPasteOption:{3}", desc, qty, dXmlPrice, foundItems.ToString());
             if (foundItems)
             {
                 var bCanChange = sTempNo.Contains("-");
@@ -525,10 +525,10 @@ public class DataXml
                         }
 
                         var dbSheets = Functions.ToInt(drItem["Sheets"]);
-                        var dNewItemPrice = Functions.ToDec(drItem["Price"]);
+                        var dbItemPrice = Functions.ToDec(drItem["Price"]);
                         var bMix = (Byte)drItem["Mix"] > 0;
                         var bChangeQty = qty > 0 && qty != dbItemQty;
-                        var bChangePrice = dbPrice > 0; //price from xml
+                        var bChangePrice = dXmlPrice > 0; //price from xml
 
                         string sNote = "WEB ORDER: ";
                         if (bChangeQty)
@@ -544,11 +544,11 @@ public class DataXml
                         }
                         if (bChangePrice)
                         {
-                            if (dbPrice != dNewItemPrice)
-                                Functions.AddText(ref sNote, string.Format("- Price: {0}", dbPrice), "<br/>", "");
+                            if (dXmlPrice != dbItemPrice)
+                                Functions.AddText(ref sNote, string.Format("- Price: {0}", dXmlPrice), "<br/>", "");
                             if (!bMix && nSubAssembly == 0)
                             {
-                                drItem["Price"] = dbPrice;
+                                drItem["Price"] = dXmlPrice;
                                 drItem["Regis"] = (byte)53;
                             }
                         }
@@ -582,8 +582,8 @@ public class DataXml
             {
                 // not found so ADD new empty branch and put link in note:
                 string sNote = "WEB ORDER: ";
-                if (dbPrice > 0)
-                    Functions.AddText(ref sNote, string.Format("- Price: {0}", dbPrice), "<br/>", "");
+                if (dXmlPrice > 0)
+                    Functions.AddText(ref sNote, string.Format("- Price: {0}", dXmlPrice), "<br/>", "");
 
                 Functions.AddText(ref sNote, arrayMemos[row], "<br/>", "");
                 Functions.AddText(ref sNote, sDocName, "<br/>", "");
@@ -630,10 +630,10 @@ public class DataXml
 
         var nodes = Functions.Split(sElemNames, "|", false); // internaly used nodes
         // find node by node
-        foreach (var _this in nodes)
+        foreach (var sNodeName in nodes)
         {
             var firstNode = false;
-            var nodeElements = xParent.Descendants(_this);
+            var nodeElements = xParent.Descendants(sNodeName);
             foreach (var nodeElem in nodeElements)
             {
                 if (nodes.Length == 1)

@@ -324,11 +324,11 @@ public class Files
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
                 var query = HttpUtility.ParseQueryString(UrlWebDownload.Query);
-                string v = query["file"];
-                if (!string.IsNullOrEmpty(v))
-                    sSaveAs = v;
+                string fileName = query["file"];
+                if (!string.IsNullOrEmpty(fileName))
+                    sSaveAs = fileName;
                 string CartItemID = query["CartItemID"];
-                if (!string.IsNullOrEmpty(CartItemID) && string.IsNullOrEmpty(v))
+                if (!string.IsNullOrEmpty(CartItemID) && string.IsNullOrEmpty(fileName))
                     sSaveAs = CartItemID + ".zip";
 
                 if (Files.DirectoryExists(ref sDownloadtoPath))
@@ -496,14 +496,14 @@ public class Files
 
     public static void ReadLog(StreamReader file)
     {
-        using (StreamReader file2 = File.OpenText(JobRequestPath() + "\\log.txt"))
+        using (StreamReader logReader = File.OpenText(JobRequestPath() + "\\log.txt"))
         {
             string line;
-            while ((line = file2.ReadLine()) != null)
+            while ((line = logReader.ReadLine()) != null)
             {
                 Console.WriteLine(line);
             }
-            file2.Close();
+            logReader.Close();
         }
     }
 }
