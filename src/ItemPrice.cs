@@ -273,15 +273,15 @@ public class ItemPrice
 			DataTable dt = db.GetDataTable(sSql, "dataset");
 			foreach(DataRow row in dt.Rows)
 			{
-				// Regis 53 marks a proof subitem whose saved price is passed back as the new
-				// price.
+				// Regis 53 marks an item whose saved price came from the web order; it is passed back as
+				// the new price.
 				int nMix = (byte)row["Mix"];
-				var b2Proof = ((byte)row["Regis"] == 53);
+				var bUseWebPrice = ((byte)row["Regis"] == 53);
 				int nQty = (int)row["Out"];
 				var cPrice = (decimal)row["Price"];
-				var cProofSubitem = (b2Proof ? cPrice : 0m);
+				var cWebPrice = (bUseWebPrice ? cPrice : 0m);
 				PriceIt(nJobID, (byte)row["ItemNo"], (byte)row["SubNo"],
-					0, cProofSubitem, true);
+					0, cWebPrice, true);
 			}
 		}
 
@@ -885,8 +885,8 @@ public class ItemPrice
 
 			DataSets.ItemsRow itm = isrow.itm;
 			DataSets.ServicesRow ser = isrow.ser;
-			int nItemQty = this.m_nItemSheets;
-			int nSetUpFor0 = itm.Pages;
+			int nItemSheets = this.m_nItemSheets;
+			int nPages = itm.Pages;
 			// With several papers each uses its own Data1 plate count less an even share of dummy
 			// plates; a single paper uses all real plates; never below 1.
 			int nPlates = Math.Max(1, (nPapers > 1 ? (itm.Data1 - (m_nDummyPlates / nPapers)) : (m_nPlates - m_nDummyPlates)));
@@ -904,32 +904,32 @@ public class ItemPrice
 
 			double dCaliper = GetCaliper(ser, (itm.IsNoteNull() ? "" : itm.Note));
 			int nPasses = GetPasses(nSide1, nSide2);
-			int nRunLength = GetRunLength(nParts, nUnitSheets, nItemQty);
+			int nRunLength = GetRunLength(nParts, nUnitSheets, nItemSheets);
 
 			m_nRunLength = Math.Max(nRunLength, m_nRunLength);
-			m_nSheetsSet		+= nItemQty;
-			m_nPagesSet		+= nSetUpFor0;
+			m_nSheetsSet		+= nItemSheets;
+			m_nPagesSet		+= nPages;
 			m_nPasses			+= nPasses;
-			m_dPapCaliper		+= dCaliper * nItemQty;
+			m_dPapCaliper		+= dCaliper * nItemSheets;
 
 			// Finished sheets equal item quantity times sheets per set times parts, before ups and
 			// waste.
-			int nSheets = m_nItemQty * nItemQty * nParts;
+			int nSheets = m_nItemQty * nItemSheets * nParts;
 
 			// account for imposing with units
 			int nSheetsOut = 0;
 			// imposings with units where sheets are turned on the diagonal
 			if(m_nPrintAs > 1 && nUnitSheets > 1)
 			{
-				int nUnits = (nItemQty / nUnitSheets);
-				int nUnitsRemain = (nItemQty % nUnitSheets);
+				int nUnits = (nItemSheets / nUnitSheets);
+				int nUnitsRemain = (nItemSheets % nUnitSheets);
 				double dUnitsOut = nUnits;
 
 				// stack and clamshell go down the sheet
 				if(m_nPrintAs < 5)
 				{
 					// round up to next unit sheet
-					dUnitsOut = (double) nItemQty / (double)((nUnitSheets/2)*2);
+					dUnitsOut = (double) nItemSheets / (double)((nUnitSheets/2)*2);
 				}
 				else if(m_nPrintAs == 5)
 				{
@@ -959,7 +959,7 @@ public class ItemPrice
 				double dSheets = (double)this.m_nItemQty / nUnitSheets;
 
 				// round up to next unit sheet
-				nSheetsOut = (int)(ROUNDUP + dSheets) * nItemQty;
+				nSheetsOut = (int)(ROUNDUP + dSheets) * nItemSheets;
 			}
 			else if(nUnitSheets > 1)
 			{
@@ -1019,7 +1019,7 @@ public class ItemPrice
 			switch(this.m_nColorHead)
 			{
 			case 18:
-				nImpressions = (int)(ROUNDUP+(nSheetsOut*((double)nSetUpFor0/nItemQty)));
+				nImpressions = (int)(ROUNDUP+(nSheetsOut*((double)nPages/nItemSheets)));
 				break;
 			case 19:
 				nImpressions = nSheets * nPasses;
@@ -1324,10 +1324,10 @@ public class ItemPrice
 		}
 		// else press and digital get qty from DoSetUp / DoRunTimes
 
-		bool bQtyForSet = (nCostBy == 1 || nCostBy == 3);
-		bool bQtyFor0 = (nCostBy == 2 || nCostBy == 3);
+		bool bTimeCost = (nCostBy == 1 || nCostBy == 3);
+		bool bMatCost = (nCostBy == 2 || nCostBy == 3);
 		// Costed by quantity with nothing computed falls back to the stored charge quantity.
-		if(bQtyFor0 && row.m_nSerQty == 0)
+		if(bMatCost && row.m_nSerQty == 0)
 			row.m_nSerQty = itm.ChargeQty;
 
 		itm.ActualQty = itm.ChargeQty = row.m_nSerQty;
@@ -1350,7 +1350,7 @@ public class ItemPrice
 
 		// get the set up and run time, set host tables, price and cost
 		decimal cCostPerHour;
-		if(bQtyForSet)
+		if(bTimeCost)
 		{
 			if(nTotalTime == 0)
 				nTotalTime = itm.ChargeTime;  // save with no press
@@ -1369,7 +1369,7 @@ public class ItemPrice
 			itm.TimeCost = 0m;
 		}
 
-		if(bQtyFor0)
+		if(bMatCost)
 		{
 			// calcuate cost from set and run time
 			if(row.m_nRunCost == 0 && nSavedQty > 0)
@@ -2205,17 +2205,17 @@ public class ItemPrice
 			// The new price is spread by ratio over priced services, each rounded to cents; the
 			// rounding leftover goes to the last priced service so the parts add to the new total
 			// exactly.
-			decimal diff = Decimal.Divide(cNewPrice, this.m_cDefPrice);
+			decimal ratio = Decimal.Divide(cNewPrice, this.m_cDefPrice);
 			this.m_cDefPrice = cNewPrice;
 			ItmSerRow isrow = null;
-			foreach (ItmSerRow ItmrowLocal in ItmSerList)
+			foreach (ItmSerRow row in ItmSerList)
 			{
-				if(ItmrowLocal.itm.Price > 0.0001m)
+				if(row.itm.Price > 0.0001m)
 				{
-					ItmrowLocal.itm.Price = decimal.Round( 
-						ItmrowLocal.itm.Price * diff, 2);
-					cNewPrice -= ItmrowLocal.itm.Price;
-					isrow = ItmrowLocal;
+					row.itm.Price = decimal.Round( 
+						row.itm.Price * ratio, 2);
+					cNewPrice -= row.itm.Price;
+					isrow = row;
 				}
 			}
 			if(cNewPrice != 0 && isrow != null)
@@ -2690,12 +2690,12 @@ public class ItemPrice
 	{
 		// support paper services with size = "WxL"
 		const int W = 0, L = 1;
-		string[] sPath = new string[2];
+		string[] sParts = new string[2];
 		// Size "WxL" is lower-cased and split on x; a missing part leaves Convert.ToSingle to
 		// fail.
-		Functions.ToArray(sSize.ToLower(), "x", sPath);
-		string sWidth = sPath[W];
-		string sHeight = sPath[L];
+		Functions.ToArray(sSize.ToLower(), "x", sParts);
+		string sWidth = sParts[W];
+		string sHeight = sParts[L];
 		fWidth = Convert.ToSingle(sWidth);
 		fHeight = Convert.ToSingle(sHeight);
 	}
@@ -2704,14 +2704,14 @@ public class ItemPrice
 	{
 		// calculate running length and area from run size
 		const int W = 0, L = 1;
-		float[] fPath = new float[2]{0f, 0f};
-		ParseSize(sSize, ref fPath[W], ref fPath[L]);
-		if(fPath[W] > 0 && fPath[L] > 0)
-			return (fPath[W] * fPath[L]);
-		if(fPath[W] > 0)
-			return fPath[W];
-		if(fPath[L] > 0)
-			return fPath[L];
+		float[] fParts = new float[2]{0f, 0f};
+		ParseSize(sSize, ref fParts[W], ref fParts[L]);
+		if(fParts[W] > 0 && fParts[L] > 0)
+			return (fParts[W] * fParts[L]);
+		if(fParts[W] > 0)
+			return fParts[W];
+		if(fParts[L] > 0)
+			return fParts[L];
 		// A size with neither part positive counts as area 1.
 		return 1;
 	}
@@ -2721,7 +2721,7 @@ public class ItemPrice
 		// Speed table rows are (run length, percent adjust); a run at or under the first length,
 		// or an empty first length, takes row 0's adjust directly.
 		int nLeftMax = m_SpeedTbl[0, 0];
-		int nRightMex = 0, nLeftAdj = nRightMex, nRightAdj = nRightMex;
+		int nRightMax = 0, nLeftAdj = nRightMax, nRightAdj = nRightMax;
 		if(nLeftMax == 0 || nRunLength <= nLeftMax)
 			return m_SpeedTbl[0, 1];
 
@@ -2734,20 +2734,18 @@ public class ItemPrice
 				if(nStep <= nRunLength)
 				{
 					nLeftMax = nStep;
-					nRightAdj = nAdjMax;
+					nLeftAdj = nAdjMax;
 				}
 				if(nStep >= nRunLength)
 				{
-					nRightMex = nStep;
-					nLeftAdj = nAdjMax;
+					nRightMax = nStep;
+					nRightAdj = nAdjMax;
 					break;
 				}
 			}
 		}
 
-		// Arguments are passed as (left length, right length, left adjust, right adjust); variable
-		// names are crossed but the pairing is consistent.
-		return Interpolate(nRunLength, nLeftMax, nRightMex, nRightAdj, nLeftAdj);
+		return Interpolate(nRunLength, nLeftMax, nRightMax, nLeftAdj, nRightAdj);
 	}
 
 	private int GetPasses(byte nSide1, byte nSide2)
