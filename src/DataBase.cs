@@ -384,7 +384,7 @@ public class DataBase
             DataRow rowElsaVex = dtElsaVex.Rows[0];
 
             string strPaymentType = "";
-            string thePaidBit = "";
+            string paidByName = "";
             int intPaidBit = 0;
             int paymentGroup = 2;
             strPaymentType = rowElsaVex["PaymentType"].ToString();
@@ -393,7 +393,7 @@ public class DataBase
             DataRow[] paymentTypeRows = paymentTypeTable.Select("No = " + strPaymentType);
             foreach (DataRow paymentTypeNameRow in paymentTypeRows)
             {
-                thePaidBit = paymentTypeNameRow["Name"].ToString();
+                paidByName = paymentTypeNameRow["Name"].ToString();
             }
 
             DataTable customerAlerts = GetDataTable("SELECT * FROM CustomerAlerts");  // Option to put payment in Customer notes field
@@ -470,11 +470,11 @@ public class DataBase
                     string strPP = string.Format("{0:0.00}", ids.paymentAmount);
                     if (CustomText[7] == "0")
                     {
-                        jobNote = jobNote + "\r\nPayment $" + strPP + " " + thePaidBit + " " + DateTime.Now.ToString("MM/dd/yyyy");
+                        jobNote = jobNote + "\r\nPayment $" + strPP + " " + paidByName + " " + DateTime.Now.ToString("MM/dd/yyyy");
                     }
                     else
                     {
-                        jobNote = "Payment $" + strPP + " " + thePaidBit + " " + DateTime.Now.ToString("MM/dd/yyyy") + "\r\n" + jobNote;
+                        jobNote = "Payment $" + strPP + " " + paidByName + " " + DateTime.Now.ToString("MM/dd/yyyy") + "\r\n" + jobNote;
                     }
                 }
 
@@ -606,7 +606,7 @@ public class DataBase
             String CustomerNo = "0";
             String JobNo      = "0";
             String todaysDate = " " + DateTime.Now.ToString("MM/dd/yyyy");
-            int strJobType = 0;
+            int intJobType = 0;
 
             DataTable dtCustomAlerts = GetDataTable("SELECT * FROM CustomerAlerts"); // Option to put payment in Customer notes field
             var alertRows = dtCustomAlerts.Select("AlertType = 251");
@@ -652,8 +652,8 @@ public class DataBase
                     return strResult;
                 }
                 string strType = rr["JobType"].ToString();
-                Int32.TryParse(strType, out strJobType);
-                if(!(strJobType == 3 || strJobType == 0))
+                Int32.TryParse(strType, out intJobType);
+                if(!(intJobType == 3 || intJobType == 0))
                 {
                     strResult = DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + "- Amount paid from ElsaVex Pay did not target an Order. No amount applied";
                     Files.WriteErrorLog(strResult, "ElsavexPayWebhooklog");
@@ -717,7 +717,7 @@ public class DataBase
             int numberOfRetries = 1;
             bool addPayment = false;
             int paymentgroup = 0;
-            if(strJobType == 0)
+            if(intJobType == 0)
             {
                 paymentgroup = 1;
             }
@@ -748,7 +748,7 @@ public class DataBase
             OleDbDataAdapter da4 = new OleDbDataAdapter(cmd4);
             da4.Fill(ds, "dataset");
             
-            if(strJobType != 0)
+            if(intJobType != 0)
             {
                 OleDbCommand auditcmd = new OleDbCommand(@"INSERT INTO AuditTrail ([TransDate], [JobNo], [Paid], [Balance], [JobType], [PropID]) VALUES(@DbTransDate, @DbJobNo, @DbPaid, @DbBalance, @DbJobTypes, @DbPropID)", conn);
                 auditcmd.Parameters.Add("@DbTransDate", OleDbType.Date).Value = todaysDate;
@@ -802,7 +802,7 @@ public class DataBase
             String CustomerNo = "0";
             String JobNo      = "0";
             String todaysDate = " " + DateTime.Now.ToString("MM/dd/yyyy");
-            int strJobType = 0;
+            int intJobType = 0;
 
             DataTable dtCustomAlerts = GetDataTable("SELECT * FROM CustomerAlerts"); // Option to put payment in Customer notes field
             var alertRows = dtCustomAlerts.Select("AlertType = 251");
@@ -835,8 +835,8 @@ public class DataBase
                 JobNo     = rr["JobNo"].ToString();
                 string Note = rr["InvoiceNote"].ToString();
                 string strType = rr["JobType"].ToString();
-                Int32.TryParse(strType, out strJobType);
-                if(!(strJobType == 3 || strJobType == 0))
+                Int32.TryParse(strType, out intJobType);
+                if(!(intJobType == 3 || intJobType == 0))
                 {
                     strResult = DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + "- Amount paid from ElsaVex Pay did not target an Order. No amount applied";
                     Files.WriteErrorLog(strResult, "ElsavexPayWebhooklog");
@@ -900,7 +900,7 @@ public class DataBase
             int numberOfRetries = 1;
             bool addPayment = false;
             int paymentgroup = 0;
-            if(strJobType == 0)
+            if(intJobType == 0)
             {
                 paymentgroup = 1;
             }
@@ -931,7 +931,7 @@ public class DataBase
             OleDbDataAdapter da4 = new OleDbDataAdapter(cmd4);
             da4.Fill(ds, "dataset");
             
-            if(strJobType != 0)
+            if(intJobType != 0)
             {
                 DataTable AuditTrail = GetDataTable("SELECT * FROM AuditTrail");
                 int auditMax = 0;
@@ -1489,13 +1489,13 @@ public class DataBase
         DataTable do1 = GetDataByID("JOB_1", nJobID);
         DataRow row1 = do1.Rows[0];
 
-        int NextID = GetNextJobNo(nPasteAs);
+        int NextNo = GetNextJobNo(nPasteAs);
         int OldNo = (int)row1["JobNo"];
-        byte OldID = (byte)row1["JobType"];
+        byte OldType = (byte)row1["JobType"];
 
         row1["JobType"] = nPasteAs;
-        row1["JobNo"] = NextID;
-        row1["FromJobType"] = OldID;
+        row1["JobNo"] = NextNo;
+        row1["FromJobType"] = OldType;
         row1["FromJobNo"] = OldNo;
         row1["DateIn"] = DateTime.Today.Date;
         row1["DateDue"] = DateTime.MinValue;
@@ -1519,7 +1519,7 @@ public class DataBase
             }
             // Mark quote/weborder as converted
             int nNewStatus = -1;
-            switch (OldID)
+            switch (OldType)
             {
                 case 1: // Estimate
                     nNewStatus = 3; // From Estimate to Accepted
@@ -1771,8 +1771,8 @@ public class DataBase
     }
     public bool AllItemsPriced(int nJobID)
     {
-        string matchPriceSubItem = string.Format("SELECT Count(Price) FROM Items WHERE JobID={0} and SerNo=0 and (Price >= -0.0001 and Price <= 0.0001)", nJobID);
-        int zeros = GetFieldI(matchPriceSubItem);
+        string countZeroPrice = string.Format("SELECT Count(Price) FROM Items WHERE JobID={0} and SerNo=0 and (Price >= -0.0001 and Price <= 0.0001)", nJobID);
+        int zeros = GetFieldI(countZeroPrice);
         return zeros == 0;
     }
     public int ParseJobItemNo(string sJobItemNo, ref int nJobNo, ref int nItemNo, ref int nSubNo, int nJobType)
