@@ -321,8 +321,8 @@ public class CustomerApi
                             OleDbCommand cmd = new OleDbCommand("SELECT * FROM [Tokens] WHERE [Token] = @dbToken AND [ContactNo] = @dbContactNo", conn);
                             cmd.Parameters.Add("@dbToken", OleDbType.VarChar).Value = request.requestDetails.token;
                             cmd.Parameters.Add("@dbContactNo", OleDbType.Integer).Value = request.requestDetails.contactNo;
-                            OleDbDataAdapter it1 = new OleDbDataAdapter(cmd);
-                            int rowsAffected = it1.Fill(dtNew);
+                            OleDbDataAdapter adapter = new OleDbDataAdapter(cmd);
+                            int rowsAffected = adapter.Fill(dtNew);
                             if (rowsAffected < 1)
                             {
                                 res.error = "Token not found or the contact does not exist";
@@ -386,8 +386,8 @@ public class CustomerApi
                 {
                     OleDbCommand cmd = new OleDbCommand("SELECT * FROM [Tokens] WHERE [Token] = @dbToken", conn);
                     cmd.Parameters.Add("@dbToken", OleDbType.VarChar).Value = token;
-                    OleDbDataAdapter it1 = new OleDbDataAdapter(cmd);
-                    int rowsAffected = it1.Fill(tokenIdContainer);
+                    OleDbDataAdapter adapter = new OleDbDataAdapter(cmd);
+                    int rowsAffected = adapter.Fill(tokenIdContainer);
                     if (rowsAffected < 1)
                     {
                         res.error = "Token not found or the contact does not exist";
@@ -481,8 +481,8 @@ public class CustomerApi
                     // Bound by position to @dbToken.
                     cmd.Parameters.Add("@dbTokenId", OleDbType.VarChar).Value = request.requestDetails.token;
                     cmd.Parameters.Add("@dbContactNo", OleDbType.Integer).Value = contactInt;
-                    OleDbDataAdapter it1 = new OleDbDataAdapter(cmd);
-                    int rowsAffected = it1.Fill(tokenIdContainer);
+                    OleDbDataAdapter adapter = new OleDbDataAdapter(cmd);
+                    int rowsAffected = adapter.Fill(tokenIdContainer);
                     if (rowsAffected < 1)
                     {
                         res.error = "Token not found";
@@ -505,8 +505,8 @@ public class CustomerApi
                     // contactNo is passed as text. A missing contact returns before any change is
                     // made.
                     cmd.Parameters.Add("@dbContactNo", OleDbType.VarChar).Value = request.requestDetails.contactNo;
-                    OleDbDataAdapter it1 = new OleDbDataAdapter(cmd);
-                    int rowsAffected = it1.Fill(dt);
+                    OleDbDataAdapter adapter = new OleDbDataAdapter(cmd);
+                    int rowsAffected = adapter.Fill(dt);
                     if (rowsAffected < 1)
                     {
                         res.error = "Token not found";
@@ -728,8 +728,8 @@ public class CustomerApi
                     // tokenId is bound as text here but as an integer in the update below.
                     cmd.Parameters.Add("@dbTokenId", OleDbType.VarChar).Value = (string)RequestBody["requestDetails"]["tokenId"];
                     cmd.Parameters.Add("@contactNo", OleDbType.Integer).Value = (int)RequestBody["requestDetails"]["contactNo"];
-                    OleDbDataAdapter it1 = new OleDbDataAdapter(cmd);
-                    int rowsAffected = it1.Fill(tokenIdContainer);
+                    OleDbDataAdapter adapter = new OleDbDataAdapter(cmd);
+                    int rowsAffected = adapter.Fill(tokenIdContainer);
                     if (rowsAffected < 1)
                     {
                         res.error = "Token not found or the contact does not exist";

@@ -204,8 +204,8 @@ public class ElsaVexPayApi
                     int maxNo = 0;
                     foreach (DataRow drd in dtAuditTrail.Rows)
                     {
-                        int testField = System.Data.DataRowExtensions.Field<int>(drd, "TransNo");
-                        maxNo = Math.Max(maxNo, testField);
+                        int transNo = drd.Field<int>("TransNo");
+                        maxNo = Math.Max(maxNo, transNo);
                     }
                     maxNo += 1;
 
@@ -234,13 +234,13 @@ public class ElsaVexPayApi
             DataRow[] drPayTypes = dtPayTypes.Select("No = '" + PaymentTypes + "'");
 
             byte PayMethodNo = (byte)drPayTypes[0]["No"];
-            int maxNo1 = 0;
+            int MaxNo = 0;
             foreach (DataRow drd in dtD.Rows)
             {
-                int testField = System.Data.DataRowExtensions.Field<int>(drd, "PayNo");
-                maxNo1 = Math.Max(maxNo1, testField);
+                int payNo = drd.Field<int>("PayNo");
+                MaxNo = Math.Max(MaxNo, payNo);
             }
-            maxNo1 += 1;
+            MaxNo += 1;
 
             if (StrInvoicesPaid.Count <= 1)
             {
@@ -248,13 +248,13 @@ public class ElsaVexPayApi
                 PaymentName = singleInvoiceNumber;
             }
 
-            AddPayment(conn, trans, dataset, maxNo1, DateTime.Now.ToString("MM/dd/yyyy"), TotalPaidAmount, customerno, PayGroup, PayMethodNo, StrTransactionID, PaymentName, surchargeamount);
+            AddPayment(conn, trans, dataset, MaxNo, DateTime.Now.ToString("MM/dd/yyyy"), TotalPaidAmount, customerno, PayGroup, PayMethodNo, StrTransactionID, PaymentName, surchargeamount);
 
             foreach (InvoiceDetails details in StrInvoicesPaid)
             {
                 OleDbCommand cmdPayApplied = new OleDbCommand("INSERT INTO PayApplied ([PayNo],[JobNo], [Amount])VALUES (@DbPayNo, @DbJobNo, @DbAmount)", conn);
                 cmdPayApplied.Transaction = trans;
-                cmdPayApplied.Parameters.Add("@DbPayNo", OleDbType.Integer).Value = maxNo1;
+                cmdPayApplied.Parameters.Add("@DbPayNo", OleDbType.Integer).Value = MaxNo;
                 cmdPayApplied.Parameters.Add("@DbJobNo", OleDbType.VarChar).Value = details.invoiceNumber;
                 cmdPayApplied.Parameters.Add("@DbAmount", OleDbType.Currency).Value = details.paymentAmount;
 
@@ -310,8 +310,8 @@ public class ElsaVexPayApi
                 Files.WriteErrorLog(strError, "ElsavexPayWebhooklog");
                 return strError;
             }
-            string CheckNo = "0";
-            string CustomerNotes = "0";
+            string JobNo = "0";
+            string JobTypeText = "0";
             string PaidDate = " " + DateTime.Now.ToString("MM/dd/yyyy");
             string paidDateLog = " " + DateTime.Now.ToString("MM/dd/yyyy");
             int JobType = 0;
@@ -351,7 +351,7 @@ public class ElsaVexPayApi
                     CustomerNo = customerno;
                 }
          
-                CheckNo = dr["JobNo"].ToString();
+                JobNo = dr["JobNo"].ToString();
                 string currentInvoiceNote = dr["InvoiceNote"].ToString();
                 if (CustomerNo == null || CustomerNo == "" || CustomerNo == "0")
                 {
@@ -360,8 +360,8 @@ public class ElsaVexPayApi
                     return strError;
                 }
 
-                CustomerNotes = dr["JobType"].ToString();
-                int.TryParse(CustomerNotes, out JobType);
+                JobTypeText = dr["JobType"].ToString();
+                int.TryParse(JobTypeText, out JobType);
                 if (JobType != 3 && JobType != 0)
                 {
                     strError = DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + "- Amount paid from ElsaVex Pay did not target an Order. No amount applied";
@@ -414,25 +414,25 @@ public class ElsaVexPayApi
                 PaymentSettings = drd["No"].ToString();
             }
 
-            int NextPaymentNo;
-            int.TryParse(PaymentSettings, out NextPaymentNo);
+            int PayMethodNo;
+            int.TryParse(PaymentSettings, out PayMethodNo);
             int MaxNo = 0;
             foreach (DataRow drd in dtD.Rows)
             {
-                int testField = System.Data.DataRowExtensions.Field<int>(drd, "PayNo");
-                MaxNo = Math.Max(MaxNo, testField);
+                int payNo = drd.Field<int>("PayNo");
+                MaxNo = Math.Max(MaxNo, payNo);
             }
             MaxNo += 1;
 
-            AddPayment(conn, null, dataset, MaxNo, PaidDate, StrAmountPaid, CustomerNo, JobType == 0 ? 1 : 2, NextPaymentNo, StrTransactionID, CheckNo, StrSurcharge);
+            AddPayment(conn, null, dataset, MaxNo, PaidDate, StrAmountPaid, CustomerNo, JobType == 0 ? 1 : 2, PayMethodNo, StrTransactionID, JobNo, StrSurcharge);
 
-            OleDbCommand cmdH1 = new OleDbCommand("INSERT INTO PayApplied ([PayNo],[JobNo], [Amount])VALUES (@DbPayNo, @DbJobNo, @DbAmount)", conn);
-            cmdH1.Parameters.Add("@DbPayNo", OleDbType.Integer).Value = MaxNo;
-            cmdH1.Parameters.Add("@DbJobNo", OleDbType.Integer).Value = int.Parse(CheckNo);
-            cmdH1.Parameters.Add("@DbAmount", OleDbType.Currency).Value = StrAmountPaid;
+            OleDbCommand cmdPayApplied = new OleDbCommand("INSERT INTO PayApplied ([PayNo],[JobNo], [Amount])VALUES (@DbPayNo, @DbJobNo, @DbAmount)", conn);
+            cmdPayApplied.Parameters.Add("@DbPayNo", OleDbType.Integer).Value = MaxNo;
+            cmdPayApplied.Parameters.Add("@DbJobNo", OleDbType.Integer).Value = int.Parse(JobNo);
+            cmdPayApplied.Parameters.Add("@DbAmount", OleDbType.Currency).Value = StrAmountPaid;
 
-            OleDbDataAdapter adptrH1 = new OleDbDataAdapter(cmdH1);
-            adptrH1.Fill(dataset, "dataset");
+            OleDbDataAdapter adptrPayApplied = new OleDbDataAdapter(cmdPayApplied);
+            adptrPayApplied.Fill(dataset, "dataset");
 
             if (JobType != 0)
             {
@@ -440,8 +440,8 @@ public class ElsaVexPayApi
                 int maxNo = 0;
                 foreach (DataRow drd in dtAuditTrail.Rows)
                 {
-                    int testField = System.Data.DataRowExtensions.Field<int>(drd, "TransNo");
-                    maxNo = Math.Max(maxNo, testField);
+                    int transNo = drd.Field<int>("TransNo");
+                    maxNo = Math.Max(maxNo, transNo);
                 }
                 maxNo += 1;
 
@@ -452,7 +452,7 @@ public class ElsaVexPayApi
 
                 cmdSave.Parameters.Add("@DbTransDate", OleDbType.Date).Value = paidDateLog;
 
-                cmdSave.Parameters.Add("@DbJobNo", OleDbType.BigInt).Value = int.Parse(CheckNo);
+                cmdSave.Parameters.Add("@DbJobNo", OleDbType.BigInt).Value = int.Parse(JobNo);
 
                 decimal setAmountPaid;
                 Decimal.TryParse(StrAmountPaid, out setAmountPaid);

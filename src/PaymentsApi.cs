@@ -475,20 +475,20 @@ public class PaymentsApi
             OleDbCommand oleDbCommand = new OleDbCommand("SELECT * FROM ElsaVexPay", conn);
             OleDbDataAdapter oleAdapter = new OleDbDataAdapter(oleDbCommand);
             int rowCount = oleAdapter.Fill(reader);
-            int rowCount2 = 0;
+            int rowCountCust = 0;
 
             // An empty or "0" cusNo skips the customer lookup and falls back to the global
             // settings.
             if (cusNo != "" && cusNo != "0")
             {
                 string readerCustQuery = @"SELECT * FROM Customers WHERE CusNo = @dbCusNo";
-                using (OleDbCommand oleDbCommand2 = new OleDbCommand(readerCustQuery, conn))
+                using (OleDbCommand readerCustCommand = new OleDbCommand(readerCustQuery, conn))
                 {
-                    oleDbCommand2.Parameters.AddWithValue("@dbCusNo", cusNo);
-                    using (oleAdapter = new OleDbDataAdapter(oleDbCommand2))
+                    readerCustCommand.Parameters.AddWithValue("@dbCusNo", cusNo);
+                    using (oleAdapter = new OleDbDataAdapter(readerCustCommand))
                     {
-                        rowCount2 = oleAdapter.Fill(readerCust);
-                        if (rowCount2 > 0)
+                        rowCountCust = oleAdapter.Fill(readerCust);
+                        if (rowCountCust > 0)
                         {
                             // Expects ProgramFee to be a byte column; DBNull makes the cast throw,
                             // and the exception is returned as an error.
@@ -548,9 +548,9 @@ public class PaymentsApi
             }
             else
             {
-                // Reached only when the customer row was found, so rowCount2 is always greater
+                // Reached only when the customer row was found, so rowCountCust is always greater
                 // than 0 here. The global table being empty still makes reader.Rows[0] throw.
-                if (rowCount2 > 0)
+                if (rowCountCust > 0)
                 {
                     surchargeDetails.surchargeName = reader.Rows[0]["SurchargeName"].ToString();
                     surchargeDetails.surchargeRateType = ((byte)readerCust.Rows[0]["CC_Option"] == (byte)0) ? "Percentage" : "Amount";

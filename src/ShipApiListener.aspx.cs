@@ -52,11 +52,11 @@ public partial class ShipApiListener : System.Web.UI.Page
 
         if (action == "export")
         {
-            int OrderNumber = 0;
+            int ShipmentNumber = 0;
             if (Request.QueryString["ShipmentNumber"] != null)
             {
                 string numberToDecode = HttpUtility.UrlDecode(Request.QueryString["ShipmentNumber"]);
-                int.TryParse(numberToDecode.Split(' ')[0], out OrderNumber);
+                int.TryParse(numberToDecode.Split(' ')[0], out ShipmentNumber);
             }
             int JobNumber = 0;
             if(Request.QueryString["JobNumber"] != null)
@@ -78,7 +78,7 @@ public partial class ShipApiListener : System.Web.UI.Page
             {
                 case "printers plan":
                 case "shipleap":
-                    ordersXml = api.GetOrders(startDate, endDate, JobNumber, OrderNumber, provider);
+                    ordersXml = api.GetOrders(startDate, endDate, JobNumber, ShipmentNumber, provider);
                     Response.Write(ordersXml);
                     break;
                 default:

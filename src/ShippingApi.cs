@@ -204,11 +204,11 @@ public class ShippingApi
 
         string SelectClause = "SELECT * FROM ShippedItems WHERE ShipmentNo = " 
             + ShipmentNo + " AND ShipID = " + ShipmentNo;
-        var data1 = db.GetDataTable(SelectClause, "dataset");
+        var ShippingDataTable = db.GetDataTable(SelectClause, "dataset");
         
         // Getting Shipping Column No to check if A shipping charge has been added
         bool ShipChargeAdded = false;
-        foreach (DataRow row in data1.Rows)
+        foreach (DataRow row in ShippingDataTable.Rows)
         {
             bool.TryParse(row["ShipChargeAdded"].ToString(), out ShipChargeAdded);
             int.TryParse(row["ShippingIntegrationNo"].ToString(), out ApiProviderNo);
@@ -876,11 +876,11 @@ public class ShippingApi
         string baseSQl = "SELECT Items.JobID, ShippedItems.ItemID FROM ShippedItems RIGHT JOIN Items ON Items.ItemID = ShippedItems.ItemID WHERE ShippedItems.ShipmentNo = " + ShipmentNumber;
         try
         {
-            DataTable Integration = db.GetDataTable(baseSQl, "dataset");
-            if (Integration.Rows.Count > 0)
+            DataTable ShipmentItems = db.GetDataTable(baseSQl, "dataset");
+            if (ShipmentItems.Rows.Count > 0)
             {
                 string Value;
-                foreach (DataRow row in Integration.Rows)
+                foreach (DataRow row in ShipmentItems.Rows)
                 {
                     Value = row[0].ToString();
                     JobID = Value;
