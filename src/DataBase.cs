@@ -25,8 +25,7 @@ public class DataBase
     }
     public DataRow GetDataRow(string sSQL)
     {
-        DataTable tbl = GetDataTable(sSQL, "dataset");
-        return tbl.Rows[0];
+        return GetDataTable(sSQL, "dataset").Rows[0];
     }
     public DataSet RunSQL(string sSQL, string sDataSetName = "dataset")
     {
@@ -422,7 +421,7 @@ public class DataBase
                 }
                 else if(invoiceIds.paymentAmount > (decimal)jobsTable.Rows[0]["Balance"])
                 {
-                    strResult = DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + "- The amount paid from ElsaVex Pay was greater then the Job balance. JobID: " + invoiceIds.invoiceID.ToString() + " Amount: " + invoiceIds.paymentAmount.ToString();
+                    strResult = DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + "- The amount paid from ElsaVex Pay was greater then the Job balance. JobID: " + invoiceIds.invoiceID + " Amount: " + invoiceIds.paymentAmount.ToString();
                     Files.WriteErrorLog(strResult, "ElsaVexPayWebhookLog");
                     return strResult;
                 }
@@ -1158,7 +1157,6 @@ public class DataBase
                             sValue = sValue.Substring(0, nMax);
                         }
                         sValue = sValue.Replace("\"", "\"\"");
-                        sValue = string.Format("{0}", sValue);
                         sValue = "\"" + sValue + "\"";
                     }
                     break;
@@ -1176,8 +1174,7 @@ public class DataBase
                 sComma = ",";
             }
         } // foreach
-        string sql = string.Format("INSERT INTO {0} ({1}) VALUES ({2})", sTableName, sCols, sVals);
-        return sql;
+        return string.Format("INSERT INTO {0} ({1}) VALUES ({2})", sTableName, sCols, sVals);
     }
     public string GetSqlByID(string sDataSetName, int nID, int nJobType = 0)
     {
@@ -1302,8 +1299,7 @@ public class DataBase
             case 5:
                 break;
         }
-        string sel1 = baseSQL + "Jobs.JobID as [HIDE_JOBID] " + joinSQL + sFilterSQL + orderSQL;
-        return GetDataTable(sel1, "JOB_LIST");
+        return GetDataTable(baseSQL + "Jobs.JobID as [HIDE_JOBID] " + joinSQL + sFilterSQL + orderSQL, "JOB_LIST");
     }
     public string DT(string sField, string sAs = "", string sComma = ", ")
     {
@@ -1343,8 +1339,7 @@ public class DataBase
                 baseSQL += DT("DateIn", "", ", ");
                 break;
         }
-        string mySQL = baseSQL + "Items.ItemID as [HIDE_ITEMID] " + joinSQL + sFilterSQL + orderSQL;
-        return GetDataTable(mySQL, "ITEM_LIST");
+        return GetDataTable(baseSQL + "Items.ItemID as [HIDE_ITEMID] " + joinSQL + sFilterSQL + orderSQL, "ITEM_LIST");
     }
     public string GetItemFilter(int nItemID, int nType, bool bServices)
     {
@@ -1397,7 +1392,6 @@ public class DataBase
         {
             filterSQL += " and Items.SerNo = 0";
         }
-        string sel1;
         if (bAllFields)
         {
             joinSQL = "SELECT * FROM Items";
@@ -1419,8 +1413,7 @@ public class DataBase
                 joinSQL = joinSQL.Replace("Items.Price, ", "");
             }
         }
-        sel1 = joinSQL + filterSQL + orderSQL;
-        return GetDataTable(sel1, "ITEMS_TBL");
+        return GetDataTable(joinSQL + filterSQL + orderSQL, "ITEMS_TBL");
     }
     public DataTable GetContact(int nContNo)
     {
@@ -1603,12 +1596,7 @@ public class DataBase
     {
         if (nItemID != 0 && !string.IsNullOrEmpty(sDocPath))
         {
-            string sSaveAs = "";
-            if (sSaveAs == "")
-            {
-                sSaveAs = sDocPath;
-            }
-            ExecuteInsert(string.Format("INSERT INTO Samples (ItemID, [Path]) VALUES ({0}, \"{1}\")", nItemID, sSaveAs.Replace("\"", "\"\"")));
+            ExecuteInsert(string.Format("INSERT INTO Samples (ItemID, [Path]) VALUES ({0}, \"{1}\")", nItemID, sDocPath.Replace("\"", "\"\"")));
         }
     }
     public string FormatAddress(string sDataSetName, int nID, string sBreak = "<br/>")

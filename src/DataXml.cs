@@ -18,7 +18,6 @@ public class DataXml
     public OrderRequestResponse AddJobFromXML(XDocument doc, int nNewJobType, string sDownloadtoPath, int nDefCSRNo, string sSavedAs, string sLogInfo)
     {
         var payloadID = GetAttrVal(doc.Element("cXML"), "payloadID");
-        var xmlHeader = GetElement(doc, "Header", "cXML");
         var xmlHead = GetElement(doc, "Header", "cXML");
         var xmlRequest = GetElement(doc, "OrderRequest", "cXML");
         var xmlReqHead = GetElement(doc, "OrderRequestHeader", "cXML");
@@ -467,7 +466,7 @@ public class DataXml
             var sDocName = Files.DownloadItemDoc(URL, nCusIdFromContact);
 
             //Get item by external template from externam system given :
-            string sTempNo = arrayExTempExternal[row].ToString();
+            string sTempNo = arrayExTempExternal[row];
             var bTempExist = false;
             var itemsDt = db.GetItemsByJobNo(sTempNo, qty, 2, ref bTempExist, sheets);
             var foundItems = itemsDt.Rows.Count > 0;
@@ -619,8 +618,7 @@ public class DataXml
     /// </summary>
     public XElement GetElement(XDocument doc, string sElemNames, string sFirstTag = "cXML")
     {
-        var node = GetElement(doc.Element(sFirstTag), sElemNames);
-        return node;
+        return GetElement(doc.Element(sFirstTag), sElemNames);
     }
 
     public XElement GetElement(XElement xParent, string sElemNames)
@@ -808,7 +806,7 @@ public class DataXml
         {
             var xAttr = xElem.Attribute(sAttrName);
             if (xAttr != null)
-                return (xAttr.Value.ToString());
+                return xAttr.Value;
         }
         return "";
     }
@@ -1019,14 +1017,11 @@ public class DataXml
     //Load XML document
     public XDocument LoadXDoc(string  sXmlFolder, string sXmlFile)
      {
-        XDocument xDoc;
         var XmlFile = Path.Combine(sXmlFolder, sXmlFile);
 
         if (Files.FileExists(XmlFile , false))
         {
-            xDoc = new XDocument();
-            xDoc = XDocument.Load(XmlFile);
-            return xDoc;
+            return XDocument.Load(XmlFile);
         }
         return null;
     }

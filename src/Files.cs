@@ -39,7 +39,7 @@ public class ItmSerRow
         if (!itm.IsNoteNull())
         {
             // Extract item user note
-            Functions.ToArray(itm.Note.ToString(), SPACE_SEP2, aSides);
+            Functions.ToArray(itm.Note, SPACE_SEP2, aSides);
             Functions.ToArray(aSides[0], SPACE_SEP1, aDetails);
             m_sColor = aDetails[0];
             m_sRunSz = aDetails[1];
@@ -140,7 +140,7 @@ public class ItmSerRow
                     }
                     if (nCatNo == 112 && nLbs < 30) // if kraft grams, convert to lbs
                     {
-                        nLbs = (int)((double)nLbs * 8.8);
+                        nLbs = (int)(nLbs * 8.8);
                     }
                 }
 
@@ -424,7 +424,7 @@ public class Files
             }
             using (StreamWriter sw = File.AppendText(sFullPath))
             {
-                sw.WriteLine(string.Format("{0}", sLogInfo));
+                sw.WriteLine(sLogInfo);
             }
         }
         catch (Exception e)
@@ -440,7 +440,7 @@ public class Files
             String sFullPath = Path.Combine(JobRequestPath(), "_PayPalRequestsDebug.log");
             using (StreamWriter sw = File.AppendText(sFullPath))
             {
-                sw.WriteLine(string.Format("{0}", sLogInfo));
+                sw.WriteLine(sLogInfo);
             }
         }
         catch (Exception e)
@@ -453,7 +453,7 @@ public class Files
     {
         try
         {
-            string sFullPath = Path.Combine(System.IO.Path.Combine(JobRequestPath() + "\\Logs\\" + logpath, logpath + "-" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt"));
+            string sFullPath = Path.Combine(JobRequestPath() + "\\Logs\\" + logpath, logpath + "-" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
             string sDir = JobRequestPath() + "\\Logs\\" + logpath;
             Directory.CreateDirectory(sDir);
             DirectoryInfo DirInfo = new DirectoryInfo(sDir);
@@ -465,7 +465,7 @@ public class Files
 
             using (StreamWriter sw = File.AppendText(sFullPath))
             {
-                sw.WriteLine(string.Format("{0}", sLogInfo));
+                sw.WriteLine(sLogInfo);
             }
         }
         catch (Exception e)
@@ -485,7 +485,7 @@ public class Files
             }
             else
             {
-                return string.Format("{0}", "URL Refferal NULL");
+                return "URL Refferal NULL";
             }
         }
         catch (Exception e)

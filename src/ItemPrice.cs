@@ -729,7 +729,7 @@ public class ItemPrice
 					roundPriceTable.Rows[0][0].ToString(), ",", false);
 				string[] incrementStrings = Functions.Split(
 					roundPriceTable.Rows[1][0].ToString(), ",", false);
-				long nPrice = (long)((double)((double)m_cDefPrice * 100d));
+				long nPrice = (long)((double)m_cDefPrice * 100d);
 				int increment = 0;
 				if(thresholdStrings.GetLength(0) == incrementStrings.GetLength(0))
 				{
@@ -1110,7 +1110,7 @@ public class ItemPrice
 				double nQuadx0 = this.m_dPapSetup +
 					0.01 * (this.m_PapDiff[nPapDiffRow, 1] + this.m_JobDiff[m_nSumRow, 1]);
 				double nQuady0 = nQuadx0 + ((0.3 * (this.m_nCov + 1))
-					+ (0.3 * (this.m_nReg + 1)))* (double)Math.Pow(nTotalLength, 0.67);
+					+ (0.3 * (this.m_nReg + 1)))* Math.Pow(nTotalLength, 0.67);
 
 				// at least 4% per feed
 				double dWasteper = Math.Max(0.04, (nQuady0 / nRunLength));
@@ -2144,9 +2144,7 @@ public class ItemPrice
 		}
 
 		// Table values are 1/10000 units: 125000 is 12.50.
-		decimal cTotalPrice = (decimal) cCurrent * 0.0001m;
-
-		return cTotalPrice;
+		return (decimal) cCurrent * 0.0001m;
 	}
 
 	// return a setup or run-time cost or price
@@ -2694,10 +2692,8 @@ public class ItemPrice
 		// Size "WxL" is lower-cased and split on x; a missing part leaves Convert.ToSingle to
 		// fail.
 		Functions.ToArray(sSize.ToLower(), "x", sParts);
-		string sWidth = sParts[W];
-		string sHeight = sParts[L];
-		fWidth = Convert.ToSingle(sWidth);
-		fHeight = Convert.ToSingle(sHeight);
+		fWidth = Convert.ToSingle(sParts[W]);
+		fHeight = Convert.ToSingle(sParts[L]);
 	}
 
 	private float CalculateArea(string sSize)
@@ -2871,8 +2867,7 @@ public class ItemPrice
 		int[] nRdmCaliper = {200, 507, 343, 416, 200, 200, 300, 300, 507, 278, 507, 278};
 		// Caliper scales 0.004 by weight over one tenth of the category's reference value: weight
 		// 20 with reference 200 gives 0.004 * 20/20 = 0.004.
-		double dCaliper = 0.004 * (nWeight / (0.1 * nRdmCaliper[nOffset]));
-		return dCaliper;
+		return 0.004 * (nWeight / (0.1 * nRdmCaliper[nOffset]));
 	}
 
     public static bool IsProof(int nCatNo)
@@ -3002,8 +2997,7 @@ public class ItemPrice
 	{
 		// Side codes 1..5 are a color count as is; codes 6 and above subtract 5, so 6 counts as 1
 		// color and 9 as 4; 0 counts as none.
-		byte nColors = nSide >= 1 ? nSide >= 6 ? (byte)(nSide - 5) : nSide : (byte)0;
-		return nColors;
+		return nSide >= 1 ? nSide >= 6 ? (byte)(nSide - 5) : nSide : (byte)0;
 	}
 
 	private decimal MakeExactCents(decimal cCurr)
