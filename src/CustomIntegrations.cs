@@ -75,8 +75,7 @@ public class CustomIntegrations
             OleDbDataAdapter da = new OleDbDataAdapter(cmd);
             // jobCount is the number of rows Fill returned, which matches the number of entries
             // added to jobs below.
-            int i = da.Fill(res);
-            response.jobCount = i;
+            response.jobCount = da.Fill(res);
             // Column names that appear in more than one joined table are read by their
             // table-qualified name. Names that appear only once are read bare. Renaming or adding
             // a selected column can change which form a lookup needs.

@@ -244,8 +244,7 @@ public class ElsaVexPayApi
 
             if (StrInvoicesPaid.Count <= 1)
             {
-                string singleInvoiceNumber = StrInvoicesPaid[0].invoiceNumber;
-                PaymentName = singleInvoiceNumber;
+                PaymentName = StrInvoicesPaid[0].invoiceNumber;
             }
 
             AddPayment(conn, trans, dataset, MaxNo, DateTime.Now.ToString("MM/dd/yyyy"), TotalPaidAmount, customerno, PayGroup, PayMethodNo, StrTransactionID, PaymentName, surchargeamount);

@@ -16,8 +16,6 @@ public partial class ElsaVexPayListener : System.Web.UI.Page
         {
             DataBase db = new DataBase();
 
-            var headers = Request.Headers;
-
             string requestContent = string.Empty;
             using (System.IO.StreamReader reader = new System.IO.StreamReader(Request.InputStream))
             {
@@ -44,8 +42,7 @@ public partial class ElsaVexPayListener : System.Web.UI.Page
                 }
                 catch (Exception ex2)
                 {
-                    DateTime now = DateTime.Now;
-                    Files.WriteErrorLog(now.ToString("MM/dd/yyyy h:mm tt") + "JSon Parse Exception: " + ex2.Message, "ElsavexPayWebhooklog");
+                    Files.WriteErrorLog(DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + "JSon Parse Exception: " + ex2.Message, "ElsavexPayWebhooklog");
                 }
             }
 
@@ -56,8 +53,7 @@ public partial class ElsaVexPayListener : System.Web.UI.Page
 
             if(dataMerchID == "" || dataMerchID == null || WebUser.GetMerchantIDs().Contains(dataMerchID) == false)
             {
-                DateTime now = DateTime.Now;
-                Files.WriteErrorLog(now.ToString("MM/dd/yyyy h:mm tt") + " - ElsaVex Pay Payment Failure: MerchantID is Blank or Incorrect /n Json: " + parsedRequest, "ElsavexPayWebhooklog");
+                Files.WriteErrorLog(DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + " - ElsaVex Pay Payment Failure: MerchantID is Blank or Incorrect /n Json: " + parsedRequest, "ElsavexPayWebhooklog");
                 Response.StatusCode = 400;
                 Response.Write(new HttpResponseMessage(HttpStatusCode.BadRequest));
                 return;
@@ -65,8 +61,7 @@ public partial class ElsaVexPayListener : System.Web.UI.Page
 
             if (string.IsNullOrEmpty(invoiceId))
             {
-                DateTime now = DateTime.Now;
-                Files.WriteErrorLog(now.ToString("MM/dd/yyyy h:mm tt") + " - ElsaVex Pay Payment Failure: InvoiceID is Blank /n Json: " + parsedRequest, "ElsavexPayWebhooklog");
+                Files.WriteErrorLog(DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + " - ElsaVex Pay Payment Failure: InvoiceID is Blank /n Json: " + parsedRequest, "ElsavexPayWebhooklog");
                 Response.StatusCode = 400;
                 Response.Write(new HttpResponseMessage(HttpStatusCode.BadRequest));
                 return;
@@ -74,8 +69,7 @@ public partial class ElsaVexPayListener : System.Web.UI.Page
 
             if (string.IsNullOrEmpty(gatewayTransactionID))
             {
-                DateTime now = DateTime.Now;
-                Files.WriteErrorLog(now.ToString("MM/dd/yyyy h:mm tt") + " - ElsaVex Pay Payment Failure: GatewayTransactionID is Blank /n Json: " + parsedRequest, "ElsavexPayWebhooklog");
+                Files.WriteErrorLog(DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + " - ElsaVex Pay Payment Failure: GatewayTransactionID is Blank /n Json: " + parsedRequest, "ElsavexPayWebhooklog");
                 Response.StatusCode = 400;
                 Response.Write(new HttpResponseMessage(HttpStatusCode.BadRequest));
                 return;
@@ -84,8 +78,7 @@ public partial class ElsaVexPayListener : System.Web.UI.Page
             string status = db.ElsaVexPayInvoicePaidOld(invoiceId, ammount, gatewayTransactionID);
             if(status == "")
             {
-                DateTime now = DateTime.Now;
-                Files.WriteErrorLog(now.ToString("MM/dd/yyyy h:mm tt ") + invoiceId + " invoice paid - Amount: " + ammount, "ElsavexPayWebhooklog");
+                Files.WriteErrorLog(DateTime.Now.ToString("MM/dd/yyyy h:mm tt ") + invoiceId + " invoice paid - Amount: " + ammount, "ElsavexPayWebhooklog");
                 Response.Write(new HttpResponseMessage(HttpStatusCode.OK));
                 return;
             }

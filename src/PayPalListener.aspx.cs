@@ -99,12 +99,11 @@ public partial class PayPalListener : System.Web.UI.Page
                                 string invoiceId = (string)jsonResponse["resource"]["invoice"]["id"];
                                 string paymentAmount = (string)jsonResponse["resource"]["invoice"]["payments"][intLastPayment]["amount"]["value"];
                                 string paypalReference = (string)jsonResponse["id"];
-                                string amt = paymentAmount;
                                 DataTable dtRef = db.GetDataTable("SELECT * FROM Payments WHERE Reference = '" + paypalReference.Replace("'", "''") + "'", "dataset");
                                 if (dtRef.Rows.Count < 1)
                                 {
                                     db.PaypalInvoicePaid(invoiceId, paymentAmount, paypalReference);
-                                    string info = string.Format("{0}\t{1}\t{2}\t{3}", DateTime.Now.ToString(), "Paypal Webhook", "InvoiceID:" + invoiceId, "Paid:" + amt);
+                                    string info = string.Format("{0}\t{1}\t{2}\t{3}", DateTime.Now.ToString(), "Paypal Webhook", "InvoiceID:" + invoiceId, "Paid:" + paymentAmount);
                                     Files.WritePayPalLog(info);
                                 }
                                 else
@@ -128,8 +127,7 @@ public partial class PayPalListener : System.Web.UI.Page
             }
             catch (PayPal.PayPalException ex)
             {
-                string payPalEx = ex.ToString();
-                string info = string.Format("{0}\t{1}\t{2}", DateTime.Now.ToString(), "Paypal Webhook", "FAILED: " + payPalEx); 
+                string info = string.Format("{0}\t{1}\t{2}", DateTime.Now.ToString(), "Paypal Webhook", "FAILED: " + ex.ToString()); 
                 Files.WritePayPalLog(info);
                 //Internal server error response due to connection and other errors.
                 Response.Write(new HttpResponseMessage(HttpStatusCode.InternalServerError));

@@ -106,7 +106,7 @@ public class PaymentsApi
                     rowIndex++;
                     // A change of Reference closes the previous payment and starts the next.
                     // Payments sharing one Reference are merged into a single entry.
-                    if (curId.ToString() != paymentRow["Reference"].ToString())
+                    if (curId != paymentRow["Reference"].ToString())
                     {
                         if (paymentAdded == true)
                         {
@@ -329,7 +329,7 @@ public class PaymentsApi
                     rowIndex++;
                     // Grouped by PayNo here, unlike GetPayments which groups by Reference; the query
                     // orders by Reference and then PayNo, so one payment's rows follow each other.
-                    if (curId.ToString() != paymentRow["Payments.PayNo"].ToString())
+                    if (curId != paymentRow["Payments.PayNo"].ToString())
                     {
                         if (paymentAdded == true)
                         {
@@ -671,8 +671,6 @@ public class PaymentsApi
     {
         try
         {
-            string surchargeName = "";
-
             DataTable reader = new DataTable();
 
             OleDbConnection conn = new OleDbConnection(db.GetConnectionString());
@@ -680,9 +678,7 @@ public class PaymentsApi
 
             OleDbDataAdapter oleAdapter = new OleDbDataAdapter(oleDbCommand);
             oleAdapter.Fill(reader);
-            surchargeName = reader.Rows[0]["SurchargeName"].ToString();
-
-            return surchargeName;
+            return reader.Rows[0]["SurchargeName"].ToString();
         }
         catch(Exception)
         {
@@ -774,7 +770,6 @@ public class PaymentsApi
             // The error path leaves code unset, unlike the payment methods.
             foreach (DataRow row in reader.Rows)
             {
-                Type noType = row["No"].GetType();
                 // TaxPercent is stored as an integer scaled by 10000, so 82500 becomes 8.25.
                 decimal rowPercent = (int)row["TaxPercent"];
 

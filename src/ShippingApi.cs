@@ -78,7 +78,6 @@ public class ShippingApi
                 ItemsXml = new XElement("Items");
 
                 int ShipmentNo = (int)row["ShipmentNo"];
-                string IntegrationVendor = row["IntegrationVendor"].ToString();
 
                 if (ShipmentNo != OldShipmentNo && (row["IntegrationVendor"].ToString() == "1"))
                 {
@@ -112,8 +111,7 @@ public class ShippingApi
 
                     ShipToCountry = ShipToCountry.Replace("/", "");
 
-                    DateTime OrderDate = new DateTime();
-                    OrderDate = DateTime.Parse(row["DateIn"].ToString());
+                    DateTime OrderDate = DateTime.Parse(row["DateIn"].ToString());
 
                     OrderXml = new XElement("Order");
                     OrderXml.Add(
@@ -183,9 +181,8 @@ public class ShippingApi
 
         catch (Exception ex)
         {
-            string return_message = ex.Message;
             Files.WriteErrorLog("\n---\nEXCEPTION(OrderRequest): " + ex.Message, "_ShippingErrorLog");
-            return return_message;
+            return ex.Message;
         }
     }
 
@@ -542,9 +539,8 @@ public class ShippingApi
         }
         catch (Exception ex)
         {
-            string return_message = ex.Message;
             Files.WriteErrorLog("\n---\nEXCEPTION(OrderRequest): " + ex.Message, "_ShippingErrorLog");
-            return return_message;
+            return ex.Message;
         }
     }
 
@@ -830,8 +826,7 @@ public class ShippingApi
                     [i.ToString()]["ApiCode"].ToString();
                 if (ApiCode == ServiceCode)
                 {
-                    int.TryParse(i.ToString(), out ShippingServiceNo);
-                    return ShippingServiceNo;
+                    return i;
                 }
                 i += 1;
             }
@@ -854,11 +849,9 @@ public class ShippingApi
             DataTable Integration = db.GetDataTable(baseSQl, "dataset");
             if (Integration.Rows.Count > 0)
             {
-                string Value;
                 foreach (DataRow row in Integration.Rows)
                 {
-                    Value = row[0].ToString();
-                    int.TryParse(Value, out IntegrationNo);
+                    int.TryParse(row[0].ToString(), out IntegrationNo);
                 }
             }
         }
@@ -879,11 +872,9 @@ public class ShippingApi
             DataTable ShipmentItems = db.GetDataTable(baseSQl, "dataset");
             if (ShipmentItems.Rows.Count > 0)
             {
-                string Value;
                 foreach (DataRow row in ShipmentItems.Rows)
                 {
-                    Value = row[0].ToString();
-                    JobID = Value;
+                    JobID = row[0].ToString();
                 }
             }
         }

@@ -43,15 +43,13 @@ public class WebConfig
     {
         // Cast fails with a null section result if the smtp mail settings are absent.
         var smtpSection = (SmtpSection)ConfigurationManager.GetSection("system.net/mailSettings/smtp");
-        String retValue = Functions.ToText(smtpSection.From);
-        return retValue;
+        return Functions.ToText(smtpSection.From);
     }
 
     public static string GetSmtpHost()
     {
         var smtpSection = (SmtpSection)ConfigurationManager.GetSection("system.net/mailSettings/smtp");
-        String retValue = Functions.ToText(smtpSection.Network.Host);
-        return retValue;
+        return Functions.ToText(smtpSection.Network.Host);
     }
 
 
@@ -59,8 +57,7 @@ public class WebConfig
     {
         // MaxRequestLength is in kilobytes, returned as text.
         var runtimeSection = (HttpRuntimeSection)ConfigurationManager.GetSection("system.web/httpRuntime");
-        String retValue = Functions.ToText(runtimeSection.MaxRequestLength);
-        return retValue;
+        return Functions.ToText(runtimeSection.MaxRequestLength);
     }
 
     /// <summary>
@@ -96,8 +93,7 @@ public class WebConfig
         {
             NameValueCollection appConfig = ConfigurationManager.AppSettings;
             // A missing key returns null, not the empty string below.
-            string appValue = appConfig[sKey];
-            return appValue;
+            return appConfig[sKey];
         }
         catch (ConfigurationErrorsException)
         {
