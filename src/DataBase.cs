@@ -75,18 +75,18 @@ public class DataBase
     public int GetNextJobNo(int JobType)
     {
         int NextNo = 0;
-        if (JobType >= 4)   // 4 = WEB ORDER & 5 = WEB QUOTE
+        if (JobType >= Constants.WEBORDER)   // 4 = WEB ORDER & 5 = WEB QUOTE
         {
-            if (JobType > 5)
-                JobType = 4;
+            if (JobType > Constants.WEBQUOTE)
+                JobType = Constants.WEBORDER;
             string SQL = string.Format("SELECT Max(JobNo) FROM Jobs WHERE JobType = {0}", JobType);
             string cur_data = GetFieldT(SQL);
             NextNo = 1 + Functions.ToInt(cur_data);
         }
         else
         {
-            if (JobType == 3)
-                JobType = 0;   // 3 = INVOICE uses 0 FOR ORDERS
+            if (JobType == Constants.HISTORY)
+                JobType = Constants.ORDER;   // 3 = INVOICE uses 0 FOR ORDERS
             string SQL = string.Format("SELECT [Name] FROM JobTypes WHERE JobTypes.JobType = {0}", JobType + 10);
             string cur_data = GetFieldT(SQL);
             NextNo = 1 + Functions.ToInt(cur_data);
@@ -292,7 +292,7 @@ public class DataBase
             cmd3.Parameters.Add("@DbDate", OleDbType.Date).Value = todaysDate;
             cmd3.Parameters.Add("@DbAmount", OleDbType.Currency).Value = StrAmountPaid;
             cmd3.Parameters.Add("@DbCusNo", OleDbType.Integer).Value = StrCusNo;
-            if (intJobType == 0)
+            if (intJobType == Constants.ORDER)
                 cmd3.Parameters.Add("@DbPayGroup", OleDbType.Integer).Value = 1;  // 0 = Order
             else
                 cmd3.Parameters.Add("@DbPayGroup", OleDbType.Integer).Value = 2;  // INVOICE ["3"]
@@ -316,7 +316,7 @@ public class DataBase
 
             //write an AuditTrail if not an order
             
-            if (intJobType != 0)
+            if (intJobType != Constants.ORDER)
             {
                 DataTable AuditTrail = GetDataTable("SELECT * FROM AuditTrail");
                 int auditMax = 0;
@@ -431,7 +431,7 @@ public class DataBase
                     Files.WriteErrorLog(strResult, "ElsaVexPayWebhookLog");
                     return strResult;
                 }
-                else if ((byte)jobsTable.Rows[0]["JobType"] != 3 && (byte)jobsTable.Rows[0]["JobType"] != 0)
+                else if ((byte)jobsTable.Rows[0]["JobType"] != Constants.HISTORY && (byte)jobsTable.Rows[0]["JobType"] != Constants.ORDER)
                 {
                     strResult = DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + "- Amount paid from ElsaVex Pay did not target an Order. No amount applied";
                     Files.WriteErrorLog(strResult, "ElsaVexPayWebhookLog");
@@ -455,7 +455,7 @@ public class DataBase
 
                 if (ListOfIds.Count == 1)
                 {
-                    if ((byte)jobsTable.Rows[0]["JobType"] == 0)
+                    if ((byte)jobsTable.Rows[0]["JobType"] == Constants.ORDER)
                     {
                         paymentGroup = 1;
                     }
@@ -493,14 +493,14 @@ public class DataBase
                 OleDbDataAdapter da2 = new OleDbDataAdapter(cmd2);
                 da2.Fill(ds, "dataset");
 
-                if((byte)jobsTable.Rows[0]["JobType"] != 0)
+                if((byte)jobsTable.Rows[0]["JobType"] != Constants.ORDER)
                 {
                     OleDbCommand auditCommand = new OleDbCommand(@"INSERT INTO AuditTrail ([TransDate], [JobNo], [Paid], [Balance], [JobType], [PropID]) VALUES(@DbTransDate, @DbJobNo, @DbPaid, @DbBalance, @DbJobTypes, @DbPropID)", conn);
                     auditCommand.Parameters.Add("@DbTransDate", OleDbType.Date).Value = DateTime.Now.ToString("MM/dd/yyyy");
                     auditCommand.Parameters.Add("@DbJobNo", OleDbType.BigInt).Value = int.Parse(ids.invoiceNumber);
                     auditCommand.Parameters.Add("@DbPaid", OleDbType.Currency).Value = "-" + ids.paymentAmount;
                     auditCommand.Parameters.Add("@DbBalance", OleDbType.Currency).Value = "-" + ids.paymentAmount;
-                    auditCommand.Parameters.Add("@DbJobType", OleDbType.Integer).Value = 3;
+                    auditCommand.Parameters.Add("@DbJobType", OleDbType.Integer).Value = Constants.HISTORY;
                     auditCommand.Parameters.Add("@DbPropID", OleDbType.Integer).Value = 0;
 
                     OleDbDataAdapter auditda = new OleDbDataAdapter(auditCommand);
@@ -652,7 +652,7 @@ public class DataBase
                 }
                 string strType = rr["JobType"].ToString();
                 Int32.TryParse(strType, out intJobType);
-                if(!(intJobType == 3 || intJobType == 0))
+                if(!(intJobType == Constants.HISTORY || intJobType == Constants.ORDER))
                 {
                     strResult = DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + "- Amount paid from ElsaVex Pay did not target an Order. No amount applied";
                     Files.WriteErrorLog(strResult, "ElsavexPayWebhooklog");
@@ -716,7 +716,7 @@ public class DataBase
             int numberOfRetries = 1;
             bool addPayment = false;
             int paymentgroup = 0;
-            if(intJobType == 0)
+            if(intJobType == Constants.ORDER)
             {
                 paymentgroup = 1;
             }
@@ -747,14 +747,14 @@ public class DataBase
             OleDbDataAdapter da4 = new OleDbDataAdapter(cmd4);
             da4.Fill(ds, "dataset");
             
-            if(intJobType != 0)
+            if(intJobType != Constants.ORDER)
             {
                 OleDbCommand auditcmd = new OleDbCommand(@"INSERT INTO AuditTrail ([TransDate], [JobNo], [Paid], [Balance], [JobType], [PropID]) VALUES(@DbTransDate, @DbJobNo, @DbPaid, @DbBalance, @DbJobTypes, @DbPropID)", conn);
                 auditcmd.Parameters.Add("@DbTransDate", OleDbType.Date).Value = todaysDate;
                 auditcmd.Parameters.Add("@DbJobNo", OleDbType.BigInt).Value = int.Parse(JobNo);
                 auditcmd.Parameters.Add("@DbPaid", OleDbType.Currency).Value = "-" + StrAmount;
                 auditcmd.Parameters.Add("@DbBalance", OleDbType.Currency).Value = "-" + StrAmount;
-                auditcmd.Parameters.Add("@DbJobType", OleDbType.Integer).Value = 3;
+                auditcmd.Parameters.Add("@DbJobType", OleDbType.Integer).Value = Constants.HISTORY;
                 auditcmd.Parameters.Add("@DbPropID", OleDbType.Integer).Value = 0;
 
                 OleDbDataAdapter auditda = new OleDbDataAdapter(auditcmd);
@@ -835,7 +835,7 @@ public class DataBase
                 string Note = rr["InvoiceNote"].ToString();
                 string strType = rr["JobType"].ToString();
                 Int32.TryParse(strType, out intJobType);
-                if(!(intJobType == 3 || intJobType == 0))
+                if(!(intJobType == Constants.HISTORY || intJobType == Constants.ORDER))
                 {
                     strResult = DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + "- Amount paid from ElsaVex Pay did not target an Order. No amount applied";
                     Files.WriteErrorLog(strResult, "ElsavexPayWebhooklog");
@@ -899,7 +899,7 @@ public class DataBase
             int numberOfRetries = 1;
             bool addPayment = false;
             int paymentgroup = 0;
-            if(intJobType == 0)
+            if(intJobType == Constants.ORDER)
             {
                 paymentgroup = 1;
             }
@@ -930,7 +930,7 @@ public class DataBase
             OleDbDataAdapter da4 = new OleDbDataAdapter(cmd4);
             da4.Fill(ds, "dataset");
             
-            if(intJobType != 0)
+            if(intJobType != Constants.ORDER)
             {
                 DataTable AuditTrail = GetDataTable("SELECT * FROM AuditTrail");
                 int auditMax = 0;
@@ -947,7 +947,7 @@ public class DataBase
                 auditcmd.Parameters.Add("@DbJobNo", OleDbType.BigInt).Value = int.Parse(JobNo);
                 auditcmd.Parameters.Add("@DbPaid", OleDbType.Currency).Value = "-" + StrAmount;
                 auditcmd.Parameters.Add("@DbBalance", OleDbType.Currency).Value = "-" + StrAmount;
-                auditcmd.Parameters.Add("@DbJobType", OleDbType.Integer).Value = 3;
+                auditcmd.Parameters.Add("@DbJobType", OleDbType.Integer).Value = Constants.HISTORY;
                 auditcmd.Parameters.Add("@DbPropID", OleDbType.Integer).Value = 0;
 
                 OleDbDataAdapter auditda = new OleDbDataAdapter(auditcmd);
@@ -1207,16 +1207,16 @@ public class DataBase
                 string sourceRow = "IIF(FromJobNo=0, '', (IIF(FromJobType=0, 'Order', IIF(FromJobType=1, 'Quote', IIF(FromJobType=2, 'Template', IIF(FromJobType=3, 'History', 'Web'))))) & ' ' & FromJobNo ) as [Source]";
                 switch (nJobType)
                 {
-                    case 0:
-                    case 3:
-                    case 4:
+                    case Constants.ORDER:
+                    case Constants.HISTORY:
+                    case Constants.WEBORDER:
                         SQL += "[Ordered], Format(DateProof, %d) as [Proof], Format(Jobs.DateDue, %d) & ' ' & TimeDue as [Due], Format(DateShipped, %d) as [Shipped], Format(DateReorder, %d) as [ReOrder], " + sourceRow;
                         break;
-                    case 1:
-                    case 5:
+                    case Constants.QUOTE:
+                    case Constants.WEBQUOTE:
                         SQL += "[Requested]";
                         break;
-                    case 2:
+                    case Constants.TEMPLATE:
                         SQL += "[Created]";
                         break;
                 }
@@ -1226,14 +1226,14 @@ public class DataBase
                 SQL = "SELECT Subtotal, Discount, Tax, Shipping, Postage";
                 switch (nJobType)
                 {
-                    case 0:
-                    case 3:
-                    case 4:
+                    case Constants.ORDER:
+                    case Constants.HISTORY:
+                    case Constants.WEBORDER:
                         SQL += ", Paid, LateFee, Writeoff, Balance";
                         break;
-                    case 1:
-                    case 2:
-                    case 5:
+                    case Constants.QUOTE:
+                    case Constants.TEMPLATE:
+                    case Constants.WEBQUOTE:
                         break;
                 }
                 SQL += " FROM Jobs WHERE JobID=?";
@@ -1284,19 +1284,19 @@ public class DataBase
         string orderSQL = " ORDER BY Jobs.JobType DESC, JobNo DESC";
         switch (nJobType)
         {
-            case 0:
+            case Constants.ORDER:
                 baseSQL += DT("DateDue", "", ", ") + DT("DateShipped", "", ", ") + sColBalance;
                 break;
-            case 4:
+            case Constants.WEBORDER:
                 baseSQL += DT("DateDue", "", ", ") + sColBalance;
                 break;
-            case 3:
+            case Constants.HISTORY:
                 baseSQL += DT("DateShipped", "", ", ") + DT("DateReorder", "", ", ") + sColBalance;
                 orderSQL = " ORDER BY Jobs.DateShipped DESC, Jobs.JobNo DESC";
                 break;
-            case 1:
-            case 2:
-            case 5:
+            case Constants.QUOTE:
+            case Constants.TEMPLATE:
+            case Constants.WEBQUOTE:
                 break;
         }
         return GetDataTable(baseSQL + "Jobs.JobID as [HIDE_JOBID] " + joinSQL + sFilterSQL + orderSQL, "JOB_LIST");
@@ -1324,18 +1324,18 @@ public class DataBase
         int nJobType = GetJobTypeFromFilter(sFilter);
         switch (nJobType)
         {
-            case 0:
-                if (nJobType == 0)
+            case Constants.ORDER:
+                if (nJobType == Constants.ORDER)
                 {
                     baseSQL += DT("DateIn", "", ", ") + ItemStatus();
                 }
                 break;
-            case 3:
-            case 4:
+            case Constants.HISTORY:
+            case Constants.WEBORDER:
                 baseSQL += DT("DateIn", "", ", ");
                 break;
-            case 1:
-            case 5:
+            case Constants.QUOTE:
+            case Constants.WEBQUOTE:
                 baseSQL += DT("DateIn", "", ", ");
                 break;
         }
@@ -1514,11 +1514,11 @@ public class DataBase
             int nNewStatus = -1;
             switch (OldType)
             {
-                case 1: // Estimate
+                case Constants.QUOTE: // Estimate
                     nNewStatus = 3; // From Estimate to Accepted
                     break;
-                case 4: // Web order
-                case 5: // Web quote
+                case Constants.WEBORDER: // Web order
+                case Constants.WEBQUOTE: // Web quote
                     nNewStatus = 3; // From Web order to Accepted
                     break;
             }
@@ -1611,56 +1611,56 @@ public class DataBase
             switch (sJobType.ToLower())
             {
                 case "order":
-                    return 0;
+                    return Constants.ORDER;
                 case "quote":
-                    return 1;
+                    return Constants.QUOTE;
                 case "catalog":
                 case "template":
-                    return 2;
+                    return Constants.TEMPLATE;
                 case "history":
-                    return 3;
+                    return Constants.HISTORY;
                 case "weborder":
-                    return 4;
+                    return Constants.WEBORDER;
                 case "webquote":
-                    return 5;
+                    return Constants.WEBQUOTE;
             }
         }
-        return 2; // template
+        return Constants.TEMPLATE;
     }
     public string JobTypeName(int nJobType)
     {
         switch (nJobType)
         {
-            case 0: return "Order";
-            case 1: return "Estimate";
-            case 2: return "Template";
-            case 3: return "Invoice";
-            case 4: return "WebOrder";
-            case 5: return "WebQuote";
+            case Constants.ORDER: return "Order";
+            case Constants.QUOTE: return "Estimate";
+            case Constants.TEMPLATE: return "Template";
+            case Constants.HISTORY: return "Invoice";
+            case Constants.WEBORDER: return "WebOrder";
+            case Constants.WEBQUOTE: return "WebQuote";
             default: return "?";
         }
     }
     public bool IsOrder(int nJobType)
     {
-        return nJobType == 0 || nJobType == 4;
+        return nJobType == Constants.ORDER || nJobType == Constants.WEBORDER;
     }
     public bool IsQuote(int nJobType)
     {
-        return nJobType == 1 || nJobType == 5;
+        return nJobType == Constants.QUOTE || nJobType == Constants.WEBQUOTE;
     }
     public bool IsTemplate(int nJobType)
     {
-        return nJobType == 2;
+        return nJobType == Constants.TEMPLATE;
     }
     public bool IsHistory(int nJobType)
     {
-        return nJobType == 3;
+        return nJobType == Constants.HISTORY;
     }
     public string GetJobStatus(int nJobType, int nStatus)
     {
         switch (nJobType)
         {
-            case 0:
+            case Constants.ORDER:
                 switch (nStatus)
                 {
                     default: return "In Progress";
@@ -1668,24 +1668,24 @@ public class DataBase
                     case 2: return "Ready to Ship";
                     case 3: return "Shipped";
                 }
-            case 1:
+            case Constants.QUOTE:
                 switch (nStatus)
                 {
                     default: return "Open";
                     case 3: return "Accepted";
                     case 4: return "Declined";
                 }
-            case 2:
+            case Constants.TEMPLATE:
                 switch (nStatus)
                 {
                     default: return "Offset Printing";
                     case 1: return "Digital Printing";
                     case 2: return "Web Printing";
                 }
-            case 3:
+            case Constants.HISTORY:
                 return "";
-            case 4:
-            case 5:
+            case Constants.WEBORDER:
+            case Constants.WEBQUOTE:
                 switch (nStatus)
                 {
                     case 1: return "In Review";

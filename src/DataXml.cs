@@ -468,7 +468,7 @@ public class DataXml
             //Get item by external template from externam system given :
             string sTempNo = arrayExTempExternal[row];
             var bTempExist = false;
-            var itemsDt = db.GetItemsByJobNo(sTempNo, qty, 2, ref bTempExist, sheets);
+            var itemsDt = db.GetItemsByJobNo(sTempNo, qty, Constants.TEMPLATE, ref bTempExist, sheets);
             var foundItems = itemsDt.Rows.Count > 0;
 
             var nIntTempSheetsChanged = 0;
@@ -504,7 +504,7 @@ public class DataXml
                         var nTempType = db.GetJobType(nJobIdFromTemplate);
 
                         int nNewSheets = 0;
-                        if (nTempType == 2)  // intloader
+                        if (nTempType == Constants.TEMPLATE)  // intloader
                         {
                             int nCovers = Functions.ToInt(drItem["Covrg"]);
                             var nItemNo = Functions.ToInt(drItem["ItemNo"]);
@@ -548,7 +548,7 @@ public class DataXml
                             if (!bMix && nSubAssembly == 0)
                             {
                                 drItem["Price"] = dXmlPrice;
-                                drItem["Regis"] = (byte)53;
+                                drItem["Regis"] = Constants.USE_WEB_PRICE;
                             }
                         }
                         Functions.AddText(ref sNote, arrayMemos[row], "<br/>", "");

@@ -136,7 +136,7 @@ public class ElsaVexPayApi
                     return strError;
                 }
 
-                if ((byte)od.Rows[0]["JobType"] != 3 && (byte)od.Rows[0]["JobType"] != 0)
+                if ((byte)od.Rows[0]["JobType"] != Constants.HISTORY && (byte)od.Rows[0]["JobType"] != Constants.ORDER)
                 {
                     strError = DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + "- Amount paid from ElsaVex Pay did not target an Order. No amount applied";
                     Files.WriteErrorLog(strError, "ElsaVexPayWebhookLog");
@@ -163,7 +163,7 @@ public class ElsaVexPayApi
                 if (StrInvoicesPaid.Count == 1)
                 {
                     var JobType = (byte)dt.Rows[0]["JobType"];
-                    PayGroup = JobType == 0 ? 1 : 2;
+                    PayGroup = JobType == Constants.ORDER ? 1 : 2;
                 }
 
                 if (alertArray.Length > 10 && alertArray[10] == "1")
@@ -197,7 +197,7 @@ public class ElsaVexPayApi
                 adptrUpdate.Fill(dataset, "dataset");
 
                 //save to Audit Trail
-                if ((byte)dt.Rows[0]["JobType"] != 0)
+                if ((byte)dt.Rows[0]["JobType"] != Constants.ORDER)
                 {
                     DataTable dtAuditTrail = new DataTable("dataset");
                     new OleDbDataAdapter(new OleDbCommand("SELECT * FROM AuditTrail", conn) { Transaction = trans }).Fill(dtAuditTrail);
@@ -220,7 +220,7 @@ public class ElsaVexPayApi
                     cmdSave.Parameters.Add("@DbJobNo", OleDbType.BigInt).Value = int.Parse(details.invoiceNumber);
                     cmdSave.Parameters.Add("@DbPaid", OleDbType.Currency).Value = "-" + details.paymentAmount;
                     cmdSave.Parameters.Add("@DbBalance", OleDbType.Currency).Value = "-" + details.paymentAmount;
-                    cmdSave.Parameters.Add("@DbJobType", OleDbType.Integer).Value = 3;
+                    cmdSave.Parameters.Add("@DbJobType", OleDbType.Integer).Value = Constants.HISTORY;
                     cmdSave.Parameters.Add("@DbPropID", OleDbType.Integer).Value = 0;
 
                     OleDbDataAdapter adptrSave = new OleDbDataAdapter(cmdSave);
@@ -361,7 +361,7 @@ public class ElsaVexPayApi
 
                 JobTypeText = dr["JobType"].ToString();
                 int.TryParse(JobTypeText, out JobType);
-                if (JobType != 3 && JobType != 0)
+                if (JobType != Constants.HISTORY && JobType != Constants.ORDER)
                 {
                     strError = DateTime.Now.ToString("MM/dd/yyyy h:mm tt") + "- Amount paid from ElsaVex Pay did not target an Order. No amount applied";
                     Files.WriteErrorLog(strError, "ElsavexPayWebhooklog");
@@ -423,7 +423,7 @@ public class ElsaVexPayApi
             }
             MaxNo += 1;
 
-            AddPayment(conn, null, dataset, MaxNo, PaidDate, StrAmountPaid, CustomerNo, JobType == 0 ? 1 : 2, PayMethodNo, StrTransactionID, JobNo, StrSurcharge);
+            AddPayment(conn, null, dataset, MaxNo, PaidDate, StrAmountPaid, CustomerNo, JobType == Constants.ORDER ? 1 : 2, PayMethodNo, StrTransactionID, JobNo, StrSurcharge);
 
             OleDbCommand cmdPayApplied = new OleDbCommand("INSERT INTO PayApplied ([PayNo],[JobNo], [Amount])VALUES (@DbPayNo, @DbJobNo, @DbAmount)", conn);
             cmdPayApplied.Parameters.Add("@DbPayNo", OleDbType.Integer).Value = MaxNo;
@@ -433,7 +433,7 @@ public class ElsaVexPayApi
             OleDbDataAdapter adptrPayApplied = new OleDbDataAdapter(cmdPayApplied);
             adptrPayApplied.Fill(dataset, "dataset");
 
-            if (JobType != 0)
+            if (JobType != Constants.ORDER)
             {
                 DataTable dtAuditTrail = db.GetDataTable("SELECT * FROM AuditTrail", "dataset");
                 int maxNo = 0;
@@ -460,7 +460,7 @@ public class ElsaVexPayApi
 
                 cmdSave.Parameters.Add("@DbBalance", OleDbType.Currency).Value = "-" + setAmountPaid;
 
-                cmdSave.Parameters.Add("@DbJobType", OleDbType.Integer).Value = 3;
+                cmdSave.Parameters.Add("@DbJobType", OleDbType.Integer).Value = Constants.HISTORY;
                 cmdSave.Parameters.Add("@DbPropID", OleDbType.Integer).Value = 0;
 
                 OleDbDataAdapter adptrSave = new OleDbDataAdapter(cmdSave);

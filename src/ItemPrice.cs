@@ -273,10 +273,10 @@ public class ItemPrice
 			DataTable dt = db.GetDataTable(sSql, "dataset");
 			foreach(DataRow row in dt.Rows)
 			{
-				// Regis 53 marks an item whose saved price came from the web order; it is passed back as
-				// the new price.
+				// Regis USE_WEB_PRICE marks an item whose saved price came from the web order; it is
+				// passed back as the new price.
 				int nMix = (byte)row["Mix"];
-				var bUseWebPrice = ((byte)row["Regis"] == 53);
+				var bUseWebPrice = ((byte)row["Regis"] == Constants.USE_WEB_PRICE);
 				int nQty = (int)row["Out"];
 				var cPrice = (decimal)row["Price"];
 				var cWebPrice = (bUseWebPrice ? cPrice : 0m);
@@ -516,7 +516,7 @@ public class ItemPrice
 				int nSheets = itm.Sheets;
 				// In price lists for job type 2, Covrg 2 takes the requested sheets and 3 the
 				// total sheets of the other subitems.
-				if(bPriceList && nJobType == 2)
+				if(bPriceList && nJobType == Constants.TEMPLATE)
 				{
 					if(itm.Covrg == 2)
 					{

@@ -363,7 +363,7 @@ public class ShippingApi
                 {
                     int.TryParse(OrderJobType.Rows[0]["JobNo"].ToString(), out JobNo);
                 }
-                if (JobTypeNo == 3)
+                if (JobTypeNo == Constants.HISTORY)
                 {
                     string Today = DateTime.Now.ToString("MM/d/yyyy");
                     var AuditCmd = new OleDbCommand(
@@ -713,7 +713,7 @@ public class ShippingApi
                 {
                     int.TryParse(OrderJobType.Rows[0]["JobNo"].ToString(), out JobNo);
                 }
-                if (JobTypeNo == 3)
+                if (JobTypeNo == Constants.HISTORY)
                 {
                     string Today = DateTime.Now.ToString("MM/d/yyyy");
                     var AuditCmd = new OleDbCommand(

@@ -33,9 +33,9 @@ public class WebConfig
         switch (retValue)
         {
             case "0":
-                return 0;
+                return Constants.ORDER;
             default:
-                return 4;
+                return Constants.WEBORDER;
         }
     }
 

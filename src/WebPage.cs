@@ -73,7 +73,7 @@ public static class WebPage
     {
         DataBase db = new DataBase();
         string sMenu = "";
-        for (int n = 0; n <= 5; n++)
+        for (int n = Constants.ORDER; n <= Constants.WEBQUOTE; n++)
         {
             string sClass = n == nJobType ? " class=\"active\"" : "";
             sMenu += string.Format("<a href=\"?JobType={0}\"{1}>{2}</a> ", n, sClass, db.JobTypeName(n));
