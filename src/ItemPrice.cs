@@ -323,7 +323,7 @@ public class ItemPrice
 		if(nItems == 0)
 		{
 			// 0.0001 marks a job with nothing to charge apart from an empty one.
-			jrow.Subtotal = 0.0001m;  // there is something, at least one freebie
+			jrow.Subtotal = Constants.NOCHARGE;  // there is something, at least one freebie
 		}
 		else
 		{
@@ -339,7 +339,7 @@ public class ItemPrice
 			if(nFreebies > 0)
 				jrow.Subtotal = 0;
 			else if(jrow.Subtotal == 0)
-				jrow.Subtotal = 0.0001m;  // there is something, all 0.0001
+				jrow.Subtotal = Constants.NOCHARGE;  // there is something, all 0.0001
 			else
 			{
 				// Bleed 0 items are taxable; discount is applied to taxable in proportion to the
@@ -361,7 +361,7 @@ public class ItemPrice
 		}
 
 		// Balance ignores marker subtotals.
-		decimal cPrinting = (jrow.Subtotal > 0.0001m ? jrow.Subtotal : 0m);
+		decimal cPrinting = (jrow.Subtotal > Constants.NOCHARGE ? jrow.Subtotal : 0m);
 		jrow.Balance = cPrinting + jrow.Discount + jrow.Shipping + jrow.Postage
 			+ jrow.Tax + jrow.Latefee + jrow.Paid;
 
@@ -613,7 +613,7 @@ public class ItemPrice
 				this.m_dUseSetWaste = ser.SetTime;
 				this.m_dUseRunWaste = ser.ImpHour;
 
-				this.m_bUsePapStds = (ser.TimeBy == 1);
+				this.m_bUsePapStds = (ser.TimeBy == (int)TimeBy.UsePaperStandards);
 				this.m_bDigital = IsDIGIT(ser.CatNo);
 
 				// plate set up time from the service charges
@@ -624,7 +624,7 @@ public class ItemPrice
 					int nCharges = SerTable.Columns["SetFor1"].Ordinal;
 					for(int i=0; i<5; i++)
 					{
-						if((int)ser[nCharges] == 2)
+						if((int)ser[nCharges] == (int)SetBy.SetPlate)
 						{
 							nSetUpFor0 = (int)ser[nCharges+1];
 							break;
@@ -697,8 +697,8 @@ public class ItemPrice
 			}
 
 			// calculate price on complete cost
-			if(isrow.itm.Cost != 0.0001m) this.m_cDefCost += isrow.itm.Cost;
-			if(isrow.itm.Price != 0.0001m) this.m_cDefPrice += isrow.itm.Price;
+			if(isrow.itm.Cost != Constants.NOCHARGE) this.m_cDefCost += isrow.itm.Cost;
+			if(isrow.itm.Price != Constants.NOCHARGE) this.m_cDefPrice += isrow.itm.Price;
 		}
 
 		// set costs and prices back to unpriced or error
@@ -710,12 +710,12 @@ public class ItemPrice
 			return false;
 		}
 		if(this.m_cDefCost == 0)
-			this.m_cDefCost = 0.0001m;
+			this.m_cDefCost = Constants.NOCHARGE;
 		if(this.m_cDefPrice == 0)
-			this.m_cDefPrice = 0.0001m;
+			this.m_cDefPrice = Constants.NOCHARGE;
 
 		// check for rounded price
-		if(this.m_cDefPrice > 0.0001m && this.m_nRoundPrice > 0)
+		if(this.m_cDefPrice > Constants.NOCHARGE && this.m_nRoundPrice > 0)
 		{
 			DataTable roundPriceTable = db.GetDataTable(
 				"SELECT AlertText FROM CustomerAlerts WHERE CusNo = 0 AND AlertType = 254"
@@ -758,7 +758,7 @@ public class ItemPrice
 		decimal cRevPrice = m_cDefPrice;
 
 		// distribute new price for when there is a price table
-		bool bTablePriced = (this.m_nPriceLevel == 4 && this.m_nPriceTableID != 0);
+		bool bTablePriced = (this.m_nPriceLevel == (int)PriceLevels.PL_USE_TABLE && this.m_nPriceTableID != 0);
 		if(bTablePriced)
 		{
 			foreach(DataSets.ItemsRow item in itemTable.Rows)
@@ -1314,7 +1314,7 @@ public class ItemPrice
 		{
 			// Paper from vendor 4 or 5 carries no cost calculation.
 			if(itm.Vendor == 4 || itm.Vendor == 5)
-				nCostBy = 0;
+				nCostBy = (byte)CostBy.NoCostNoPrice;
 		}
 		else if(!IsPRINT(ser.CatNo))
 		{
@@ -1324,8 +1324,8 @@ public class ItemPrice
 		}
 		// else press and digital get qty from DoSetUp / DoRunTimes
 
-		bool bTimeCost = (nCostBy == 1 || nCostBy == 3);
-		bool bMatCost = (nCostBy == 2 || nCostBy == 3);
+		bool bTimeCost = (nCostBy == (int)CostBy.TimeCostOnly || nCostBy == (int)CostBy.TimeAndMatCost);
+		bool bMatCost = (nCostBy == (int)CostBy.MatCostOnly || nCostBy == (int)CostBy.TimeAndMatCost);
 		// Costed by quantity with nothing computed falls back to the stored charge quantity.
 		if(bMatCost && row.m_nSerQty == 0)
 			row.m_nSerQty = itm.ChargeQty;
@@ -1337,14 +1337,14 @@ public class ItemPrice
 		int nTotalTime = row.m_nSetTime + row.m_nRunTime;
 
 		// no Services.CostBy: just exit with 0 cost, price
-		if(nCostBy == 0)
+		if(nCostBy == (int)CostBy.NoCostNoPrice)
 		{
 			// set times
 			if(row.m_nSerQty == 0)
 				itm.ActualQty = itm.ChargeQty = row.m_nSerQty = 1;  // avoid divide by 0
 			itm.ActualTime = itm.ChargeTime = nTotalTime;
 			itm.TimeCost = itm.MatCost = 0m;
-			itm.Cost = itm.Price = 0.0001m;
+			itm.Cost = itm.Price = Constants.NOCHARGE;
 			return;
 		}
 
@@ -1411,14 +1411,14 @@ public class ItemPrice
 
 		// Pricing
 		// ========================
-		if(ser.PriceBy == 0)
+		if(ser.PriceBy == (int)PriceBy.NoPrice)
 		{
-			itm.Price = 0.0001m;
+			itm.Price = Constants.NOCHARGE;
 			return;
 		}
 
 		// set price to save value
-		if(ser.PriceBy == 1)
+		if(ser.PriceBy == (int)PriceBy.AskPrice)
 		{
 			// save already value assigned prices
 			return;
@@ -1429,22 +1429,22 @@ public class ItemPrice
 		// Markup -1 means the paper wants no price.
 		if(dmarkup == -1)
 		{
-			itm.Price = 0.0001m;
+			itm.Price = Constants.NOCHARGE;
 			return;
 		}
 
-		if(ser.PriceBy == 3)
+		if(ser.PriceBy == (int)PriceBy.UsePriceColumn)
 		{
 			double dSetRunPrice = (row.m_nSetPrice + row.m_nRunPrice) * 0.01;
 			itm.Price = (decimal)(dSetRunPrice * dmarkup);
 		}
-		else if(ser.PriceBy == 4)
+		else if(ser.PriceBy == (int)PriceBy.UsePriceTable)
 		{
 			decimal dSetPrice = (decimal)row.m_nSetPrice * 0.01m;
 			decimal dTablePrice = DoPriceTable(row);
 			itm.Price = (dSetPrice + dTablePrice) * (decimal)dmarkup;
 		}
-		else  // ser.PriceBy == 2
+		else  // PriceBy.CostPlusMarkup
 		{
 			itm.Price = itm.Cost * (decimal)dmarkup;
 			if(IsPAPER(ser.CatNo) && itm.Vendor == 3)
@@ -1456,7 +1456,7 @@ public class ItemPrice
 			}
 		}
 
-		if(nCostBy == 2 && itm.MatCost == 0)
+		if(nCostBy == (int)CostBy.MatCostOnly && itm.MatCost == 0)
 			itm.MatCost = itm.Price;
 
 		// apply minimum price
@@ -2193,7 +2193,7 @@ public class ItemPrice
 	private void SetItemPrice(decimal cNewPrice)
 	{
 		// spread a new price over the priced services
-		if(cNewPrice > 0.0000m && this.m_cDefPrice > 0.0001m &&
+		if(cNewPrice > 0.0000m && this.m_cDefPrice > Constants.NOCHARGE &&
 			cNewPrice != this.m_cDefPrice)
 		{
 			cNewPrice = MakeExactCents(cNewPrice);
@@ -2208,7 +2208,7 @@ public class ItemPrice
 			ItmSerRow isrow = null;
 			foreach (ItmSerRow row in ItmSerList)
 			{
-				if(row.itm.Price > 0.0001m)
+				if(row.itm.Price > Constants.NOCHARGE)
 				{
 					row.itm.Price = decimal.Round( 
 						row.itm.Price * ratio, 2);
@@ -2279,12 +2279,12 @@ public class ItemPrice
 		nTableMarkup *= 0.01;
 
 		// price level percentage adjustments
-		if(m_nPriceLevel >= 8 && this.m_nPriceLevel <= 157)
+		if(m_nPriceLevel >= (int)PriceLevels.PL_1UP && this.m_nPriceLevel <= (int)PriceLevels.PL_50DN)
 		{
 			// Levels 8..107 add 1..100 percent; 108..157 subtract 1..50 percent. Level 10 gives
 			// 1.03 times (1 + markup).
-			int nLevelAdj = this.m_nPriceLevel >= 108
-				? 108 - this.m_nPriceLevel - 1 : this.m_nPriceLevel - 8 + 1;
+			int nLevelAdj = this.m_nPriceLevel >= (int)PriceLevels.PL_1DN
+				? (int)PriceLevels.PL_1DN - this.m_nPriceLevel - 1 : this.m_nPriceLevel - (int)PriceLevels.PL_1UP + 1;
 
 			dPriceLvlMarkup = 1 + (nLevelAdj*0.01);
 			nTableMarkup = (1 + nTableMarkup) * dPriceLvlMarkup;
@@ -2292,11 +2292,11 @@ public class ItemPrice
 		else
 		{
 			// Apply Services.Bid, Rush or Spcl in standard fashion
-			if(m_nPriceLevel == 1)
+			if(m_nPriceLevel == (int)PriceLevels.PL_BID)
 				dPriceLvlMarkup = ser.Bid;
-			else if(m_nPriceLevel == 2)
+			else if(m_nPriceLevel == (int)PriceLevels.PL_RUSH)
 				dPriceLvlMarkup = ser.Rush;
-			else if(m_nPriceLevel == 3)
+			else if(m_nPriceLevel == (int)PriceLevels.PL_SPCL)
 				dPriceLvlMarkup = ser.Spcl;
 			if(dPriceLvlMarkup <= 0.0)
 				dPriceLvlMarkup = 1;  // no negative or zero values
@@ -2770,7 +2770,7 @@ public class ItemPrice
 		{
 			return bFirst + bSecond;
 		}
-		if(this.m_nColorHead <= 8)
+		if(this.m_nColorHead <= (int)ColorHeads.NineOverZero)
 		{
 			// units 1 to 8, number of colors printed at a time
 			int nUnits = this.m_nColorHead;
@@ -2778,10 +2778,10 @@ public class ItemPrice
 			// colors on ColorHead 1 gives (4+1)/2 = 2 passes for that side.
 			return (bFirst + nUnits)/(nUnits+1) + (bSecond + nUnits)/(nUnits+1);
 		}
-		if(this.m_nColorHead <= 17)
+		if(this.m_nColorHead <= (int)ColorHeads.NineOverNine)
 		{
 			// tandem, 2 to 9 (9 to 18) heads can be printed at once
-			int nUnits = this.m_nColorHead - 9;  // 0 to 8
+			int nUnits = this.m_nColorHead - (int)ColorHeads.OneOverOne;  // 0 to 8
 			int nPasses = (bFirst + nUnits)/(nUnits+1);  // round up
 			if(bPerfect)
 				nPasses *= 2;
@@ -2872,22 +2872,22 @@ public class ItemPrice
 
     public static bool IsProof(int nCatNo)
     {
-        return (nCatNo == 7);
+        return (nCatNo == (int)SerCats.CAT_PROOF);
     }
 
     public static bool IsPlate(int nCatNo)
     {
-        return (nCatNo == 6);
+        return (nCatNo == (int)SerCats.CAT_PLATE);
     }
 
     public static bool IsPAPER(int nCatNo)
     {
-        return (nCatNo >= 101 && nCatNo <= 199);
+        return (nCatNo >= (int)SerCats.CAT_BOND && nCatNo <= (int)SerCats.CAT_PAPERX);
     }
 
     public static bool IsEnvelope(int nCatNo)
     {
-        return (nCatNo >= 113 && nCatNo <= 116);
+        return (nCatNo >= (int)SerCats.CAT_ENV && nCatNo <= (int)SerCats.CAT_ENVX);
     }
 
     public static bool IsSheet(int nCatNo)
@@ -2897,12 +2897,12 @@ public class ItemPrice
 
     public static bool IsNCR(int nCatNo)
     {
-        return (nCatNo == 105);
+        return (nCatNo == (int)SerCats.CAT_NCR);
     }
 
     public static bool IsOtherPap(int nCatNo)
     {
-        return (IsPAPER(nCatNo) && nCatNo > 116);
+        return (IsPAPER(nCatNo) && nCatNo > (int)SerCats.CAT_ENVX);
     }
 
     public static bool IsPRINT(int nCatNo)
@@ -2912,42 +2912,42 @@ public class ItemPrice
 
     public static bool IsPRESS(int nCatNo)
     {
-        return (nCatNo >= 201 && nCatNo <= 299);
+        return (nCatNo >= (int)SerCats.CAT_PRESS && nCatNo <= (int)SerCats.CAT_PRESSX);
     }
 
     public static bool IsDIGIT(int nCatNo)
     {
-        return (nCatNo >= 301 && nCatNo <= 399);
+        return (nCatNo >= (int)SerCats.CAT_DIGIT && nCatNo <= (int)SerCats.CAT_DIGITX);
     }
 
     public static bool IsWIDE_FORMAT(int nCatNo)
     {
-        return (nCatNo >= 701 && nCatNo <= 799);
+        return (nCatNo >= (int)SerCats.CAT_WIDE1 && nCatNo <= (int)SerCats.CAT_MEDIUMX);
     }
 
     public static bool IsWIDE_PRINTER(int nCatNo)
     {
-        return (nCatNo >= 701 && nCatNo <= 719);
+        return (nCatNo >= (int)SerCats.CAT_WIDE1 && nCatNo <= (int)SerCats.CAT_WIDEX);
     }
 
     public static bool IsWIDE_MEDIUM(int nCatNo)
     {
-        return (nCatNo >= 720 && nCatNo <= 799);
+        return (nCatNo >= (int)SerCats.CAT_MEDIUM && nCatNo <= (int)SerCats.CAT_MEDIUMX);
     }
 
     public static bool IsFinishing(int nCatNo)
     {
-        return (nCatNo >= 400 && nCatNo <= 499);
+        return (nCatNo >= (int)SerCats.CAT_FINISH && nCatNo <= (int)SerCats.CAT_FINISHX);
     }
 
     public static bool IsBroker(int nCatNo)
     {
-        return (nCatNo >= 500 && nCatNo <= 599);
+        return (nCatNo >= (int)SerCats.CAT_BROKER && nCatNo <= (int)SerCats.CAT_BROKERX);
     }
 
     public static bool IsQSale(int nCatNo)
     {
-        return (nCatNo == 999);
+        return (nCatNo == (int)SerCats.CAT_QSALE);
     }
 
 	private void swap(ref byte nSide1, ref byte nSide2)
