@@ -1805,10 +1805,10 @@ public class ItemPrice
 		// assemble pricing column and row values
 		m_PriceTbl = new int[tblMaxRows, tblMaxCols];
 		DataRow prow = ptdt.Rows[0];
-		int nTables = tblTopRows;
+		int nField = tblTopRows;
 		for(int nRow = 0; nRow < tblMaxRows; nRow++)
 			for(int nCol = 0; nCol < tblMaxCols; nCol++)
-				m_PriceTbl[nRow, nCol] = Functions.ToInt(prow[nTables++]);
+				m_PriceTbl[nRow, nCol] = Functions.ToInt(prow[nField++]);
 
 		// row 0 is y, column 0 is x, apply values from table top
 		byte bAutoGrid = (byte)ptdt.Rows[0][2];
@@ -2394,7 +2394,7 @@ public class ItemPrice
 
 		double dRawQty = 1;
 		// Lengths are divided by 12 for feet and areas by 144 for square feet.
-		double dPageSzd = 12;  // use feet not square feet as default
+		double dFeetDiv = 12;  // use feet not square feet as default
 		switch(nQtyBy)
 		{
 		case 14:
@@ -2409,7 +2409,7 @@ public class ItemPrice
 		case 17:			// sq ft of text block times sheets
 		case 21:
 			dRawQty = this.m_fWidth * this.m_fHeight;
-			dPageSzd = 144;
+			dFeetDiv = 144;
 			break;
 		case 28:			// just the total sheets for running feet mail
 			// Running feet multiplies sheets by area in square feet rounded up, at least 1.
@@ -2420,7 +2420,7 @@ public class ItemPrice
 		if(nQtyBy > 17)
 			dRawQty *= (m_nItemQty * m_nSheetsSet);
 		if(bFeet)
-			dRawQty /= dPageSzd;
+			dRawQty /= dFeetDiv;
 		return (int)(ROUNDUP + dRawQty);
 	}
 
@@ -2859,15 +2859,15 @@ public class ItemPrice
 		// A weight of 0 or above 999 takes the category default weight instead.
 		if(nWeight == 0 || nWeight > 999)
 		{
-			int[] nRndWeight = {20, 60, 67, 110, 20, 20, 60, 60, 60, 65, 60, 65};
-			nWeight = nRndWeight[nOffset];
+			int[] nDefWeight = {20, 60, 67, 110, 20, 20, 60, 60, 60, 65, 60, 65};
+			nWeight = nDefWeight[nOffset];
 		}
 
 		// calculate on different calipers
-		int[] nRdmCaliper = {200, 507, 343, 416, 200, 200, 300, 300, 507, 278, 507, 278};
+		int[] nRefCaliper = {200, 507, 343, 416, 200, 200, 300, 300, 507, 278, 507, 278};
 		// Caliper scales 0.004 by weight over one tenth of the category's reference value: weight
 		// 20 with reference 200 gives 0.004 * 20/20 = 0.004.
-		return 0.004 * (nWeight / (0.1 * nRdmCaliper[nOffset]));
+		return 0.004 * (nWeight / (0.1 * nRefCaliper[nOffset]));
 	}
 
     public static bool IsProof(int nCatNo)
