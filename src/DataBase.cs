@@ -211,10 +211,10 @@ public class DataBase
             }
             string[] CustomText = Custom.Split(',');
 
-            decimal TestBal = 0;
+            decimal AmountPaid = 0;
             foreach (DataRow rr in dr)
             {
-                TestBal = decimal.Parse(StrAmountPaid);
+                AmountPaid = decimal.Parse(StrAmountPaid);
 
                 string ptCurBal = rr["Balance"].ToString();
                 string ptCurPaid = rr["Paid"].ToString();
@@ -331,8 +331,8 @@ public class DataBase
                 auditcmd.Parameters.Add("@DbTransNo", OleDbType.Integer).Value = auditMax;
                 auditcmd.Parameters.Add("@DbTransDate", OleDbType.Date).Value = todaysDate;
                 auditcmd.Parameters.Add("@DbJobNo", OleDbType.BigInt).Value = int.Parse(StrJobNo);
-                auditcmd.Parameters.Add("@DbPaid", OleDbType.Currency).Value = "-" + TestBal;
-                auditcmd.Parameters.Add("@DbBalance", OleDbType.Currency).Value = "-" + TestBal;
+                auditcmd.Parameters.Add("@DbPaid", OleDbType.Currency).Value = "-" + AmountPaid;
+                auditcmd.Parameters.Add("@DbBalance", OleDbType.Currency).Value = "-" + AmountPaid;
 
                 OleDbDataAdapter auditda = new OleDbDataAdapter(auditcmd);
                 auditda.Fill(ds, "dataset");
